@@ -947,4 +947,291 @@ namespace NuGet
             }
         }
     }
+
+    /// <remarks/>
+    [GeneratedCode("xsd", "4.8.3928.0")]
+    [DebuggerStepThrough]
+    [DesignerCategory("code")]
+    [XmlType(AnonymousType = true, Namespace = "{0}")]
+    [XmlRoot(Namespace = "{0}", IsNullable = false)]
+    [Serializable]
+    public class package
+    {
+        private packageMetadata metadataField;
+
+        private packageFile[] filesField;
+
+        /// <remarks/>
+        public packageMetadata metadata
+        {
+            get
+            {
+                return metadataField;
+            }
+            set
+            {
+                metadataField = value;
+            }
+        }
+
+        /// <remarks/>
+        [XmlArrayItem("file", IsNullable = false)]
+        public packageFile[] files
+        {
+            get
+            {
+                return filesField;
+            }
+            set
+            {
+                filesField = value;
+            }
+        }
+    }
+
+    /// <remarks/>
+    [GeneratedCode("xsd", "4.8.3928.0")]
+    [DebuggerStepThrough]
+    [DesignerCategory("code")]
+    [XmlType(AnonymousType = true, Namespace = "{0}")]
+    [Serializable]
+    public class packageMetadataLicense
+    {
+        private string typeField;
+
+        private string versionField;
+
+        private string ValueField;
+
+        /// <remarks/>
+        [XmlAttribute]
+        public string type
+        {
+            get
+            {
+                return typeField;
+            }
+            set
+            {
+                typeField = value;
+            }
+        }
+
+        /// <remarks/>
+        [XmlAttribute]
+        public string version
+        {
+            get
+            {
+                return versionField;
+            }
+            set
+            {
+                versionField = value;
+            }
+        }
+
+        /// <remarks/>
+        [XmlText]
+        public string Value
+        {
+            get
+            {
+                return ValueField;
+            }
+            set
+            {
+                ValueField = value;
+            }
+        }
+    }
+
+    /// <remarks/>
+    [GeneratedCode("xsd", "4.8.3928.0")]
+    [DebuggerStepThrough]
+    [DesignerCategory("code")]
+    [XmlType(AnonymousType = true, Namespace = "{0}")]
+    [Serializable]
+    public class packageMetadataPackageType
+    {
+        private string nameField;
+
+        private string versionField;
+
+        /// <remarks/>
+        [XmlAttribute]
+        public string name
+        {
+            get
+            {
+                return nameField;
+            }
+            set
+            {
+                nameField = value;
+            }
+        }
+
+        /// <remarks/>
+        [XmlAttribute]
+        public string version
+        {
+            get
+            {
+                return versionField;
+            }
+            set
+            {
+                versionField = value;
+            }
+        }
+    }
+
+    /// <remarks/>
+    [GeneratedCode("xsd", "4.8.3928.0")]
+    [DebuggerStepThrough]
+    [DesignerCategory("code")]
+    [XmlType(AnonymousType = true, Namespace = "{0}")]
+    [Serializable]
+    public class packageMetadataContentFiles
+    {
+        private contentFileEntries[] ItemsField;
+
+        /// <remarks/>
+        [XmlElement("files")]
+        public contentFileEntries[] Items
+        {
+            get
+            {
+                return ItemsField;
+            }
+            set
+            {
+                ItemsField = value;
+            }
+        }
+    }
+
+    /// <remarks/>
+    [GeneratedCode("xsd", "4.8.3928.0")]
+    [DebuggerStepThrough]
+    [DesignerCategory("code")]
+    [XmlType(Namespace = "{0}")]
+    [Serializable]
+    public class reference
+    {
+        private string fileField;
+
+        /// <remarks/>
+        [XmlAttribute]
+        public string file
+        {
+            get
+            {
+                return fileField;
+            }
+            set
+            {
+                fileField = value;
+            }
+        }
+    }
+
+    /// <remarks/>
+    [GeneratedCode("xsd", "4.8.3928.0")]
+    [DebuggerStepThrough]
+    [DesignerCategory("code")]
+    [XmlType(Namespace = "{0}")]
+    [Serializable]
+    public class frameworkReference
+    {
+        private string nameField;
+
+        /// <remarks/>
+        [XmlAttribute]
+        public string name
+        {
+            get
+            {
+                return nameField;
+            }
+            set
+            {
+                nameField = value;
+            }
+        }
+    }
+
+    /// <remarks/>
+    [GeneratedCode("xsd", "4.8.3928.0")]
+    [DebuggerStepThrough]
+    [DesignerCategory("code")]
+    [XmlType(Namespace = "{0}")]
+    [Serializable]
+    public class dependency
+    {
+        private string idField;
+
+        private string versionField;
+
+        private string includeField;
+
+        private string excludeField;
+
+        /// <remarks/>
+        [XmlAttribute]
+        public string id
+        {
+            get
+            {
+                return idField;
+            }
+            set
+            {
+                idField = value;
+            }
+        }
+
+        /// <remarks/>
+        [XmlAttribute]
+        public string version
+        {
+            get
+            {
+                return versionField;
+            }
+            set
+            {
+                versionField = value;
+            }
+        }
+
+        /// <remarks/>
+        [XmlAttribute]
+        public string include
+        {
+            get
+            {
+                return includeField;
+            }
+            set
+            {
+                includeField = value;
+            }
+        }
+
+        /// <remarks/>
+        [XmlAttribute]
+        public string exclude
+        {
+            get
+            {
+                return excludeField;
+            }
+            set
+            {
+                excludeField = value;
+            }
+        }
+    }
 }
