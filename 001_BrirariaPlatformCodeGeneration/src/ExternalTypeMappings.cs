@@ -227,7 +227,7 @@ namespace Briraria.Platform.CodeGeneration
 					// Peek needs an enclosing HbmMapping; on an empty stack it throws.
 					string table = target
 						.name.GetEntityMapping(_destination, _mappings.Peek().Name)
-						.mapping.GetTableOrView(_destination);
+						.entityMapping.GetTableOrView(_destination);
 
 					_modelTables.Add(table);
 					_tables.Push(table);

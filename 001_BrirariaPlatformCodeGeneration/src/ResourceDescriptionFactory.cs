@@ -27,8 +27,7 @@ namespace Briraria.Platform.CodeGeneration
 						{
 							if (dictionaryEnumerator.Value is string resourceValue)
 							{
-								// Keys are stored with dots replaced by underscores.
-								string propertyName = resourceKey.Replace(@".", @"_");
+								// Keys are stored as written, since the generated properties look them up so.
 								// Ignore exceptions caused by attempting to add a duplicate Name,
 								// which can occur since the comparer ignores case.
 								try
@@ -36,11 +35,11 @@ namespace Briraria.Platform.CodeGeneration
 									// AddResource rejects names that differ only by case; the
 									// later duplicate is then dropped with a warning rather than
 									// failing the build.
-									writer.AddResource(propertyName, resourceValue);
+									writer.AddResource(resourceKey, resourceValue);
 								}
 								catch (ArgumentException)
 								{
-									context.LogWarning($"Duplicate resource \"{propertyName}\" ignored. Resources are case insensitive.", Warning.CodeGeneration);
+									context.LogWarning($"Duplicate resource \"{resourceKey}\" ignored. Resources are case insensitive.", Warning.CodeGeneration);
 								}
 							}
 						}

@@ -185,7 +185,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     var (@namespace, _) = t.name.Deconstruct();
                     // A target name with no namespace resolves against the current mapping's
                     // namespace.
-                    var (cls, _, _) = t.name.GetEntityMapping(state.Mappings, @namespace ?? _mappings.Peek().Name);
+                    var (cls, _) = t.name.GetEntityMapping(state.Mappings, @namespace ?? _mappings.Peek().Name);
                     _classes.Push(cls);
                     // The base visit is run once per target, each time with that target's entity
                     // on top of the class stack, so nested components are built for each target

@@ -48,11 +48,11 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             }
 
             // Make sure inflections are enabled
-            if (!TextFormatter.Inflector.EnableInflection)
+            if (!Metadata.TextFormatter.Inflector.EnableInflection)
             {
                 // Inflection is a static switch, so this turns it on for every later user in the
                 // process, not just this context.
-                TextFormatter.Inflector.EnableInflection = true;
+                Metadata.TextFormatter.Inflector.EnableInflection = true;
             }
 
             Mappings = mappings;

@@ -122,7 +122,7 @@ internal static class CodeTypeDeclarationExtension
     }
 
     internal static CodeMemberProperty? AddProperty(
-        CodeTypeDeclaration? type,
+        this CodeTypeDeclaration? type,
         IEntityMapping entityMapping,
         CodeNamespace codeNamespace,
         CodeTypeDeclaration interfaceType,
@@ -219,7 +219,7 @@ internal static class CodeTypeDeclarationExtension
             // properties of the known type, so explicit implementations have members to target.
             if (type == null)
             {
-                type = state.CreateTypeDeclaration(ns, interfaceName, isInterface: true);
+                type = state.CreateTypeDeclaration(ns, interfaceName);
                 type.IsInterface = true;
                 type.AddExternalAttribute();
 
@@ -390,7 +390,7 @@ internal static class CodeTypeDeclarationExtension
     }
 
     internal static CodeMemberProperty? AddProperty(
-        CodeTypeDeclaration? type,
+        this CodeTypeDeclaration? type,
         IEntityMapping entityMapping,
         CodeTypeDeclaration interfaceType,
         CodeNamespace interfaceNamespace,

@@ -2,7 +2,6 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 {
     using System.CodeDom;
     using Metadata;
-    using Metadata.Extensions;
 
     internal static class CommentsExtension
     {

@@ -1,4 +1,3 @@
-using Briraria.Platform.Metadata.Extensions;
 using System.CodeDom;
 using System.Linq;
 

@@ -284,7 +284,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     // Drops the trailing " ||" left by the loop. This assumes at least one meta
                     // value per lookup group, which ToLookup guarantees.
                     keyBaseExpressions.Length -= 3;
-                    keyBaseExpressions.Append(")" + GetExpression(new[] {new FoundProperty(keyValuePropertyMember)}));
+                    keyBaseExpressions.Append(")" + GetExpression(new[] {new FoundProperty((keyValuePropertyMember, null, null))}));
 
                     var pksAsQueryable = new CodeVariableDeclarationStatement("var", "keyRecords",
                         new CodeSnippetExpression(keyBaseExpressions.ToString()));

@@ -34,7 +34,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                         var builder = new StringBuilder();
                         var rootMapping = context.HbmMappings[root];
 
-                        var (dataType, classPropertyType, _, _, converter) = DataTypeExtension.GetPropertyType(discriminator.type, context: context);
+                        var (dataType, classPropertyType, _, _, converter) = DataTypeExtension.GetPropertyType(discriminator.type, state: context);
                         var discriminatorValue = GetDiscriminatorValue(discriminator, root, classPropertyType, converter, discriminatorColumn);
 
                         // Indentation starts from the first line's position inside

@@ -141,7 +141,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                             // mapping content files.
                             var packageVersion = context.GetPackageVersion(packageName);
 
-                            var files = Common.NuGet.ContentFilesProvider.GetContentFiles(packageName, packageVersion, ".hbm.xml");
+                            var files = Platform.Common.NuGet.ContentFilesProvider.GetContentFiles(packageName, packageVersion, ".hbm.xml");
 
                             if (files.Length == 0)
                             {

@@ -802,7 +802,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 		public override CodeContext VisitHbmJoinedSubclass(HbmJoinedSubclass composite, CodeContext state)
 		{
 			SetEntityStorage(composite, composite.subselect, state);
-			var (codeNamespace, _) = state.CompileUnit.GetTypeDeclaration(composite.Name, TypeNamespaces.Peek());
+			var (codeNamespace, _, _) = state.CompileUnit.GetTypeDeclaration(composite.Name, TypeNamespaces.Peek());
 			ITypeMapping[] typeMappings = composite.extends.GetTypeMappings(state.Mappings, codeNamespace.Name);
 			var columns = composite.key.Columns.ToArray();
 			// Key columns of a joined subclass are paired with the base type's key mappings by

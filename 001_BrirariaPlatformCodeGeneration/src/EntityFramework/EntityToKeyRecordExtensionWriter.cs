@@ -1,17 +1,14 @@
 using Briraria.Platform.CodeGeneration.Common.Extensions;
-using Briraria.Platform.Common.Exceptions;
 using Briraria.Platform.Common.Extensions;
 using Briraria.Platform.GraphQL.Common;
 using Briraria.Platform.Metadata;
 using Briraria.Platform.Metadata.ComponentModel;
-using Briraria.Platform.Metadata.ComponentModel.Visitors;
 using Briraria.Platform.Middleware;
 using System;
 using System.CodeDom;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static Briraria.Platform.CodeGeneration.PropertyCodeGenerationVisitor;
 
 namespace Briraria.Platform.CodeGeneration.EntityFramework
 {
@@ -111,7 +108,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 CodeTypeReference keyRecordGenericType = foundProperty.Type.GetKeyRecordTypeReference();
 
                 //Creates a method definition for entities key.
-                AddMemderToTypeDeclaration(foundProperty.Name.GetEntityToPKField(), variableName, entityMapping.Name.GetCSInterfaceName() ?? "", keyRecordGenericType, componentIfNeedPath, typeDeclaration, foundProperty);
+                AddMemderToTypeDeclaration(CSNames.GetEntityToPKField(foundProperty.Name), variableName, CSNames.GetCSInterfaceName(entityMapping.Name) ?? "", keyRecordGenericType, componentIfNeedPath, typeDeclaration, foundProperty);
             }
 
             private void CreateKeyRecordFieldForEntity(IEntityMapping entityMapping, CodeContext state)
@@ -155,7 +152,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                 string componentIfNeedPath = GetComponentIfNeed();
 
-                AddMemderToTypeDeclaration("GetPrimaryKeyRecord", variableName, entityMapping.Name.GetClassName().GetCSInterfaceName() ?? "", keyRecordGenericType, componentIfNeedPath, _extensionDeclaration.Value, foundProperties);
+                AddMemderToTypeDeclaration("GetPrimaryKeyRecord", variableName, CSNames.GetCSInterfaceName(entityMapping.Name.GetClassName()) ?? "", keyRecordGenericType, componentIfNeedPath, _extensionDeclaration.Value, foundProperties);
             }
 
             private void AddMemderToTypeDeclaration(string methodName, string variableName, string entityInterfaceName, CodeTypeReference keyRecordGenericType, string components, CodeTypeDeclaration typeDeclaration, params FoundProperty[] keyProperties)
@@ -229,7 +226,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 return leaf.Formulas.Where(x => x is not null)
                                     .Select(x => DeepSearchProperty(Interfaces.Peek(), x.Text[0], state))
                                     .Where(x => x is not null)
-                                    .Select((x) => new ValueTuple<FoundProperty, IEntityMapping, HbmMapping>(new FoundProperty(x), Classes.Peek(), Mappings.Peek())).ToList();
+                                    .Select((x) => new ValueTuple<FoundProperty, IEntityMapping, HbmMapping>(new FoundProperty((x, null, null)), Classes.Peek(), Mappings.Peek())).ToList();
             }
 
             /// <summary>
@@ -313,8 +310,8 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 string type = property.Type.name;
                 // Type.name is used without a null check, so the property must have a type. The
                 // property is nullable only when the API does not mark it not-null and its type
-                // can hold null.
-                bool isNullable = !property.ApiNotNull && type.GetPropertyType().isNullable;
+                // is a value type (so it is held as Nullable and read through .Value).
+                bool isNullable = !property.ApiNotNull && type.GetPropertyType().IsValueType;
 
                 return new FoundProperty(name, type, string.Empty, string.Empty, isNullable);
             }

@@ -40,7 +40,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 // emitted.
                 ExtensionTypes.Push(
                     new System.Lazy<CodeTypeDeclaration>(
-                        () => state.GetOrCreateExtensionsType(Mappings.Peek(), name: "Functions")
+                        () => state.GetOrCreateExtensionsType(Mappings.Peek(), extensionName: "Functions")
                     )
                 );
                 var type = state.GetOrCreateDataContextInterfaceType(Mappings.Peek());

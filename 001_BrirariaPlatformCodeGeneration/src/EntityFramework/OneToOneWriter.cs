@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Briraria.Platform.Middleware;
 using Briraria.Platform.Metadata;
 using Briraria.Platform.Metadata.ComponentModel;
-using Briraria.Platform.Metadata.CSharp;
 using Briraria.Platform.Metadata.TextFormatter;
 
 namespace Briraria.Platform.CodeGeneration.EntityFramework

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Briraria.Platform.Middleware;
 using Briraria.Platform.Metadata;
 using Briraria.Platform.Metadata.ComponentModel;
-using Briraria.Platform.Metadata.CSharp;
 
 namespace Briraria.Platform.CodeGeneration.EntityFramework
 {

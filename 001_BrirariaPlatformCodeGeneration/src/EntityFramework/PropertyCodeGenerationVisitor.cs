@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Briraria.Platform.CodeGeneration.EntityFramework.Partners;
 using Briraria.Platform.Metadata;
 
 namespace Briraria.Platform.CodeGeneration.EntityFramework;
@@ -27,7 +26,7 @@ public abstract class PropertyCodeGenerationVisitor : CodeGenerationVisitor
 			return false;
 		// Mapped state of the related entity is looked up in the namespace currently on top of the
 		// stack, so that stack must be populated.
-		var (mapping, _, _, _, _) = element.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
+		var (mapping, _) = element.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
 		return leaf.mapped && mapping.Mapped;
 	}
 
@@ -41,7 +40,7 @@ public abstract class PropertyCodeGenerationVisitor : CodeGenerationVisitor
 	{
 		// Both this element and the related entity must be mapped, otherwise the reference would
 		// point at something not generated.
-		var (mapping, _, _, _, _) = leaf.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
+		var (mapping, _) = leaf.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
 		return leaf.mapped && mapping.Mapped;
 	}
 
@@ -49,7 +48,7 @@ public abstract class PropertyCodeGenerationVisitor : CodeGenerationVisitor
 	public override bool EnterHbmManyToOne(HbmManyToOne leaf, CodeContext state)
 	{
 		// Same rule as the one-to-one case: the property and its target must both be mapped.
-		var (mapping, _, _, _, _) = leaf.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
+		var (mapping, _) = leaf.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
 		return leaf.mapped && mapping.Mapped;
 	}
 
@@ -93,9 +92,9 @@ public abstract class PropertyCodeGenerationVisitor : CodeGenerationVisitor
 		return keys
 			.Select(keyName => state.CompileUnit.FindProperty(
 					// when there are components involved everything has to be flattened, hence using the last child component as the type source and TypeNamespaces as each component is a property that will be in TypeNamespaces
-					className: className, 
-					typeNamespace: TypeNamespaces.Peek(), 
-					property: keyName
+					entityName: className, 
+					defaultNamespace: TypeNamespaces.Peek(), 
+					propertyName: keyName
 					))
 			.Select(p => new FoundProperty(p))
 			.ToArray();
@@ -152,9 +151,9 @@ public abstract class PropertyCodeGenerationVisitor : CodeGenerationVisitor
 		return keys
 			.Select(keyName => state.CompileUnit.FindProperty(
 				// when there are components involved everything has to be flattened, hence using the last child component as the type source and TypeNamespaces as each component is a property that will be in TypeNamespaces
-				className: className,
-				typeNamespace: TypeNamespaces.Peek(),
-				property: keyName
+				entityName: className,
+				defaultNamespace: TypeNamespaces.Peek(),
+				propertyName: keyName
 			))
 			.Select(p => new FoundProperty(p))
 			.ToArray();
@@ -175,7 +174,7 @@ public abstract class PropertyCodeGenerationVisitor : CodeGenerationVisitor
 			if (Components.Count > 0)
 				className = Components.Last().Class;
 			
-			found.Add(new FoundProperty(state.CompileUnit.FindProperty(className, TypeNamespaces.Peek(), property: leaf.formula)));
+			found.Add(new FoundProperty(state.CompileUnit.FindProperty(className, TypeNamespaces.Peek(), propertyName: leaf.formula)));
 		}
 
 		// Columns are used only when the formula gave nothing; a formula match takes precedence.
@@ -190,11 +189,11 @@ public abstract class PropertyCodeGenerationVisitor : CodeGenerationVisitor
 				// property of the last component maps a column with that name.
 				var p = componentLeaf.Children.OfType<HbmProperty>().First(p => p.Columns.Any(c => c.name == leaf.Columns.First().name));
 
-				found.Add(new FoundProperty(state.CompileUnit.FindProperty(className, TypeNamespaces.Peek(), property: p.Name)));
+				found.Add(new FoundProperty(state.CompileUnit.FindProperty(className, TypeNamespaces.Peek(), propertyName: p.Name)));
 			}
 			else 
 				found.UnionWith(leaf.Columns
-					.Select(c => new FoundProperty(state.CompileUnit.FindProperty(className, TypeNamespaces.Peek(), column: c.name))));
+					.Select(c => new FoundProperty(state.CompileUnit.FindProperty(className, TypeNamespaces.Peek(), propertyName: null, columnName: c.name))));
 		}
 
 		// Falling back to the class keys happens only when neither formula nor columns resolved a
@@ -207,9 +206,9 @@ public abstract class PropertyCodeGenerationVisitor : CodeGenerationVisitor
 		// The fallback keeps the class name from Types, even when components are open, since the
 		// component switch only happens inside the branches above.
 		found.UnionWith(hbmClass.GetKeyNames().Select(c => new FoundProperty(state.CompileUnit.FindProperty(
-			className: className,
-			typeNamespace: TypeNamespaces.Peek(),
-			property: c))));
+			entityName: className,
+			defaultNamespace: TypeNamespaces.Peek(),
+			propertyName: c))));
 		return found;
 	}
 	

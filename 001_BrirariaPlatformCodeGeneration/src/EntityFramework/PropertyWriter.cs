@@ -81,7 +81,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 				var (compositeType, compositeBaseType) = (item2, item3);
 
 				var namespaceInterface = GetInterfaceNamespace();
-				ClassWriter.AddProperty(Types.Peek(), Classes.Peek(), TypeNamespaces.Peek(), 
+				CodeTypeDeclarationExtension.AddProperty(Types.Peek(), Classes.Peek(), TypeNamespaces.Peek(), 
 					Interfaces.Peek(), namespaceInterface, 
 					composite.Name, compositeBaseType.GetRelativeName(TypeNamespaces.Peek()), 
 					_prefixedTextFormatter.FormatText(composite.Name), compositeType.GetRelativeName(TypeNamespaces.Peek()), 

@@ -6,7 +6,6 @@ using Briraria.Platform.GraphQL.Common;
 using Briraria.Platform.GraphQL.TypeAdapters;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
 using Briraria.Platform.Metadata;
-using Briraria.Platform.Metadata.Extensions;
 
 namespace Briraria.Platform.CodeGeneration.Filters;
 

@@ -7,10 +7,8 @@ using Briraria.Platform.CodeGeneration.Common.Extensions;
 using Briraria.Platform.CodeGeneration.GraphQL;
 using Briraria.Platform.Common.Extensions;
 using Briraria.Platform.Common.NuGet;
-using Briraria.Platform.Common.WebAPIModels;
 using Briraria.Platform.GraphQL.TypeAdapters;
 using Briraria.Platform.Metadata;
-using Briraria.Platform.Metadata.Extensions;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Text;
 

@@ -5,15 +5,11 @@ using System.Linq;
 using Briraria.Platform.CodeGeneration.Common;
 using Briraria.Platform.CodeGeneration.EntityFramework;
 using Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators;
-using Briraria.Platform.CodeGeneration.Resources;
 using Briraria.Platform.GraphQL.Common;
 using Briraria.Platform.GraphQL.TypeAdapters;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
-using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos.QueryFilterProperties;
-using Briraria.Platform.GraphQL.TypeAdapters.Translator;
 using Briraria.Platform.GraphQL.Connections;
 using Briraria.Platform.Metadata;
-using Briraria.Platform.CodeGeneration.EntityFramework.BlbApiWithNamespaces;
 
 namespace Briraria.Platform.CodeGeneration.GraphQL
 {

@@ -4,7 +4,6 @@ using System.CodeDom;
 using Briraria.Platform.GraphQL;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
 using Briraria.Platform.GraphQL.TypeAdapters.Interfaces;
-using Briraria.Platform.CodeGeneration.Resources;
 
 #endregion
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Briraria.Platform.GraphQL.Common;
 using Briraria.Platform.GraphQL.Connections;
 using Briraria.Platform.GraphQL.TypeAdapters;
-using Briraria.Platform.Middleware.Common;
 
 namespace Briraria.Platform.CodeGeneration.GraphQL
 {
@@ -49,13 +48,13 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             };
             resultTypeRef.Members.Add(method);
             // The list resolver returns the entity interface type, not the concrete entity.
-            method.ReturnType = new CodeTypeReference(ResolverReturnType($"IEnumerable<{entityAdapter.CSInterfaceName}>"));
+            method.ReturnType = new CodeTypeReference(VariousCodeGenerator.ResolverReturnType($"IEnumerable<{entityAdapter.CSInterfaceName}>"));
             AddParameters(method);
             AddStandardVariables(method);
             AddSimpleListLoader(method, _queryAdapter);
 
             // return loader.LoadXXX(...)
-            var returnStmt = new CodeMethodReturnStatement(new CodeSnippetExpression($"loader.{DataLoader_Load()}"));
+            var returnStmt = new CodeMethodReturnStatement(new CodeSnippetExpression($"loader.{VariousCodeGenerator.DataLoader_Load()}"));
             method.Statements.Add(returnStmt);
         }
 
@@ -69,7 +68,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                 Name = CSMethodNames.ResolveEntitiesConnection(_queryAdapter)
             };
             ResultType.Members.Add(method);
-            method.ReturnType = new CodeTypeReference(ResolverReturnType($"PlatformConnection<{entityAdapter.CSInterfaceName}>"));
+            method.ReturnType = new CodeTypeReference(VariousCodeGenerator.ResolverReturnType($"PlatformConnection<{entityAdapter.CSInterfaceName}>"));
             AddParameters(method);
             AddConnectionTypeParameter(method);
             // Standard variables are set up here with the third option turned off, unlike the list
@@ -106,7 +105,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             method.Statements.Add(loaderVarStmt);
 
             // return loader.LoadXXX(...)
-            var returnStmt = new CodeMethodReturnStatement(new CodeSnippetExpression($"loader.{DataLoader_Load()}"));
+            var returnStmt = new CodeMethodReturnStatement(new CodeSnippetExpression($"loader.{VariousCodeGenerator.DataLoader_Load()}"));
             method.Statements.Add(returnStmt);
         }        
     }

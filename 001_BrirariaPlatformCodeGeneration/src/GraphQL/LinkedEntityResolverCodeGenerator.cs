@@ -7,9 +7,6 @@ using Briraria.Platform.CodeGeneration.GraphQL;
 using Briraria.Platform.GraphQL;
 using Briraria.Platform.GraphQL.Common;
 using Briraria.Platform.GraphQL.Contracts.Generated.GraphQlCore;
-using Briraria.Platform.GraphQL.Metadata;
-using Briraria.Platform.GraphQL.Middleware;
-using Briraria.Platform.GraphQL.Relay;
 using Briraria.Platform.Metadata;
 using Briraria.Platform.GraphQL.TypeAdapters;
 using Briraria.Platform.GraphQL.TypeAdapters.Interfaces;
@@ -17,8 +14,6 @@ using Briraria.Platform.GraphQL.TypeAdapters.PrimaryKey;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
 using Briraria.Platform.CodeGeneration.Common.Extensions;
 using Microsoft.Extensions.Logging;
-using Briraria.Platform.GraphQL.Directives.IncludeAdapter;
-using Briraria.Platform.GraphQL.Directives;
 
 namespace Briraria.Platform.CodeGeneration.GraphQL
 {
@@ -84,7 +79,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			ifParameter = ifParameter.HasValue() ? "owner => " + ifParameter : "null";
 			CodeExpression[] resolve2Args =
 				{
-						new CodeSnippetExpression(this.ResolverArgs),
+						new CodeSnippetExpression(ResolverArgs),
 						new CodeSnippetExpression("\"" + keyName + "\""),
 						new CodeSnippetExpression("(query, pks, baseContextData) => query." + queryMethodName + "(pks, baseContextData)"),
 						new CodeSnippetExpression("entity => " + keyRecordCreator),
@@ -143,11 +138,11 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 					usedPK.KeyRecordType(),
 					new CodeTypeReference("PlatformConnection<" + linkedEntityName + ">")),
 				getLoaderParameters.ToArray());
-			CodeVariableDeclarationStatement variableLoader = new CodeVariableDeclarationStatement("var", this.LoaderVarName, invokeLoader);
+			CodeVariableDeclarationStatement variableLoader = new CodeVariableDeclarationStatement("var", LoaderVarName, invokeLoader);
 			method.Statements.Add(variableLoader);
 			CodeMethodReturnStatement codeMethodReturnStatement = new CodeMethodReturnStatement(
 				new CodeMethodInvokeExpression(
-					new CodeSnippetExpression(this.LoaderVarName),
+					new CodeSnippetExpression(LoaderVarName),
 					nameof(IDataLoader3.LoadAsync),
 					primaryKey));
 			method.Statements.Add(codeMethodReturnStatement);
@@ -208,7 +203,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
 			// The key record is built after the loader variable is declared, so the generated code
 			// declares the loader before it reads the owner key.
-			CodeObjectCreateExpression primaryKey = usedPK.CreateKeyRecord(this.OwnerVarName, Type.CSInterfaceFullName);
+			CodeObjectCreateExpression primaryKey = usedPK.CreateKeyRecord(OwnerVarName, Type.CSInterfaceFullName);
 
 			CodeMethodReturnStatement codeMethodReturnStatement = new CodeMethodReturnStatement(new CodeMethodInvokeExpression(
 					new CodeSnippetExpression(LoaderVarName),
@@ -296,7 +291,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			ifParameter = ifParameter.HasValue() ? "owner => " + ifParameter : "null";
 			CodeExpression[] resolve2Args =
 				{
-						new CodeSnippetExpression(this.ResolverArgs),
+						new CodeSnippetExpression(ResolverArgs),
 						new CodeSnippetExpression("\"" + keyConfigName + "\""),
 						new CodeSnippetExpression("(query, pks, baseContextData) => query." + queryMethodName + "(pks, baseContextData)"),
 						this.GetKeyRecordArgument(linkedUsedKey),
@@ -469,7 +464,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
 			CodeExpression[] resolveOneToOneLinkedItemArguments =
 				{
-						new CodeSnippetExpression(this.ResolverArgs),
+						new CodeSnippetExpression(ResolverArgs),
 						new CodeSnippetExpression("\"" + keyConfigName + "\""),
 						new CodeSnippetExpression("(query, pks, baseContextData) => query." + queryMethodName + "(pks, baseContextData)"),
 						new CodeSnippetExpression(ifParameter),

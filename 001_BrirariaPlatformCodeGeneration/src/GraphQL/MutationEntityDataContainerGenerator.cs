@@ -37,7 +37,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             RecursivePushDerivedTypes(entities, Type);
             // Delete gets one property for the root type only; derived types never get a Delete
             // property, so deleting a derived entity goes through the root type's property.
-            AddEntityDataProperty(container, Type, MutationActionType.DELETE);
+            AddEntityDataProperty(container, Type, MutationActionType.Delete);
             foreach (var entity in entities)
             {
                 // Every action in MutationActionTypeExtensions.Values except DELETE becomes a
@@ -45,7 +45,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                 // properties when Values holds the four actions.
                 foreach (MutationActionType va in MutationActionTypeExtensions.Values)
                 {
-                    if (va != MutationActionType.DELETE)
+                    if (va != MutationActionType.Delete)
                         AddEntityDataProperty(container, entity, va);
                 }
 
@@ -82,16 +82,16 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                 // statement.
                 switch (action)
                 {
-                    case MutationActionType.UPDATE:
+                    case MutationActionType.Update:
                         prop.SetStatements.Add(new CodeSnippetExpression(CSNames.BuildActionContainerStatementTextByOperationName("Update")));
                         break;
-                    case MutationActionType.DELETE:
+                    case MutationActionType.Delete:
                         prop.SetStatements.Add(new CodeSnippetExpression(CSNames.BuildActionContainerStatementTextByOperationName("Delete")));
                         break;
-                    case MutationActionType.CREATE:
+                    case MutationActionType.Create:
                         prop.SetStatements.Add(new CodeSnippetExpression(CSNames.BuildActionContainerStatementTextByOperationName("Create")));
                         break;
-                    case MutationActionType.OPERATION_OVER_EXISTING:
+                    case MutationActionType.Attach:
                         prop.SetStatements.Add(new CodeSnippetExpression(CSNames.BuildActionContainerStatementTextByOperationName("Attach")));
                         break;
                 }

@@ -9,7 +9,6 @@ using Briraria.Platform.GraphQL.TypeAdapters;
 using Briraria.Platform.GraphQL.TypeAdapters.Interfaces;
 using Briraria.Platform.GraphQL.TypeAdapters.PrimaryKey;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
-using Briraria.Platform.Metadata.PatternMatchers;
 
 namespace Briraria.Platform.CodeGeneration.GraphQL
 {

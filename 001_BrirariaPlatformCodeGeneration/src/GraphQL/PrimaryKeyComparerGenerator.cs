@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using Briraria.Platform.GraphQL;
 using Briraria.Platform.GraphQL.Common;
-using Briraria.Platform.GraphQL.Services;
 using Briraria.Platform.GraphQL.TypeAdapters.PrimaryKey;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
 using Microsoft.CodeAnalysis.CSharp.Syntax;

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using Briraria.Platform.CodeGeneration.EntityFramework;
 using Briraria.Platform.CodeGeneration.GraphQL;
-using Briraria.Platform.CodeGeneration.GraphQL.TypeAdapters;
 using Briraria.Platform.GraphQL;
 using Briraria.Platform.GraphQL.TypeAdapters;
 using System.Text;

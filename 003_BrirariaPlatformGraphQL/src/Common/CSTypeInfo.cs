@@ -1,6 +1,5 @@
 using System;
 using Briraria.Platform.GraphQL.Extensions;
-using Briraria.Platform.GraphQL.Framework.Utils;
 using Briraria.Platform.GraphQL.TypeAdapters;
 
 namespace Briraria.Platform.GraphQL.Common

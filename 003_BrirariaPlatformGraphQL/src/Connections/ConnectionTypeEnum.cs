@@ -6,6 +6,11 @@ namespace Briraria.Platform.GraphQL.Connections
     public enum ConnectionTypeEnum
     {
         Paged,
-        Cursored
+        Cursored,
+        Totalable,
+        Unknown,
+        Legacy,
+        CursorBased,
+        RelayCursored
     }
 }

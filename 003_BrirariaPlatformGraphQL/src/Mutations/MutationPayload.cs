@@ -1,4 +1,3 @@
-using Briraria.Platform.GraphQL.Resolvers;
 using System;
 using System.Collections.Generic;
 

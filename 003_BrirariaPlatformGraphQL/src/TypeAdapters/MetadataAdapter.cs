@@ -123,9 +123,7 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
                     dataContextSrcName => new CSTypeInfo(
                         CSNames.GetCSInterfaceName(dataContextSrcName),
                         grouppedByNamespaceTypes.Key,
-                        publicClass:false,
-                        rawCssType: false,
-                        useNamespace: true
+                        false
                     )
                     {
                         DefaultVariableName = dataContextSrcName.ToFLLC()

@@ -4,7 +4,6 @@ using System.Linq;
 using Briraria.Platform.GraphQL.Common;
 using Briraria.Platform.GraphQL.Exceptions;
 using Briraria.Platform.GraphQL.Properties;
-using Briraria.Platform.GraphQL.SchemaGeneration.Type;
 using Briraria.Platform.GraphQL.TypeAdapters.PrimaryKey;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
 using Briraria.Platform.Metadata;

@@ -8,7 +8,6 @@ using Briraria.Platform.CodeGeneration.EntityFramework;
 using Briraria.Platform.GraphQL.Common;
 using Briraria.Platform.GraphQL.TypeAdapters;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
-using Briraria.Platform.GraphQL.TypeAdapters.Relations;
 using Briraria.Platform.Metadata;
 
 namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators

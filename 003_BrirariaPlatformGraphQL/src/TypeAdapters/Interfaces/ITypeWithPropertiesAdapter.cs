@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos;
 using Briraria.Platform.GraphQL.TypeAdapters.PrimaryKey;
-using Briraria.Platform.GraphQL.TypeAdapters.Memebers.Linking;
 
 namespace Briraria.Platform.GraphQL.TypeAdapters.Interfaces
 {

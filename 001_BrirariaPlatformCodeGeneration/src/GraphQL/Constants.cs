@@ -1,0 +1,9 @@
+namespace Briraria.Platform.CodeGeneration.GraphQL
+{
+    /// <summary>
+    /// Constants of the GraphQL code generation.
+    /// </summary>
+    public static class Constants
+    {
+    }
+}

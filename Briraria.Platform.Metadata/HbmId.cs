@@ -1,0 +1,72 @@
+using System.Collections.Generic;
+using System.Xml.Serialization;
+using Briraria.Platform.Metadata.ComponentModel;
+using static Briraria.Platform.Metadata.ComponentLinks;
+
+namespace Briraria.Platform.Metadata
+{
+	public partial class HbmId : IProperty, IApiAccessibleProperty, IChild
+	{
+		private HbmColumn[] _columns;
+
+		[XmlIgnore]
+		public string Name => name;
+
+		[XmlIgnore]
+		public string MetaId => id;
+
+		[XmlIgnore]
+		public IComposite Parent { get; private set; }
+
+		IComposite IChild.Parent { set => Parent = value; }
+
+		/// <summary>
+		/// The class of the generator, e.g. "identity".
+		/// </summary>
+		[XmlIgnore]
+		public string Generator => generator?.@class;
+
+		[XmlIgnore]
+		public IEnumerable<HbmColumn> Columns => Columns(column, column1, ref _columns, true);
+
+		/// <summary>
+		/// The type attribute or else the type element.
+		/// </summary>
+		[XmlIgnore]
+		public HbmType Type => type1 != null ? new HbmType { name = type1 } : type;
+
+		[XmlIgnore]
+		public bool ApiNotNull
+		{
+			get => apinotnull;
+			set => apinotnull = value;
+		}
+
+		[XmlIgnore]
+		public HbmPropertyApiAccess ApiAccess => apiaccess;
+
+		[XmlIgnore]
+		public string Default => null;
+
+		[XmlIgnore]
+		public string Formula => null;
+
+		[XmlIgnore]
+		public bool Mapped => true;
+
+		[XmlIgnore]
+		public int? MaxValue => null;
+
+		[XmlIgnore]
+		public int? MinValue => null;
+
+		[XmlIgnore]
+		public bool Required => false;
+
+		[XmlIgnore]
+		public string UpperPropertyRef => null;
+
+		[XmlIgnore]
+		public bool UseProviderNaming => false;
+	}
+}
