@@ -19,6 +19,12 @@ namespace Backend.Tests.Support
 	internal static class GeneratorHarness
 	{
 		public static GeneratorDriverRunResult Run(ISourceGenerator generator, params (string path, (string key, string value)[] options)[] files)
+			=> Run(generator, new MetadataReference[0], files);
+
+		/// <summary>
+		/// The same, with the compilation also referencing <paramref name="references"/> (files on disk).
+		/// </summary>
+		public static GeneratorDriverRunResult Run(ISourceGenerator generator, MetadataReference[] references, params (string path, (string key, string value)[] options)[] files)
 		{
 			var texts = new List<AdditionalText>();
 			var options = ImmutableDictionary.CreateBuilder<object, AnalyzerConfigOptions>();
@@ -29,7 +35,7 @@ namespace Backend.Tests.Support
 				options.Add(text, new AnalyzerConfigOptionsEx(values.ToImmutableDictionary(
 					v => "Build_Metadata.AdditionalFiles." + v.key, v => v.value, AnalyzerConfigOptions.KeyComparer)));
 			}
-			var compilation = CSharpCompilation.Create("Generated", references: new[] { MetadataReference.CreateFromFile(typeof(object).Assembly.Location) });
+			var compilation = CSharpCompilation.Create("Generated", references: references.Append(MetadataReference.CreateFromFile(typeof(object).Assembly.Location)));
 			var driver = CSharpGeneratorDriver.Create(new[] { generator }, texts, null,
 				AnalyzerConfigOptionsProviderEx.Empty.WithAdditionalTreeOptions(options.ToImmutable()));
 			return driver.RunGenerators(compilation).GetRunResult();

@@ -150,7 +150,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                     if (!storageVersionActual)
                     {
                         state.GeneratorExecutionContext?.LogWarning(
-                            Resources.ExternalAssemblyHasObsoletePlatformModule.F(mapping.Name, "1.2+"),
+                            Resources.ExternalAssemblyHasObsoletePlatformModule.F(mapping.Name, contextType.CachedReference.Name, "< 1.2"),
                             Warning.CodeGeneration);
                     }
                 }

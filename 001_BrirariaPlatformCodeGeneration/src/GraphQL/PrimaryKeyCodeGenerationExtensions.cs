@@ -255,7 +255,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             string pkVariable = "pk",
             string fkEntityVariable = "entity",
             string interfaceTypeFullName = null,
-            bool isFunc = true)
+            bool isFunc = false)
         {
             return GenerateCsPrimaryKeyAndEntityDynamicExpressions(
                 pk.Properties,
@@ -302,7 +302,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             string pkVariable = "pk",
             string fkEntityVariable = "entity",
             string interfaceTypeFullName = null,
-            bool isFunc = true)
+            bool isFunc = false)
         {
             return GenerateCsPrimaryKeyAndEntityDynamicExpressions(
                 pk,
