@@ -211,7 +211,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                         // becomes the group's source.
                         using (var codeContext = new CodeContext(hbmMappings, contextName, generationType, new StringWriter(), stringTables, context, packagesFiles))
                         {
-                            pipeline.Invoke(codeContext);
+                            pipeline.Invoke(codeContext).GetAwaiter().GetResult();
 
                             var sourceText = Microsoft.CodeAnalysis.Text.SourceText.From(codeContext.Writer.ToString(), Encoding.UTF8);
                             context.AddSource(group.Key + ".cs", sourceText);
