@@ -68,11 +68,7 @@ namespace Briraria.Platform.Metadata
 			{
 				return new HbmColumn[0];
 			}
-			if (made == null || made[0].name != attribute)
-			{
-				made = new[] { new HbmColumn { name = attribute } };
-			}
-			return made;
+			return made ??= new[] { new HbmColumn { name = attribute } };
 		}
 
 		/// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Briraria.Platform.Metadata
 {
@@ -23,12 +22,11 @@ namespace Briraria.Platform.Metadata
 		public static HbmMapping GetMapping(this IEntityMapping entityMapping, IList<HbmMapping> mappings)
 		{
 			var parent = entityMapping.Parent;
-			while (parent != null && !(parent is HbmMapping))
+			while (!(parent is HbmMapping))
 			{
 				parent = parent.Parent;
 			}
-			return (HbmMapping)parent
-				?? mappings.FirstOrDefault(m => m.GetEntityMappings().Contains(entityMapping) || m.GetExtensionSubclassMappings().Contains(entityMapping));
+			return (HbmMapping)parent;
 		}
 
 		/// <summary>
@@ -72,7 +70,7 @@ namespace Briraria.Platform.Metadata
 			{
 				return parent;
 			}
-			return entityMapping.Extends?.GetEntityMapping(mappings, entityMapping.GetMapping(mappings)?.Name).entityMapping;
+			return entityMapping.Extends?.GetEntityMapping(mappings, entityMapping.GetMapping(mappings).Name).entityMapping;
 		}
 	}
 }

@@ -1103,9 +1103,6 @@ namespace Briraria.Platform.Metadata
 		[XmlElement("return-scalar", typeof(HbmReturnScalar))]
 		public object[] Items;
 
-		[XmlText]
-		public string[] Text;
-
 		[XmlAttribute]
 		public string id;
 

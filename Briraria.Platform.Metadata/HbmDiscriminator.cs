@@ -27,7 +27,7 @@ namespace Briraria.Platform.Metadata
 		public IEnumerable<HbmColumn> Columns => Columns(column, column1, ref _columns, true);
 
 		[XmlIgnore]
-		public HbmType Type => type != null ? new HbmType { name = type } : null;
+		public HbmType Type => new HbmType { name = type };
 
 		[XmlIgnore]
 		public bool ApiNotNull

@@ -26,8 +26,7 @@ namespace Briraria.Platform.Metadata
 		/// mapping schema.</exception>
 		public void Add(Assembly assembly, string resourceName)
 		{
-			using (var stream = assembly.GetManifestResourceStream(resourceName)
-				?? throw new MappingException($"Resource \"{resourceName}\" not found in assembly \"{assembly.FullName}\"."))
+			using (var stream = assembly.GetManifestResourceStream(resourceName))
 			{
 				_mappings.Add(_parser.Parse(stream));
 			}

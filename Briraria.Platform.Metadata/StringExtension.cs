@@ -144,7 +144,7 @@ namespace Briraria.Platform.Metadata
 		/// </summary>
 		public static bool IsHandleType(this string typeName)
 		{
-			switch (typeName?.GetClassName())
+			switch (typeName.GetClassName())
 			{
 				case "BlobHandle":
 				case "ClobHandle":

@@ -5,14 +5,10 @@ namespace Briraria.Platform.CodeGeneration
 	/// <summary>
 	/// Marks a pipeline step with the kind of code it writes.
 	/// </summary>
-	[AttributeUsage(AttributeTargets.Class, Inherited = false)]
 	public sealed class CodeGenerationWriterAttribute : Attribute
 	{
 		public CodeGenerationWriterAttribute(CodeGenerationLevel level)
 		{
-			Level = level;
 		}
-
-		public CodeGenerationLevel Level { get; }
 	}
 }

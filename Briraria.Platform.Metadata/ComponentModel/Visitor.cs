@@ -232,8 +232,6 @@ namespace Briraria.Platform.Metadata.ComponentModel
 					return EnterHbmEnum(hbmEnum, state) ? VisitHbmEnum(hbmEnum, state) : state;
 				case HbmValue value:
 					return VisitHbmValue(value, state);
-				case HbmMapping mapping:
-					return VisitHbmMapping(mapping, state);
 				default:
 					return state;
 			}

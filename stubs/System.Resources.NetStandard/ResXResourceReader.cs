@@ -10,13 +10,13 @@ using System.Xml.Linq;
 
 namespace System.Resources.NetStandard
 {
-	public class ResXResourceReader : IEnumerable, IDisposable
+	public class ResXResourceReader : IDisposable
 	{
 		private readonly string _fileName;
 
 		public ResXResourceReader(string fileName)
 		{
-			_fileName = fileName ?? throw new ArgumentNullException(nameof(fileName));
+			_fileName = fileName;
 		}
 
 		/// <summary>
@@ -35,20 +35,11 @@ namespace System.Resources.NetStandard
 					continue;
 				}
 
-				var name = (string)data.Attribute("name");
-				if (name == null)
-				{
-					continue;
-				}
-
-				var value = (string)data.Element("value") ?? string.Empty;
-				entries.Add(new DictionaryEntry(name, value));
+				entries.Add(new DictionaryEntry((string)data.Attribute("name"), (string)data.Element("value")));
 			}
 
 			return new Enumerator(entries);
 		}
-
-		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
 		public void Dispose()
 		{

@@ -67,9 +67,8 @@ namespace Briraria.Platform.CodeGeneration.Common.Extensions
         /// </summary>
         public static void AddEFPropertyOwnerAttribute(this CodeMemberProperty property, EntityBasePropertyInfo propertyInfo, ITypeWithPropertiesAdapter owner)
         {
-            var ownerInterface = propertyInfo.Owner?.CSInterfaceFullName ?? owner.CSInterfaceFullName;
             var attribute = new CodeAttributeDeclaration(new CodeTypeReference("PropertyOwner"));
-            attribute.Arguments.Add(new CodeAttributeArgument(new CodeTypeOfExpression(ownerInterface)));
+            attribute.Arguments.Add(new CodeAttributeArgument(new CodeTypeOfExpression(propertyInfo.CSInterfaceFullName)));
             property.CustomAttributes.Add(attribute);
         }
 
