@@ -8,7 +8,7 @@ namespace Briraria.Platform.Metadata
 	{
 		/// <summary>
 		/// The distinct key shapes of the mapped classes, each as the C# type names of its key
-		/// properties, e.g. { "int" } or { "int", "DateTime" }.
+		/// properties as the entity interfaces expose them, e.g. { "long" } or { "long", "DateTime" }.
 		/// </summary>
 		public static IEnumerable<IEnumerable<string>> GetKeys(this IEnumerable<HbmMapping> mappings)
 		{
@@ -34,12 +34,10 @@ namespace Briraria.Platform.Metadata
 		{
 			switch (typeName)
 			{
+				// Integer keys are held as Int64 by the entity interfaces and their key records.
 				case "Byte":
-					return "byte";
 				case "Int16":
-					return "short";
 				case "Int32":
-					return "int";
 				case "Int64":
 					return "long";
 				case "String":
@@ -49,7 +47,7 @@ namespace Briraria.Platform.Metadata
 				case "Double":
 					return "double";
 				case "Single":
-					return "float";
+					return "double";
 				case "Boolean":
 					return "bool";
 				case "Date":

@@ -34,6 +34,8 @@ namespace Backend.Tests.Entities
 			Assert.Equal("IEntityTypeConfiguration<Order>", types.Single(t => t.Identifier.Text == "OrderConfiguration").BaseList.Types.Single().ToString());
 			// The relation is resolved from both sides: Order.Customer is the inverse of Customer.Orders.
 			Assert.Contains("builder.HasOne(p => p.Customer).WithMany(c => c.Orders)", source.SourceText.ToString());
+			// Key records take the key as the interface holds it (Int32 keys as Int64), as the resolvers do.
+			Assert.Contains("new KeyRecord<Int64>(customer.Id.Value)", source.SourceText.ToString());
 			// Extension methods compile only in static classes, which CodeDom cannot declare.
 			Assert.All(types.Where(t => t.Members.OfType<MethodDeclarationSyntax>().Any(m => m.ParameterList.Parameters.FirstOrDefault()?.Modifiers.Any(SyntaxKind.ThisKeyword) == true)),
 				t => Assert.Contains(t.Modifiers, m => m.IsKind(SyntaxKind.StaticKeyword)));

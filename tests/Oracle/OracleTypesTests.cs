@@ -19,9 +19,9 @@ namespace Backend.Tests.Oracle
 			var source = Assert.Single(result.GeneratedTrees);
 			var text = source.ToString();
 			Assert.Empty(source.GetDiagnostics());
-			Assert.Contains("[OracleCustomTypeMapping(\"int_t\")]", text);
-			Assert.Contains("public class int_guid_t_factory : OracleTypeFactory<KeyRecord<int, byte[]>>", text);
-			Assert.Contains("public class guid_int_at_factory : OracleArrayFactory<KeyRecord<byte[], int>>", text);
+			Assert.Contains("[OracleCustomTypeMapping(\"long_t\")]", text);
+			Assert.Contains("public class long_guid_t_factory : OracleTypeFactory<KeyRecord<long, byte[]>>", text);
+			Assert.Contains("public class guid_long_at_factory : OracleArrayFactory<KeyRecord<byte[], long>>", text);
 			// 2 key types give 2 + 4 + 8 + 16 + 32 ordered tuples of one to five keys, each with a type and an array factory.
 			Assert.Equal(124, text.Split('\n').Count(l => l.Contains(" class ")));
 		}

@@ -89,12 +89,13 @@ namespace Briraria.Platform.CodeGeneration.Common.Extensions
         }
 
         /// <summary>
-        /// KeyRecord with the given key types as type arguments, in their order, e.g.
-        /// KeyRecord&lt;Int32, String&gt;.
+        /// KeyRecord with the given key types as type arguments, in their order, each as the entity
+        /// interfaces expose it (an Int32 key as Int64, see DataTypeExtension.GetPropertyType), e.g.
+        /// KeyRecord&lt;Int64, String&gt;.
         /// </summary>
         public static CodeTypeReference GetKeyRecordTypeReference(this IEnumerable<string> types)
         {
-            return new CodeTypeReference("KeyRecord", types.Select(t => new CodeTypeReference(t)).ToArray());
+            return new CodeTypeReference("KeyRecord", types.Select(t => new CodeTypeReference(t switch { "Byte" or "Int16" or "Int32" => "Int64", "Single" => "Double", _ => t })).ToArray());
         }
 
         /// <summary>
