@@ -20,6 +20,8 @@ namespace Briraria.Platform.Common.NuGet
         /// Every generated nuspec type must be listed here, or its placeholder namespace stays in
         /// place and its elements are not read.
         /// </summary>
+        private static XmlSerializer _serializer;
+
         private static readonly Type[] Types =
         {
             typeof(package),
@@ -61,9 +63,10 @@ namespace Briraria.Platform.Common.NuGet
                 throw new ArgumentNullException(nameof(packageVersion));
             }
 
-            // The package cache stores folders and the nuspec under the lower-cased id, so the
-            // name is lowered before building paths. The version is used exactly as given.
+            // The package cache stores folders and the nuspec under the lower-cased id and
+            // version, so both are lowered before building paths.
             packageName = packageName.ToLowerInvariant();
+            packageVersion = packageVersion.ToLowerInvariant();
 
             var globalPackagesFolder = SettingsUtility.GetGlobalPackagesFolder(Settings.LoadDefaultSettings(null));
 
@@ -86,9 +89,9 @@ namespace Briraria.Platform.Common.NuGet
             }
 
             // The generated types carry a placeholder namespace, so the real schema namespace is
-            // substituted here before deserializing.
-            var overrides = Types.GetXmlAttributeOverrides(Ns);
-            var serializer = new XmlSerializer(typeof(package), overrides);
+            // substituted here before deserializing. A serializer built with overrides is not
+            // cached by the framework, so the first one is kept.
+            var serializer = _serializer ??= new XmlSerializer(typeof(package), Types.GetXmlAttributeOverrides(Ns));
             using var xmlStream = new FileStream(specPath, FileMode.Open, FileAccess.Read);
             using var xmlReader = new StreamReader(xmlStream);
             var nuspec = (package)serializer.Deserialize(xmlReader);
