@@ -32,8 +32,8 @@ namespace Briraria.Platform.GraphQL.Common
             Namespace = type.Namespace;
             Name = type.GetName();
             TypeIfStandard = type;
-            // IsEnum and IsInterface stay false here even when the given type is an enum or
-            // interface.
+            IsEnum = type.IsEnum;
+            IsInterface = type.IsInterface;
             _fullName = new Lazy<string>(() => MetadataNaming.GetTypeFullNameForShortFormat(Namespace, Name));
             IsValueType = type.IsValueType;
         }

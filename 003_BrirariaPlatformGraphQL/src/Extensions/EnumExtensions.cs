@@ -37,7 +37,7 @@ namespace Briraria.Platform.GraphQL.Extensions
 				return null;
 
 			long result = 0;
-			foreach (var x in flags) result |= Convert.ToInt32(x);
+			foreach (var x in flags) result |= Convert.ToInt64(x);
 			return (T)Enum.ToObject(typeof(T), result);
 		}
 	}

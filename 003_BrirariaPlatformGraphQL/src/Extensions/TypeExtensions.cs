@@ -242,9 +242,9 @@ namespace Briraria.Platform.GraphQL.Extensions
 						var targetItemType = targetVariableType.GetGenericArguments()[0];
 						return value.CallCast(targetItemType);
 					}
-					else throw new NotSupportedException(Resources.ConversionToTypeNotSupported.F(valueType, targetVariableType));
+					else throw new NotSupportedException(Resources.ConversionToTypeNotSupported.F(value, valueType, targetVariableType));
 				}
-				else throw new NotSupportedException(Resources.ConversionToTypeNotSupported.F(valueType, targetVariableType));
+				else throw new NotSupportedException(Resources.ConversionToTypeNotSupported.F(value, valueType, targetVariableType));
 			}
 			return value;
 		}
