@@ -45,7 +45,7 @@ namespace Briraria.Platform.CodeGeneration
 			// Нужно заменить переносы строк
 			// потому что через консоль сборки не видно
 			// что это не конец сообщения.
-			var stackTrace = e.StackTrace!.Replace("\r\n", " ");
+			var stackTrace = e.StackTrace!.Replace("\r\n", " ").Replace("\n", " ");
 			var diag = Diagnostic.Create(descriptor, Location.None, e.Message, stackTrace);
 			context.ReportDiagnostic(diag);
 		}

@@ -102,6 +102,10 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     var sourceProperty = sourceProperties.FirstOrDefault(p => p.Columns.First().name == foreignKeyColumn.name);
                     if (sourceProperty == null)
                     {
+                        if (columnNumber >= primaryKeyProperties.Length)
+                        {
+                            throw new MappingException($"Foreign key column \"{foreignKeyColumn.name}\" has no key property to match");
+                        }
                         sourceProperty = CreateForeignKeyProperty((IProperty)primaryKeyProperties[columnNumber], foreignKeyColumn);
                         target.Add(sourceProperty);
                     }

@@ -2,6 +2,7 @@ using System;
 using System.CodeDom;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Briraria.Platform.Metadata;
 using Briraria.Platform.Metadata.TextFormatter;
@@ -166,9 +167,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 					for (var i = 0; i < leaf.Text.Length; i++)
 					{
 						var content = leaf.Text[i];
-						// Every "this" in the query text is rewritten to "@this", including ones
-						// inside longer words, and the mapping's text is changed in place.
-						leaf.Text[i] = content.Replace("this", "@this");
+						// Every "this" keyword in the query text is rewritten to "@this" (words that
+						// hold it and "@this" itself stay), and the mapping's text is changed in place.
+						leaf.Text[i] = Regex.Replace(content, @"(?<![@\w])this\b", "@this");
 					}
 
 					if (leaf.Text.Length > 0)

@@ -87,7 +87,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             string entityName = propertyInfo.Owner.CSInterfaceName.ToLower();
             // When the discriminator is declared on a different type, the owner is cast to that
             // type's interface before the assignment.
-            string discriminatorOwner = propertyInfo.Owner == type ? entityName : "((" + propertyInfo.DiscriminatorProperty.Owner.CSInterfaceFullName + ")" + entityName + ")";
+            string discriminatorOwner = propertyInfo.Owner == propertyInfo.DiscriminatorProperty.Owner ? entityName : "((" + propertyInfo.DiscriminatorProperty.Owner.CSInterfaceFullName + ")" + entityName + ")";
 
             // The snippet has no trailing semicolon and relies on the generator to end the
             // statement.
