@@ -84,6 +84,8 @@ namespace Briraria.Platform.CodeGeneration
 
             var additionalFiles = new List<AdditionalText>();
 
+            var sourceOptions = new List<(string Path, string Options)>();
+
             foreach ( var source in assemblyOptions.Sources )
             {
                 // Relative source paths resolve against InputFolder, itself resolved against the
@@ -181,6 +183,7 @@ namespace Briraria.Platform.CodeGeneration
                 }
 
                 additionalFilesOptions.Add(additionalText, new AnalyzerConfigOptionsEx(properties));
+                sourceOptions.Add((source.Path, string.Join("\n", properties.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value))));
             }
 
             var assemblyFolder = Path.Combine(generationOptions.OutputFolder, assemblyOptions.AssemblyName);
@@ -223,11 +226,14 @@ namespace Briraria.Platform.CodeGeneration
             hashList.Add(generatorNameHash);
             hashList.Add(assemblyNameHash);
             hashList.Add(md5.ComputeHashString(assemblyOptions.GenerationType));
+            hashList.AddRange(sourceOptions.OrderBy(s => s.Path).Select(s => md5.ComputeHashString(s.Options)));
+            hashList.Add(md5.ComputeHashString(string.Join("\n", references.Concat(assemblyOptions.ReferenceTypeNames).Concat(assemblyOptions.References.Select(r => r.Path)))));
 
             // The folder name is the hash of all per-item hashes joined by newlines, so it changes
-            // when any source file's bytes, this runner's informational version, the assembly name
-            // or the generation type changes. With two sources the joined string holds five lines:
-            // two file hashes, then version, name and type.
+            // when any source file's bytes, this runner's informational version, the assembly name,
+            // the generation type, the options of a source or the configured references change.
+            // With two sources the joined string holds eight lines: two file hashes, then version,
+            // name and type, two option hashes and the references hash.
             var hashString = string.Join("\n", hashList);
 
             var hashFolderName= md5.ComputeHashString(hashString);

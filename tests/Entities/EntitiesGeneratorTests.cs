@@ -41,6 +41,48 @@ namespace Backend.Tests.Entities
 				t => Assert.Contains(t.Modifiers, m => m.IsKind(SyntaxKind.StaticKeyword)));
 		}
 
+		/// <summary>
+		/// An any-mapping and a polymorphic set whose type and key columns live on an extension, with targets that
+		/// are unmapped or keyless: each member is reached through the extension's interface, and the targets without
+		/// a lookup method get no method.
+		/// </summary>
+		[Fact]
+		public void Features_AnyAndPolymorphicSetOverAnExtension()
+		{
+			var text = Features();
+
+			Assert.Contains("var keyRecords = parents.Where(p => ((Shop.Features.IOwnership)p).OwnerType == 1)", text);
+			Assert.Contains("if (((Shop.Features.IOwnership)@this).OwnerType == 1)", text);
+			Assert.Contains("return context.Documents.Where(c => ((Shop.Features.IOwnership)c).OwnerId == @this.Id && (((Shop.Features.IOwnership)c).OwnerType == 1));", text);
+			Assert.Contains("((Shop.Features.IOwnership)c).OwnerId == k.Item1) && (((Shop.Features.IOwnership)c).OwnerType == 1)", text);
+			Assert.Contains("Owner_Folder_Queryable_Of", text);
+			Assert.DoesNotContain("Owner_Archive_Queryable_Of", text);
+			Assert.DoesNotContain("Report_Queryable_Of", text);
+		}
+
+		/// <summary>
+		/// A property that the project's own partial interface declares is implemented explicitly; the indexer of a
+		/// class whose first property (a handle) has no setter still sets the others; a subclass's override indexer
+		/// carries no IndexerName; the cast form of "this" in a class's query becomes the joined owner.
+		/// </summary>
+		[Fact]
+		public void Features_ClassMembersAndQuery()
+		{
+			var text = Features();
+			var root = CSharpSyntaxTree.ParseText(text).GetRoot();
+
+			var members = root.DescendantNodes().OfType<TypeDeclarationSyntax>().ToLookup(t => t.Identifier.Text, t => t.Members);
+			Assert.DoesNotContain(members["IFolder"].SelectMany(m => m.OfType<PropertyDeclarationSyntax>()), p => p.Identifier.Text == "Weight");
+			Assert.Contains(members["Folder"].SelectMany(m => m.OfType<PropertyDeclarationSyntax>()), p => p.ExplicitInterfaceSpecifier?.Name.ToString() == "Shop.Features.IWeighted");
+			var reportSetter = members["Report"].SelectMany(m => m.OfType<IndexerDeclarationSyntax>()).Single().AccessorList.Accessors.Single(a => a.IsKind(SyntaxKind.SetAccessorDeclaration));
+			Assert.Contains("name == \"Title\"", reportSetter.ToString());
+			Assert.IsType<ThrowStatementSyntax>(reportSetter.Body.Statements.Last());
+			var sharedIndexer = members["SharedFolder"].SelectMany(m => m.OfType<IndexerDeclarationSyntax>()).Single();
+			Assert.Contains(sharedIndexer.Modifiers, m => m.IsKind(SyntaxKind.OverrideKeyword));
+			Assert.Empty(sharedIndexer.AttributeLists);
+			Assert.Contains(".SelectMany(joinResult => db.Documents.Where(d => ((Shop.Features.IOwnership)d).OwnerId == ((IFolder)joinResult.Right).Id));", text);
+		}
+
 		[Theory]
 		[InlineData("Metadata/Data/Shop.hbm.xml", null, "Attribute ContextName is not set for file")]
 		// A failure in the first pipeline step, before NamespaceWriter's catch, must not leave an empty source.
@@ -67,6 +109,22 @@ namespace Backend.Tests.Entities
 			Assert.Contains("public virtual Double? Total", text);
 			var error = Assert.Single(result.Diagnostics, d => d.Severity == DiagnosticSeverity.Error);
 			Assert.Equal($"External type mapping file \"{map}\" does not contain 3 semicolon separated columns.", error.GetMessage());
+		}
+
+		/// <summary>
+		/// The source written from Entities/Data/Features.hbm.xml, with the project's IWeighted in the compilation.
+		/// </summary>
+		private static string Features()
+		{
+			var weighted = CSharpSyntaxTree.ParseText("namespace Shop.Features { public partial interface IWeighted { double? Weight { get; set; } } }");
+
+			var result = GeneratorHarness.Run(new EntitiesGenerator(), new[] { weighted },
+				(GeneratorHarness.Data("Entities/Data/Features.hbm.xml"), new[] { ("GenerationType", "Interfaces|Classes|Context"), ("ContextName", "FeaturesContext") }));
+
+			Assert.DoesNotContain(result.Diagnostics, d => d.Severity == DiagnosticSeverity.Error || d.Id == "CS8785");
+			var source = Assert.Single(result.Results.Single().GeneratedSources).SourceText;
+			Assert.Empty(CSharpSyntaxTree.ParseText(source).GetDiagnostics());
+			return source.ToString();
 		}
 	}
 }

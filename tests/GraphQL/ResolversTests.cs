@@ -69,6 +69,32 @@ namespace Backend.Tests.GraphQL
 		}
 
 		/// <summary>
+		/// A string key gets a comparer that implements IEqualityComparer; the folder loaded by name and by key from a
+		/// document gets two loaders; a query's cast form of "this" keeps its parentheses; a handle held by two
+		/// entities gets one check each.
+		/// </summary>
+		[Fact]
+		public void Resolvers_CoverKeyComparerLoadersQueryAndHandles()
+		{
+			var result = Run(new ResolversGenerator(), GeneratorHarness.Data("GraphQL/Data/Library.hbm.xml"), "Resolvers", "LibraryContext");
+
+			Assert.DoesNotContain(result.Diagnostics, d => d.Severity >= DiagnosticSeverity.Warning);
+			var tree = Assert.Single(result.GeneratedTrees);
+			Assert.Empty(tree.GetDiagnostics());
+			var classes = tree.GetRoot().DescendantNodes().OfType<ClassDeclarationSyntax>().ToList();
+			var comparer = classes.Single(c => c.Identifier.Text == "_TagPrimaryKeyComparer").Members.OfType<MethodDeclarationSyntax>().ToList();
+			Assert.Equal(new[] { "Equals", "GetHashCode" }, comparer.Select(m => m.Identifier.Text));
+			Assert.All(comparer, m => Assert.DoesNotContain(m.Modifiers, t => t.IsKind(SyntaxKind.OverrideKeyword)));
+			var text = tree.ToString();
+			Assert.Contains("\"GetFolderByPKForDocument\", (query, pks, baseContextData) => query.GetFoldersByPKsAsync(", text);
+			Assert.Contains("ProcessDataLoaderKey(\"GetFolderByPKForDocument|GetFolderEntitiesByName\", \"GetFolderByPKForDocument\")", text);
+			Assert.Contains("_libraryContext.Documents.Where(d => d.FolderId == ((IFolder)source.Right).Id)", text);
+			var blobApi = classes.Single(c => c.Identifier.Text == "DefaultBusinessBlobApi").Members.OfType<MethodDeclarationSyntax>().Select(m => m.Identifier.Text).ToList();
+			Assert.Equal(2, blobApi.Count(m => m.StartsWith("IsNullContentInDocument")));
+			Assert.Equal(blobApi.Count, blobApi.Distinct().Count());
+		}
+
+		/// <summary>
 		/// A model assembly found among the references whose storage module is older than 1.2 is warned
 		/// about, and its key converters are written inline instead of calling its extension class.
 		/// </summary>
@@ -102,6 +128,23 @@ namespace Backend.Tests.GraphQL
 			var classes = tree.GetRoot().DescendantNodes().OfType<ClassDeclarationSyntax>().Select(c => c.Identifier.Text).ToList();
 			Assert.Contains("_CustomerQueryFilter", classes);
 			Assert.Contains("_OrderQueryFilter", classes);
+		}
+
+		/// <summary>
+		/// A connection is loaded in the legacy or the cursor-based style that the caller asks for, so the loader
+		/// configuration of both is registered for each entity.
+		/// </summary>
+		[Fact]
+		public void GenerateConsumerCode_RegistersTheConnectionLoaderOfBothPagingStyles()
+		{
+			var adapter = new CodeGenerationMetadataAdapter(new MetadataAdapter(new[] { Shop }));
+			adapter.Build();
+
+			adapter.GenerateConsumerCode(GenerationContentType.All);
+
+			var customer = adapter.Metadata.AllEntities[0];
+			Assert.Contains("GetCustomersLegacyConnection", customer.DataLoaderConfigNames);
+			Assert.Contains("GetCustomersCursorBasedConnection", customer.DataLoaderConfigNames);
 		}
 
 		[Fact]

@@ -16,6 +16,8 @@ namespace Backend.Tests.Runner
 	{
 		private readonly string _output = Path.Combine(Path.GetTempPath(), "runner-" + Guid.NewGuid().ToString("N"));
 
+		private string _className = "Strings";
+
 		[Fact]
 		public void Run_BuildsTheResourceAndLazyTypes_ThenLoadsTheCachedBuild()
 		{
@@ -33,6 +35,13 @@ namespace Backend.Tests.Runner
 
 			Assert.Equal(assembly.Location, cached.Location);
 			Assert.Equal(built, File.GetLastWriteTimeUtc(cached.Location));
+
+			// Another class name for the same files is another build.
+			_className = "Texts";
+			var renamed = Run("Shop.Strings", new Provider(), ("Strings.resx", "Resources"), ("Partials.lazy", "Classes"));
+
+			Assert.NotEqual(assembly.Location, renamed.Location);
+			Assert.Equal("Order", renamed.GetType("Shop.Model.Texts", throwOnError: true).GetProperty("Order_name").GetValue(null));
 		}
 
 		[Fact]
@@ -57,7 +66,7 @@ namespace Backend.Tests.Runner
 				GenerationType = "Resources",
 				StronglyTypedFileName = "Strings.Designer.cs",
 				StronglyTypedNamespace = "Shop.Model",
-				StronglyTypedClassName = "Strings",
+				StronglyTypedClassName = _className,
 				ReferenceTypeNames = new(),
 			};
 			foreach (var (path, generationType) in sources)

@@ -25,6 +25,15 @@ namespace Backend.Tests.Support
 		/// The same, with the compilation also referencing <paramref name="references"/> (files on disk).
 		/// </summary>
 		public static GeneratorDriverRunResult Run(ISourceGenerator generator, MetadataReference[] references, params (string path, (string key, string value)[] options)[] files)
+			=> Run(generator, references, new SyntaxTree[0], files);
+
+		/// <summary>
+		/// The same, with the project's own <paramref name="sources"/> in the compilation.
+		/// </summary>
+		public static GeneratorDriverRunResult Run(ISourceGenerator generator, SyntaxTree[] sources, params (string path, (string key, string value)[] options)[] files)
+			=> Run(generator, new MetadataReference[0], sources, files);
+
+		private static GeneratorDriverRunResult Run(ISourceGenerator generator, MetadataReference[] references, SyntaxTree[] sources, (string path, (string key, string value)[] options)[] files)
 		{
 			var texts = new List<AdditionalText>();
 			var options = ImmutableDictionary.CreateBuilder<object, AnalyzerConfigOptions>();
@@ -35,7 +44,7 @@ namespace Backend.Tests.Support
 				options.Add(text, new AnalyzerConfigOptionsEx(values.ToImmutableDictionary(
 					v => "Build_Metadata.AdditionalFiles." + v.key, v => v.value, AnalyzerConfigOptions.KeyComparer)));
 			}
-			var compilation = CSharpCompilation.Create("Generated", references: references.Append(MetadataReference.CreateFromFile(typeof(object).Assembly.Location)));
+			var compilation = CSharpCompilation.Create("Generated", sources, references.Append(MetadataReference.CreateFromFile(typeof(object).Assembly.Location)));
 			var driver = CSharpGeneratorDriver.Create(new[] { generator }, texts, null,
 				AnalyzerConfigOptionsProviderEx.Empty.WithAdditionalTreeOptions(options.ToImmutable()));
 			return driver.RunGenerators(compilation).GetRunResult();

@@ -62,13 +62,13 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             { "double", "Double" },
             { "decimal", "Decimal" },
             { "string", "String" },
-            { "Single", "Single" },
+            { "float", "Single" },
             { "DateTime","DateTime"},
             { "TimeSpan","TimeSpan"},
         };
 
         /// <summary>
-        /// Adds the nullable forms and the reverse entries; self-mapped names such as "Single" get
+        /// Adds the nullable forms and the reverse entries; self-mapped names such as "DateTime" get
         /// no duplicate reverse key.
         /// </summary>
         static CSharpTypeNameComparer()

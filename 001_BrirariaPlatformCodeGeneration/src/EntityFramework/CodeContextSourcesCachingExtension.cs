@@ -36,19 +36,21 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 return null;
 
             // Only the first declaration is inspected.
+            var cache = true;
             var syntaxRef = generatedClassSymbol.DeclaringSyntaxReferences.First();
             if (syntaxRef.GetSyntax() is TypeDeclarationSyntax classSyntax)
             {
-                // Partial types return null and are never cached, so they are looked up again on
-                // each call because other parts may add members.
+                // Partial types are never cached, so they are looked up again on each call because
+                // other parts may add members.
                 if (classSyntax.Modifiers.Any(SyntaxKind.PartialKeyword))
-                    return null;
+                    cache = false;
             }
 
             cachedType = new CachedType() { Name = fullName, IsEnum = generatedClassSymbol.TypeKind == TypeKind.Enum };
             // Cached before properties are filled; the same instance is then filled in, so the
             // entry holds every property.
-            state.Sources.TryAdd(fullName, cachedType);
+            if (cache)
+                state.Sources.TryAdd(fullName, cachedType);
             foreach (var propertySymbol in generatedClassSymbol.GetMembers().OfType<IPropertySymbol>().ToArray())
             {
                 cachedType.Properties.GetOrAdd(propertySymbol.Name, (s =>

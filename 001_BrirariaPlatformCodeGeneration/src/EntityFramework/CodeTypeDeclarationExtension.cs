@@ -274,7 +274,11 @@ internal static class CodeTypeDeclarationExtension
             };
 
             indexer.Parameters.Add(new CodeParameterDeclarationExpression(new CodeTypeReference(typeof(string)), "name"));
-            indexer.CustomAttributes.Add(indexerName);
+            // An override takes the name of the indexer it overrides; C# forbids the attribute there.
+            if (!attributesIndexer.HasFlag(MemberAttributes.Override))
+            {
+                indexer.CustomAttributes.Add(indexerName);
+            }
             type.Members.Add(indexer);
 
             var throwStatement = new CodeThrowExceptionStatement(
@@ -291,24 +295,19 @@ internal static class CodeTypeDeclarationExtension
                             new CodeBaseReferenceExpression(),
                             new CodeArgumentReferenceExpression("name"))));
 
-                if (setter)
-                {
-                    indexer.SetStatements.Add(
-                        new CodeAssignStatement(
-                            new CodeIndexerExpression(
-                                new CodeBaseReferenceExpression(),
-                                new CodeArgumentReferenceExpression("name")),
-                            new CodePropertySetValueReferenceExpression()));
-                }
+                // The setter gets its fallback even when this property has no setter, since the
+                // properties added later insert their checks before it.
+                indexer.SetStatements.Add(
+                    new CodeAssignStatement(
+                        new CodeIndexerExpression(
+                            new CodeBaseReferenceExpression(),
+                            new CodeArgumentReferenceExpression("name")),
+                        new CodePropertySetValueReferenceExpression()));
             }
             else
             {
                 indexer.GetStatements.Add(throwStatement);
-
-                if (setter)
-                {
-                    indexer.SetStatements.Add(throwStatement);
-                }
+                indexer.SetStatements.Add(throwStatement);
             }
         }
 

@@ -59,7 +59,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     var discriminatorpropertyrefExpression = "c." + o.discriminatorpropertyref;
 
                     var discriminatorpropertyref = hbmSetEntityMapping
-                        .GetChildren(state.Mappings, true)
+                        .GetChildren(state.Mappings, true, true)
                         .OfType<IProperty>()
                         .FirstOrDefault(p => p.Name == o.discriminatorpropertyref);
                     // A discriminator declared on an extension subclass needs a cast to that
@@ -195,7 +195,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             {
                 var properties = Parents
                     .Peek()
-                    .GetChildren(state.Mappings, true)
+                    .GetChildren(state.Mappings, true, true)
                     .OfType<IProperty>()
                     .ToArray()
                     ;
@@ -226,6 +226,11 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     // look up by; otherwise the target's primary or unique key is used.
                     var propertyRef = metaValues.FirstOrDefault(meta => !string.IsNullOrEmpty(meta.propertyref))?.propertyref;
                     CodeMemberMethod baseMethod = GetOrCreateMethodByPkOrUniqueProperty(any, state, propertyRef);
+                    // A target without a lookup method (unmapped, or with no key) gets no method.
+                    if (baseMethod == null)
+                    {
+                        continue;
+                    }
                     var childClassName = metaValues.Key.GetClassName();
                     var childPropertyName = any2.Name;
                     // A target in another mapping is referred to through that mapping's name.
@@ -261,7 +266,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                         // A discriminator declared on an extension entity is cast to that
                         // extension's interface, qualified by its mapping namespace when one
                         // exists.
-                        if (keyTypeProperty.Parent != null)
+                        if (keyTypeProperty?.Parent != null)
                         {
                             if (keyTypeProperty.Parent is IEntityMapping ext)
                             {
@@ -347,9 +352,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 collectionMethods.Statements.Add(pksAsQueryable);
 
                 var joinToChild = leaf.Text.JoinString().Trim();
-                // The query text is rewritten to run inside SelectMany, where "this" becomes the
-                // right side of the join result.
-                joinToChild = joinToChild.Replace("this.", "joinResult.Right.");
+                // The query text is rewritten to run inside SelectMany, where "this" (plain or in
+                // its cast form) becomes the right side of the join result.
+                joinToChild = joinToChild.Replace("this.", "joinResult.Right.").Replace(")this).", ")joinResult.Right).");
 
                 // A leading "return" and any trailing semicolons are stripped so the body can be
                 // embedded as a lambda expression.
@@ -377,6 +382,12 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             /// </summary>
             private void CreateMethodByEntityCollection(string childClassName, string propertyName, CodeContext state, CodeMemberMethod baseMethod, IReadOnlyCollection<FoundProperty> keyProperties)
             {
+                // baseMethod is null for unmapped targets and keyless views, which get no method.
+                if (baseMethod == null)
+                {
+                    return;
+                }
+
                 var (childNamespace, childInterface, _) =
                     CodeCompileUnitExtension.GetTypeDeclaration(state.CompileUnit, childClassName, TypeNamespaces.Peek());
                 var childNamespaceName = childNamespace.Name;
@@ -404,8 +415,6 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                 childProperty.Statements.Add(pksAsQueryable);
 
-                // baseMethod may be null for unmapped targets; this line dereferences it without a
-                // check.
                 childProperty.Statements.Add(new CodeMethodReturnStatement(new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(contextParam.Name), baseMethod.Name, new CodeVariableReferenceExpression(pksAsQueryable.Name))));
             }
 

@@ -67,7 +67,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 case "Json":
                     return (null, "Byte[]", DataType.Json, false,null);
                 default:
-                    return GetUnknownPropertyType(propertyType, details, state);
+                    return GetUnknownPropertyType(propertyType.Trim('\u202C'), details, state);
             }
         }
 

@@ -44,10 +44,10 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     var code = state[targetedEntityMapping].ToString();
                     configureMethod.Statements.Add(new CodeSnippetStatement(code));
                     state.Remove(targetedEntityMapping);
-                    state = base.VisitHbmExtensionSubclass(composite, state);
                 }
 
-                return state;
+                // The base walks the children once for every target itself.
+                return base.VisitHbmExtensionSubclass(composite, state);
             }
 
             /// <summary>

@@ -99,7 +99,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                 var variableName = entityMapping.Name.ToFirstLetterLowerCase();
 
-                CodeTypeDeclaration typeDeclaration = state.GetOrCreateExtensionsType(linkedMapping, linkedMapping.context + "EntityToKeyRecordExtensions");
+                CodeTypeDeclaration typeDeclaration = state.GetOrCreateExtensionsType(linkedMapping, linkedMapping.context.GetClassName() + "EntityToKeyRecordExtensions");
 
                 // The component path is used only when the linked entity is the type being
                 // visited; for any other entity the property is read straight from the parameter.

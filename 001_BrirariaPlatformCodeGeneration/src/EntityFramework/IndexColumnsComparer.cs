@@ -18,6 +18,8 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
         /// </summary>
         private int _position = 100;
 
+        private readonly Dictionary<string, int> _unknownPositions = new Dictionary<string, int>(StringComparer.InvariantCultureIgnoreCase);
+
         public IndexColumnsComparer(string indexName)
         {
             _split = indexName.Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries)
@@ -40,7 +42,11 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             // A name matching no entry returns the default tuple, which marks it as unknown.
             if (found == default((string, int)))
             {
-                return _position++;
+                if (!_unknownPositions.TryGetValue(name, out var position))
+                {
+                    _unknownPositions.Add(name, position = _position++);
+                }
+                return position;
             }
             return found.Position;
         }

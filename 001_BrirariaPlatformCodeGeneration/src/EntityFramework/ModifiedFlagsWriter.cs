@@ -115,7 +115,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
         /// <summary>
         /// True only if the reference resolves to a generated class; a namespace-qualified name
-        /// missing from the compile unit makes First throw.
+        /// missing from the compile unit is not one.
         /// </summary>
         static bool IsClass(CodeTypeReference reference, CodeContext context)
         {
@@ -127,9 +127,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 return false;
 
             return context.CompileUnit.Namespaces.OfType<CodeNamespace>()
-                .First(n => n.Name == namespaceName)
-                .Types.OfType<CodeTypeDeclaration>().First(t => t.Name == className)
-                .IsClass;
+                .FirstOrDefault(n => n.Name == namespaceName)
+                ?.Types.OfType<CodeTypeDeclaration>().FirstOrDefault(t => t.Name == className)
+                ?.IsClass ?? false;
         }
     }
 }

@@ -85,10 +85,10 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                         var property = (IProperty)properties[i];
                         var matchingProperty = matchingProperties[i];
                         var rightSide = "c." + matchingProperty.Name;
-                        if(leaf.Parent is HbmExtensionSubclass)
+                        if(matchingProperty.Parent is HbmExtensionSubclass)
                         {
-                            // On an extension subclass, members are reached by casting to the
-                            // declaring type's nested interface, e.g. "((Order.IExt)c).Id".
+                            // A member of an extension subclass is reached by casting to the
+                            // extension's interface, e.g. "((Order.IExt)c).Id".
                             rightSide = "((" + matchingProperty.Parent.Parent.Name + ".I" + matchingProperty.Parent.Name + ")c)." + matchingProperty.Name;
                         }
                         if (i > 0)

@@ -49,12 +49,12 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 var contextType = state.GetOrCreateDataContextInterfaceType(Mappings.Peek());
 
                 var left = "this." + leftProp.Name;
-                if (leaf.Parent is HbmExtensionSubclass)
+                if (leaf.Parent is HbmExtensionSubclass || leftProp.Parent is HbmExtensionSubclass)
                 {
                     left = "((" + leftProp.Parent.Parent.Name + ".I" + leftProp.Parent.Name + ")this)." + leftProp.Name;
                 }
                 var right = "this." + rightProp.Name;
-                if (leaf.Parent is HbmExtensionSubclass)
+                if (leaf.Parent is HbmExtensionSubclass || rightProp.Parent is HbmExtensionSubclass)
                 {
                     right = "((" + rightProp.Parent.Parent.Name + ".I" + rightProp.Parent.Name + ")this)." + rightProp.Name;
                 }

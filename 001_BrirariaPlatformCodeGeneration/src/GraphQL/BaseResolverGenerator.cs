@@ -485,9 +485,10 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             );
 
             TypeWithPropertiesAdapter additionalContext = loadForLink ? Type : null;
-            // The loader key and configuration name come from the primary key, not from
-            // keyProperties, so loaders for different key sets of one owner share these names.
-            var loaderKey = LoaderKeys.GetEntitiesByPKsKeys(pk, additionalContext).Item2;
+            // The configuration name comes from the primary key, so loaders for different key sets
+            // of one owner share it; the loader key also names the fetch method, so they don't
+            // share a loader.
+            var loaderKey = LoaderKeys.GetEntitiesByPKsKeys(pk, additionalContext).Item2 + "|" + dataLoaderMethod;
             var loaderConfigName = LoaderKeys.GetEntitiesByPKsConfigNames(pk, additionalContext).Item2;
 
             //  Запись данных в переменные

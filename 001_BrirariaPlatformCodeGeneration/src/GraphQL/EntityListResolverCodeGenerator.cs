@@ -75,8 +75,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             var providerParamsFn = CSMethodNames.QueryClassGetEntitiesConnectionLoaderConfigNameCode(entity, ConnectionTypeParamName);
 
             // Регистрация имен конфигов, чтобы они попали в DataLoaderBuilder.Configurations
-            entity.RegisterDataLoaderConfigName(ConnectionTypeEnum.Totalable.GetLoaderConfigName(entity.PluralName), false);
-            entity.RegisterDataLoaderConfigName(ConnectionTypeEnum.Unknown.GetLoaderConfigName(entity.PluralName), false);
+            entity.RegisterDataLoaderConfigName(ConnectionTypeEnum.Legacy.GetLoaderConfigName(entity.PluralName), false);
+            entity.RegisterDataLoaderConfigName(ConnectionTypeEnum.CursorBased.GetLoaderConfigName(entity.PluralName), false);
 
             // Формирование ID и имени конфига лоадера
             var uniqueKey = $"nameof(query.{queryClassGetEntityFn})" + " + connectionType + \"|\" + connectionContext.GetUniqueLoaderKey()";

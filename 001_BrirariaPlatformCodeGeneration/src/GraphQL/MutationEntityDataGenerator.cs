@@ -373,7 +373,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             AddEntityTypeProp();
             AddCreateMethod();
             AddFindMethod(findMathcessAllPkFieldsCondition);
-            IEnumerable<string> keyNames = Type.PK?.GeneratePKKeysList();
+            IEnumerable<string> keyNames = Type.PK?.GeneratePKKeysList() ?? Enumerable.Empty<string>();
             AddKeyValues(keyNames);
 
             // The PK comparer is emitted only on root, non-extension types that have a key,

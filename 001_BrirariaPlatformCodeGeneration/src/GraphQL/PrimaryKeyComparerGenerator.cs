@@ -32,7 +32,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
         {
             var codeMethod = new CodeMemberMethod();
 
-            codeMethod.Attributes = MemberAttributes.Public | MemberAttributes.Override;
+            codeMethod.Attributes = MemberAttributes.Public | MemberAttributes.Final;
             codeMethod.Name       = "Equals";
             codeMethod.ReturnType = new CodeTypeReference(typeof(bool));
             ResultType.Members.Add(codeMethod);
@@ -67,7 +67,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
         {
             var codeMethod = new CodeMemberMethod();
 
-            codeMethod.Attributes = MemberAttributes.Public | MemberAttributes.Override;
+            codeMethod.Attributes = MemberAttributes.Public | MemberAttributes.Final;
             codeMethod.Name       = "GetHashCode";
             codeMethod.ReturnType = new CodeTypeReference(typeof(int));
             ResultType.Members.Add(codeMethod);

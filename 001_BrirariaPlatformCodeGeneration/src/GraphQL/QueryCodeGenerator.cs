@@ -964,7 +964,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			// The query text refers to its owner as "this"; both the plain and the cast forms are
 			// rewritten to the join's owner expression so the text compiles inside the SelectMany
 			// lambda.
-			var ownerText = hqlQueryInfo.Text.Replace("this.", $"{ownerExpr}.").Replace(")this).", $"){ownerExpr}.");
+			var ownerText = hqlQueryInfo.Text.Replace("this.", $"{ownerExpr}.").Replace(")this).", $"){ownerExpr}).");
 
 
 			// If one of the query's parameters has the linked entity's data context interface

@@ -7,8 +7,6 @@ namespace Briraria.Platform.GraphQL.Connections
     {
         Paged,
         Cursored,
-        Totalable,
-        Unknown,
         Legacy,
         CursorBased,
         RelayCursored

@@ -170,7 +170,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
             var method = new CodeMemberMethod
             {
                 ReturnType = new CodeTypeReference(typeof(bool)),
-                Name = $"IsNull{handle.Path }In{entity.Name}",
+                Name = $"IsNull{handle.Path }In{entity.Name}{pluralHeavyPart}",
                 Attributes = MemberAttributes.Private
             };
             method.Parameters.Add(new CodeParameterDeclarationExpression(idType, "pkValue"));
@@ -260,8 +260,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
                 var type = entity.Id.Type.name.GetPropertyType().Item2;
                 var predicateMethod = GenerateIsNullEntityMethod(entity, handle, heavyPart.PluralName, type, heavyPartIdMapping.Name, idProp.Name);
                 Type.Members.Add(predicateMethod);
-                // For example, an entity Doc with a route File makes a call to IsNullFileInDoc
-                // with the entity's id.
+                // For example, an entity Doc with a route File, linked from DocContents, makes a
+                // call to IsNullFileInDocDocContents with the entity's id.
                 valueExpr = $"{predicateMethod.Name}(({type})(({entity.CSInterfaceFullName})entity).{entity.Id.Name})";
             }
             else
