@@ -1001,7 +1001,7 @@ namespace NuGet
 
         private string versionField;
 
-        private string ValueField;
+        private string valueField;
 
         /// <remarks/>
         [XmlAttribute]
@@ -1037,11 +1037,11 @@ namespace NuGet
         {
             get
             {
-                return ValueField;
+                return valueField;
             }
             set
             {
-                ValueField = value;
+                valueField = value;
             }
         }
     }
@@ -1095,7 +1095,7 @@ namespace NuGet
     [Serializable]
     public class packageMetadataContentFiles
     {
-        private contentFileEntries[] ItemsField;
+        private contentFileEntries[] itemsField;
 
         /// <remarks/>
         [XmlElement("files")]
@@ -1103,11 +1103,11 @@ namespace NuGet
         {
             get
             {
-                return ItemsField;
+                return itemsField;
             }
             set
             {
-                ItemsField = value;
+                itemsField = value;
             }
         }
     }

@@ -8,8 +8,7 @@ namespace Briraria.Platform.Common.Algorithms
     {
         public static byte[] ComputeHash(this MD5 md5, string s)
         {
-            var array = Encoding.UTF8.GetBytes(s);
-            return md5.ComputeHash(array);
+            return md5.ComputeHash(Encoding.UTF8.GetBytes(s));
         }
 
         /// <summary>
@@ -29,9 +28,9 @@ namespace Briraria.Platform.Common.Algorithms
 
         public static string ComputeHashString(this MD5 md5, byte[] bytes)
         {
-            var all = md5.ComputeHash(bytes);
-            var g = new Guid(all);
-            return g.ToString("N");
+            var hash = md5.ComputeHash(bytes);
+            var guid = new Guid(hash);
+            return guid.ToString("N");
         }
     }
 }

@@ -38,14 +38,14 @@ namespace Briraria.Platform.Common.Extensions
         {
             var builder = new StringBuilder();
 
-            var extractText = true;
+            var outsideQuotes = true;
             foreach (var c in input)
             {
-                if (extractText)
+                if (outsideQuotes)
                 {
                     if (c == '"')
                     {
-                        extractText = false;
+                        outsideQuotes = false;
                     }
                     builder.Append(func(c));
                 }
@@ -54,7 +54,7 @@ namespace Briraria.Platform.Common.Extensions
                     builder.Append(c);
                     if (c == '"')
                     {
-                        extractText = true;
+                        outsideQuotes = true;
                     }
                 }
             }

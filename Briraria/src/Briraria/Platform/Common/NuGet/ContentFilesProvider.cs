@@ -16,12 +16,12 @@ namespace Briraria.Platform.Common.NuGet
         /// </summary>
         private const string Ns = "http://schemas.microsoft.com/packaging/2013/05/nuspec.xsd";
 
+        private static XmlSerializer _serializer;
+
         /// <summary>
         /// Every generated nuspec type must be listed here, or its placeholder namespace stays in
         /// place and its elements are not read.
         /// </summary>
-        private static XmlSerializer _serializer;
-
         private static readonly Type[] Types =
         {
             typeof(package),
@@ -179,10 +179,10 @@ namespace Briraria.Platform.Common.NuGet
                         root.ElementName = _type.Name;
                         attributes.Add(root);
                         break;
-                    case XmlTypeAttribute typ:
-                        typ.Namespace = _namespace;
-                        typ.TypeName = _type.Name;
-                        attributes.Add(typ);
+                    case XmlTypeAttribute xmlType:
+                        xmlType.Namespace = _namespace;
+                        xmlType.TypeName = _type.Name;
+                        attributes.Add(xmlType);
                         break;
                 }
             }
