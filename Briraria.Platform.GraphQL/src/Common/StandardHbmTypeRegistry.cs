@@ -78,8 +78,6 @@ namespace Briraria.Platform.GraphQL.Common
         private static void Add<T>(string hbmType, CSTypeInfo nonNullableOperationSetType, CSTypeInfo nullableOperationSetType)
             where T : struct
         {
-            var typeName = typeof(T).Name;
-
             // Guards against swapped arguments by checking whether each set name contains
             // "nullable", ignoring case.
             if (nonNullableOperationSetType != null && nonNullableOperationSetType.Name.ToLowerInvariant().Contains("nullable"))

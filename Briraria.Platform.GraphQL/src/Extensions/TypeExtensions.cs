@@ -12,11 +12,11 @@ namespace Briraria.Platform.GraphQL.Extensions
 	/// </summary>
 	public static class TypeExtensions
 	{
-		private class CSTypeInfo
+		private class ScalarTypeInfo
 		{
 			public bool CanBeUsedForUniqueKeyInResolver { get; set; }
 
-			public CSTypeInfo(bool canBeUsedForUniqueKeyInResolver)
+			public ScalarTypeInfo(bool canBeUsedForUniqueKeyInResolver)
 			{
 				CanBeUsedForUniqueKeyInResolver = canBeUsedForUniqueKeyInResolver;
 			}
@@ -25,11 +25,11 @@ namespace Briraria.Platform.GraphQL.Extensions
 		/// <summary>
 		/// Known scalar types. Value types are registered together with their Nullable forms.
 		/// </summary>
-		private static readonly Dictionary<Type, CSTypeInfo> _scalarTypes;
+		private static readonly Dictionary<Type, ScalarTypeInfo> _scalarTypes;
 
 		static TypeExtensions()
 		{
-			_scalarTypes = new Dictionary<Type, CSTypeInfo>();
+			_scalarTypes = new Dictionary<Type, ScalarTypeInfo>();
 
 			// value types, can not be null, non-nullable.
 			AddScalarValueType<bool>();
@@ -63,14 +63,14 @@ namespace Briraria.Platform.GraphQL.Extensions
 
 		private static void AddScalarValueType<T>(bool canBeUsedForUniqueKeyInResolver = true) where T : struct
 		{
-			_scalarTypes.Add(typeof(T), new CSTypeInfo(canBeUsedForUniqueKeyInResolver));
+			_scalarTypes.Add(typeof(T), new ScalarTypeInfo(canBeUsedForUniqueKeyInResolver));
 			// Registering the Nullable form lets an int? key be looked up just like int.
-			_scalarTypes.Add(typeof(T?), new CSTypeInfo(canBeUsedForUniqueKeyInResolver));
+			_scalarTypes.Add(typeof(T?), new ScalarTypeInfo(canBeUsedForUniqueKeyInResolver));
 		}
 
 		private static void AddScalarClassType<T>(bool canBeUsedForUniqueKeyInResolver = true) where T : class
 		{
-			_scalarTypes.Add(typeof(T), new CSTypeInfo(canBeUsedForUniqueKeyInResolver));
+			_scalarTypes.Add(typeof(T), new ScalarTypeInfo(canBeUsedForUniqueKeyInResolver));
 		}
 
 		/// <summary>
@@ -136,9 +136,9 @@ namespace Briraria.Platform.GraphQL.Extensions
 			if (pi != null)
 				return pi;
 
-			foreach (Type tt in type.GetInterfaces())
+			foreach (Type baseInterface in type.GetInterfaces())
 			{
-				pi = tt.GetPropertyIncludingBaseInterfaces( propertyName);
+				pi = baseInterface.GetPropertyIncludingBaseInterfaces( propertyName);
 				if (pi != null)
 					return pi;
 			}

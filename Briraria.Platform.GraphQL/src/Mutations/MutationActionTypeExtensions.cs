@@ -11,6 +11,6 @@ namespace Briraria.Platform.GraphQL.Mutations
 		/// Every MutationActionType value, cached once so callers don't repeat the reflection call
 		/// to Enum.GetValues.
 		/// </summary>
-		public readonly static MutationActionType[] Values = ((MutationActionType[])System.Enum.GetValues(typeof(MutationActionType))).Cast<MutationActionType>().ToArray();
+		public readonly static MutationActionType[] Values = ((MutationActionType[])System.Enum.GetValues(typeof(MutationActionType))).ToArray();
 	}
 }

@@ -77,33 +77,31 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
 
             // The format is "Name [Asc|Desc], ...". For example "Code, Date desc" gives (Code,
             // Asc) and (Date, Desc).
-            var params1 = orderBy.Split(',').Select(x => x.Trim());
-            foreach (var param in params1)
+            var orderItems = orderBy.Split(',').Select(x => x.Trim());
+            foreach (var orderItem in orderItems)
             {
-                var rawOrderItem = param.Split(' ').Select(x => x.Trim()).ToArray();
+                var rawOrderItem = orderItem.Split(' ').Select(x => x.Trim()).ToArray();
                 // The name match is case-sensitive, unlike the direction check.
                 var propInfo = allProperties.FirstOrDefault(x => x.Name == rawOrderItem[0]);
                 if (propInfo == null)
                     throw new ArgumentException($"Expected property {rawOrderItem[0]} not found");
 
-                string directionStr;
+                string direction;
                 switch (rawOrderItem.Length)
                 {
                     case 1:
-                        directionStr = Asc;
+                        direction = Asc;
                         break;
                     case 2:
                         if (!Asc.Equals(rawOrderItem[1], StringComparison.InvariantCultureIgnoreCase) &&
                             !Desc.Equals(rawOrderItem[1], StringComparison.InvariantCultureIgnoreCase))
                             throw new ArgumentException($"{rawOrderItem[1]} is not order direction. Must be 'Asc' or 'Desc'.");
                         // Normalizes any casing: "DESC" becomes "Desc".
-                        directionStr = rawOrderItem[1].ToLower().ToFirstLetterUpperCase();
+                        direction = rawOrderItem[1].ToLower().ToFirstLetterUpperCase();
                         break;
                     default:
                         throw new ArgumentException("Wrong order string. Must be <PropertyName1> <Direction1>, <PropertyName2> <Direction2>, ...");
                 }
-
-                var direction = directionStr;
 
                 OrderBy.Add((property: propInfo, direction));
             }
@@ -112,9 +110,9 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
         private IEnumerable<EntityBasePropertyInfo> GetAllProperties()
         {
             var allProperties = new List<EntityBasePropertyInfo>();
-            foreach (var pair in AllPKs)
+            foreach (var pk in AllPKs)
             {
-                allProperties.AddRange(pair.Properties);
+                allProperties.AddRange(pk.Properties);
             }
             allProperties.AddRange(ApiPropertiesIncludingBase);
             return allProperties;
@@ -249,14 +247,14 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
                 {
                     extensionApiProperty.EnsureLinkedEntity(registry);
 
-                    if (extensionApiProperty is EntityManyToAnyInfo nextM2AInfo)
+                    if (extensionApiProperty is EntityManyToAnyInfo extensionM2AInfo)
                     {
                         // A many-to-any property declared on this entity and again in an extension
                         // gets the extension's targets merged into it instead of a duplicate
                         // property.
-                        if (ApiProperties.FirstOrDefault(p => p.Owner == this && p.Name == extensionApiProperty.Name) is EntityManyToAnyInfo userM2AInfo)
+                        if (ApiProperties.FirstOrDefault(p => p.Owner == this && p.Name == extensionApiProperty.Name) is EntityManyToAnyInfo ownM2AInfo)
                         {
-                            userM2AInfo.LinkedEntitiesInfo.AddRange(nextM2AInfo.LinkedEntitiesInfo);
+                            ownM2AInfo.LinkedEntitiesInfo.AddRange(extensionM2AInfo.LinkedEntitiesInfo);
                             continue;
                         }
                     }
@@ -321,12 +319,12 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
             // its name.
             var identityProperties = PK != null ? ApiProperties.Concat(PK.Properties) : ApiProperties;
 
-            var discriminator = RawEntity as HbmClass;
-            if (discriminator?.discriminator != null)
+            var hbmClass = RawEntity as HbmClass;
+            if (hbmClass?.discriminator != null)
             {
-                if (!identityProperties.Any(x => x.Name == discriminator.discriminator.Name))
+                if (!identityProperties.Any(x => x.Name == hbmClass.discriminator.Name))
                 {
-                    var discriminatorProperty = PropertyInfoManager.Create(discriminator.discriminator, this, registry);
+                    var discriminatorProperty = PropertyInfoManager.Create(hbmClass.discriminator, this, registry);
                     ApiProperties.Add(discriminatorProperty);
 
                     if (ApiPropertiesIncludingBase != null)

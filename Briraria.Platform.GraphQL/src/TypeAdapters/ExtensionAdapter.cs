@@ -62,9 +62,9 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
                 // registry throws KeyNotFoundException, and a target that is not an entity throws
                 // InvalidCastException.
                 var fullname = MetadataNaming.GetTypeFullName(Namespace, target.name);
-                var ta = (EntityAdapter) registry.TypeByFullName[fullname];
-                Targets.Add(ta);
-                ta.Extensions.Add(this);                
+                var targetEntity = (EntityAdapter) registry.TypeByFullName[fullname];
+                Targets.Add(targetEntity);
+                targetEntity.Extensions.Add(this);                
             }
         }
         #endregion

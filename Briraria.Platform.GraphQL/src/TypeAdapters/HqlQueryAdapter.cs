@@ -25,9 +25,9 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
 
             // Single requires exactly one return element; none or several throws
             // InvalidOperationException.
-            var entityClassFullnName = hbmQuery.Items
+            var returnClassName = hbmQuery.Items
                 .OfType<HbmReturn>().Select(r => r.@class).Single();
-            BaseEntityAdapter = EnsureReturnEntityAdapter(entityClassFullnName, typesRegistry);
+            BaseEntityAdapter = EnsureReturnEntityAdapter(returnClassName, typesRegistry);
             BaseType = BaseEntityAdapter.BaseType;
         }
 

@@ -111,14 +111,14 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
         {
             // Query adapters are grouped with entities and components, so every type in the same
             // namespace and data context shares one interface instance.
-            foreach (var grouppedByNamespaceTypes in AllTypesWithProperties.Cast<TypeWithPropertiesAdapter>().Concat(HqlQueries).GroupBy(t => t.Namespace))
+            foreach (var grouppedByNamespaceTypes in AllTypesWithProperties.Concat(HqlQueries).GroupBy(t => t.Namespace))
             {
                 var distinctInterfaceDefinitions =
                     grouppedByNamespaceTypes.Select(t => t.DataContextSourceName).Distinct();
                 
                 // One interface per distinct context name within a namespace; the same context
                 // name in two namespaces yields two separate interfaces.
-                var cSTypeByDSN = distinctInterfaceDefinitions.ToDictionary(
+                var interfaceByDataContextName = distinctInterfaceDefinitions.ToDictionary(
                     dataContextSrcName => dataContextSrcName,
                     dataContextSrcName => new CSTypeInfo(
                         CSNames.GetCSInterfaceName(dataContextSrcName),
@@ -132,7 +132,7 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
 
                 foreach (var item in grouppedByNamespaceTypes)
                 {
-                    item.DataContextInterface = cSTypeByDSN[item.DataContextSourceName];
+                    item.DataContextInterface = interfaceByDataContextName[item.DataContextSourceName];
                 }
             }
         }
@@ -292,15 +292,15 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
         public void CheckLoaderNameDuplicates()
         {
             //LoaderName -> root class
-            var d = new Dictionary<string, EntityAdapter>();
+            var entityByLoaderName = new Dictionary<string, EntityAdapter>();
             foreach (var entity in AllEntities)
             {
                 foreach (var loaderConfigName in entity.DataLoaderConfigNames)
                 {
-                    if (d.ContainsKey(loaderConfigName))
-                        throw new BuildSchemaException(Resources.LoaderNameAlreadyExists.F(loaderConfigName, d[loaderConfigName].Name + ", " + entity.Name));
+                    if (entityByLoaderName.ContainsKey(loaderConfigName))
+                        throw new BuildSchemaException(Resources.LoaderNameAlreadyExists.F(loaderConfigName, entityByLoaderName[loaderConfigName].Name + ", " + entity.Name));
                     
-                    d.Add(loaderConfigName, entity);
+                    entityByLoaderName.Add(loaderConfigName, entity);
                 }
             }
         }

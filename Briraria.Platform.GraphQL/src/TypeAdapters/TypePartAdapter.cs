@@ -13,8 +13,6 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
     /// </summary>
     public abstract class TypePartAdapter : ITypePartAdapter
     {
-        private const HbmClassApiAccess NoAccess = 0;
-
         public abstract bool SupportsName { get; }
         public abstract bool SupportsCSInterface { get; }
 

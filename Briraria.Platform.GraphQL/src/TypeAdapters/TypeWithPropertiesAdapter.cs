@@ -189,11 +189,11 @@ namespace Briraria.Platform.GraphQL.TypeAdapters
             }
             else
             {
-                var foreignKeyProp = PK?.Properties.FirstOrDefault(f =>
+                var pkProperty = PK?.Properties.FirstOrDefault(f =>
                     f.MatchesLinkedPropertyName(altPKPropertyName));
-                if (foreignKeyProp != null)
+                if (pkProperty != null)
                 {
-                    result = new AltPKInfo(foreignKeyProp, this);
+                    result = new AltPKInfo(pkProperty, this);
                 }
             }
 

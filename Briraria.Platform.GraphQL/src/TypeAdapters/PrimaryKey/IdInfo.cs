@@ -25,7 +25,7 @@ namespace Briraria.Platform.GraphQL.TypeAdapters.PrimaryKey
         /// </summary>
         protected override void CopyTo(BasePKInfo pk)
         {
-            ((IdInfo)pk)._isIdentity = ((IdInfo)this)._isIdentity;
+            ((IdInfo)pk)._isIdentity = _isIdentity;
             base.CopyTo(pk);
         }
         public override BasePKInfo Copy()

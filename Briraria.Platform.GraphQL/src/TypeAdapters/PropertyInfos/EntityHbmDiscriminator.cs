@@ -23,23 +23,23 @@ namespace Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos
         public EnumAdapter EnumAdapter { get; private set; }
         public bool IsEnum => EnumAdapter != null;
 
-        public EntityHbmDiscriminator(HbmDiscriminator hbmProperty, [NotNull] IHasApiProperties owner, [NotNull] TypesRegistry registry) : base(
+        public EntityHbmDiscriminator(HbmDiscriminator hbmDiscriminator, [NotNull] IHasApiProperties owner, [NotNull] TypesRegistry registry) : base(
             owner,
-            hbmProperty.Type,
-            hbmProperty.GetColumn(),
-            hbmProperty.GetColumnName(),
-            hbmProperty.IsApiNullable(),
-            hbmProperty.IsDbNullable(),
-            hbmProperty)
+            hbmDiscriminator.Type,
+            hbmDiscriminator.GetColumn(),
+            hbmDiscriminator.GetColumnName(),
+            hbmDiscriminator.IsApiNullable(),
+            hbmDiscriminator.IsDbNullable(),
+            hbmDiscriminator)
         {
             // When the mapped type is not a known built-in type, it is looked up in the registry
             // as an enum.
             if (HbmTypeInfo == null)
             {
-                var typesForChecking = registry.GetByHbmType(hbmProperty.Type, Namespace);
-                if (typesForChecking != null)
+                var registeredType = registry.GetByHbmType(hbmDiscriminator.Type, Namespace);
+                if (registeredType != null)
                 {
-                    if (typesForChecking is EnumAdapter enumAdapter)
+                    if (registeredType is EnumAdapter enumAdapter)
                     {
                         EnumAdapter = enumAdapter;
                         CSNullableType = enumAdapter.NullableType;
@@ -52,7 +52,7 @@ namespace Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos
                     }
                     // Any registered type other than an enum is rejected; an unregistered type
                     // leaves HbmTypeInfo null.
-                    throw new NotSupportedException("Нарушение целостности логики работы кода. Тип " + typesForChecking.GetType().Name + " не поддерживается в свойстве " + typeof(EntityHbmPropertyInfo).Name);
+                    throw new NotSupportedException("Нарушение целостности логики работы кода. Тип " + registeredType.GetType().Name + " не поддерживается в свойстве " + typeof(EntityHbmPropertyInfo).Name);
                 }
             }
         }

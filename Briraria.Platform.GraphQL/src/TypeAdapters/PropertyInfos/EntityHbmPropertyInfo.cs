@@ -36,10 +36,10 @@ namespace Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos
             // as an enum.
             if (HbmTypeInfo == null)
             {
-                var typesForChecking = registry.GetByHbmType(hbmProperty.Type, Namespace);
-                if (typesForChecking != null)
+                var registeredType = registry.GetByHbmType(hbmProperty.Type, Namespace);
+                if (registeredType != null)
                 {
-                    if (typesForChecking is EnumAdapter enumAdapter)
+                    if (registeredType is EnumAdapter enumAdapter)
                     {
                         EnumAdapter = enumAdapter;
                         CSNullableType = enumAdapter.NullableType;
@@ -52,7 +52,7 @@ namespace Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos
                     }
                     // Any registered type other than an enum is rejected; an unregistered type
                     // leaves HbmTypeInfo null.
-                    throw new NotSupportedException("Нарушение целостности логики работы кода. Тип " + typesForChecking.GetType().Name + " не поддерживается в свойстве " + typeof(EntityHbmPropertyInfo).Name);
+                    throw new NotSupportedException("Нарушение целостности логики работы кода. Тип " + registeredType.GetType().Name + " не поддерживается в свойстве " + typeof(EntityHbmPropertyInfo).Name);
                 }
             }
         }

@@ -59,10 +59,10 @@ namespace Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos
                 {
                     // Only the first back-reference to the owner counts if the linked entity has
                     // several.
-                    var one2OneLinkedEntityHaveAReferenceToOwnerWithPropertyRef = LinkedEntity.ApiPropertiesIncludingBase.OfType<EntityOneToOneInfo>().FirstOrDefault(p => p.LinkedEntity == owner);
-                    if (one2OneLinkedEntityHaveAReferenceToOwnerWithPropertyRef != null && one2OneLinkedEntityHaveAReferenceToOwnerWithPropertyRef.PropertyRefName.HasValue())
+                    var backReference = LinkedEntity.ApiPropertiesIncludingBase.OfType<EntityOneToOneInfo>().FirstOrDefault(p => p.LinkedEntity == owner);
+                    if (backReference != null && backReference.PropertyRefName.HasValue())
                     {
-                        usedKey = owner.EnsureAlternativePKFor(one2OneLinkedEntityHaveAReferenceToOwnerWithPropertyRef.PropertyRefName);
+                        usedKey = owner.EnsureAlternativePKFor(backReference.PropertyRefName);
                     }
                 }
                 if (usedKey == null)
@@ -87,10 +87,10 @@ namespace Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos
                 return;
             }
             var linkedEntityInfo = LinkedEntity;
-            var linkedEntityOLinkedInfoToOwnerInfo = linkedEntityInfo.ApiPropertiesIncludingBase.OfType<EntityOneToOneInfo>().FirstOrDefault(p => p.LinkedEntity == owner);
-			if (linkedEntityOLinkedInfoToOwnerInfo != null)
+            var backReference = linkedEntityInfo.ApiPropertiesIncludingBase.OfType<EntityOneToOneInfo>().FirstOrDefault(p => p.LinkedEntity == owner);
+			if (backReference != null)
 			{
-				LinkedEntityUsedKey = linkedEntityOLinkedInfoToOwnerInfo.UsedKey;
+				LinkedEntityUsedKey = backReference.UsedKey;
 				if (LinkedEntityUsedKey == null)
 				{
 					throw new BuildSchemaException(Resources.LinkedEntityUsedKeyNotSet.F(linkedEntityInfo.FullName));

@@ -63,12 +63,12 @@ namespace Briraria.Platform.GraphQL.TypeAdapters.PropertyInfos
             {
                 // The discriminator data is read only when the set item is one-to-many; other
                 // polymorphic items leave both values null.
-                var polymorphicSet = Set.Item as HbmOneToMany;
-                if (polymorphicSet != null)
+                var oneToMany = Set.Item as HbmOneToMany;
+                if (oneToMany != null)
                 {
-                    DiscriminatorPropertyRef = polymorphicSet.discriminatorpropertyref;
+                    DiscriminatorPropertyRef = oneToMany.discriminatorpropertyref;
                     // Split on commas without trimming, so "A, B" gives "A" and " B".
-                    DiscriminatorValues = polymorphicSet.discriminatorvalues.Split(',');
+                    DiscriminatorValues = oneToMany.discriminatorvalues.Split(',');
                 }
             }
         }

@@ -12,7 +12,7 @@ namespace System.Runtime.CompilerServices
         /// <summary>
         /// Holds a single default nullability flag applied to the whole annotated scope.
         /// </summary>
-        public NullableContextAttribute(byte c) => Flag = c;
+        public NullableContextAttribute(byte flag) => Flag = flag;
     }
 
     /// <summary>
@@ -22,10 +22,10 @@ namespace System.Runtime.CompilerServices
     internal sealed class NullableAttribute : Attribute
     {
         public readonly byte[] NullableFlags;
-        public NullableAttribute(byte c) => NullableFlags = new byte[] { c };
+        public NullableAttribute(byte flag) => NullableFlags = new byte[] { flag };
         /// <summary>
         /// Takes one flag per position in a nested or generic type.
         /// </summary>
-        public NullableAttribute(byte[] c) => NullableFlags = c;
+        public NullableAttribute(byte[] flags) => NullableFlags = flags;
     }
 }
