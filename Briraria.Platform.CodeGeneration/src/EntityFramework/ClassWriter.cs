@@ -225,32 +225,32 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             /// <param name="state">Context for code generation.</param>
             private void CreateComponentType(CodeNamespace codeNamespace, HbmMapping mapping, HbmComponent composite, CodeContext state)
             {
-                var cn = composite.Class.GetClassName();
+                var componentClassName = composite.Class.GetClassName();
 
                 var owner = composite.parent;
 
-                var cd = codeNamespace.Types.OfType<CodeTypeDeclaration>().FirstOrDefault(t => t.Name == cn);
+                var classDeclaration = codeNamespace.Types.OfType<CodeTypeDeclaration>().FirstOrDefault(t => t.Name == componentClassName);
                 // A component type is created only once per namespace; a later component with the
                 // same class name reuses the first declaration and adds no new members.
-                if (cd != null) return;
+                if (classDeclaration != null) return;
 
                 // Declares the .Net interface of the standalone component.
-                var ci = state.CreateTypeDeclaration(codeNamespace, "I" + cn, mapping);
-                ci.IsInterface = true;
-                ci.IsPartial = true;
+                var interfaceDeclaration = state.CreateTypeDeclaration(codeNamespace, "I" + componentClassName, mapping);
+                interfaceDeclaration.IsInterface = true;
+                interfaceDeclaration.IsPartial = true;
 
-                ci.AddComments(composite.resources ?? mapping.resources, state, cn);
+                interfaceDeclaration.AddComments(composite.resources ?? mapping.resources, state, componentClassName);
 
-                ci.AddExternalInterfaces(composite, state);
+                interfaceDeclaration.AddExternalInterfaces(composite, state);
 
                 // Declare the .Net type of the standalone component.
-                cd = state.CreateTypeDeclaration(codeNamespace, cn, mapping);
-                cd.IsClass = true;
-                cd.IsPartial = true;
-                cd.TypeAttributes = TypeAttributes.Public;
+                classDeclaration = state.CreateTypeDeclaration(codeNamespace, componentClassName, mapping);
+                classDeclaration.IsClass = true;
+                classDeclaration.IsPartial = true;
+                classDeclaration.TypeAttributes = TypeAttributes.Public;
 
                 var constructor = new CodeConstructor { Attributes = MemberAttributes.Public };
-                cd.Members.Add(constructor);
+                classDeclaration.Members.Add(constructor);
 
                 var method = new CodeMemberMethod
                 {
@@ -259,10 +259,10 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     Name = "GetMainInterface"
                 };
 
-                method.Statements.Add(new CodeMethodReturnStatement(new CodeSnippetExpression("typeof(" + ci.Name + ")")));
-                cd.Members.Add(method);
+                method.Statements.Add(new CodeMethodReturnStatement(new CodeSnippetExpression("typeof(" + interfaceDeclaration.Name + ")")));
+                classDeclaration.Members.Add(method);
 
-                var key = "NotMapped";
+                var attributeName = "NotMapped";
                 // The owning entity decides the generated shape. A mapped owner makes the
                 // component Owned and forwards the owner's key; otherwise it is marked NotMapped
                 // and gets no key members.
@@ -270,9 +270,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 {
                     var iKeyedEntity = "IKeyedEntity";
                     var iKeyedEntityTypeReference = new CodeTypeReference(iKeyedEntity);
-                    key = "Owned";
+                    attributeName = "Owned";
 
-                    ci.BaseTypes.Add(new CodeTypeReference("IKeyedEntity"));
+                    interfaceDeclaration.BaseTypes.Add(new CodeTypeReference("IKeyedEntity"));
 
                     // The property takes the component's parent name, or "_Owner" when no parent
                     // is declared. The interface and class declare it under this same name.
@@ -286,7 +286,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     // The interface property gets one empty placeholder statement, so it is
                     // treated as having a getter and no setter.
                     keyedEntityProperty.GetStatements.Add(new CodeExpression());
-                    ci.Members.Add(keyedEntityProperty);
+                    interfaceDeclaration.Members.Add(keyedEntityProperty);
 
                     var keyedEntityField = new CodeMemberField
                     {
@@ -294,7 +294,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                         Type = iKeyedEntityTypeReference,
                         Name = "_keyedEntity"
                     };
-                    cd.Members.Add(keyedEntityField);
+                    classDeclaration.Members.Add(keyedEntityField);
 
                     keyedEntityProperty = new CodeMemberProperty
                     {
@@ -304,7 +304,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     };
                     keyedEntityProperty.GetStatements.Add(new CodeMethodReturnStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), keyedEntityField.Name)));
                     keyedEntityProperty.SetStatements.Add(new CodeAssignStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), keyedEntityField.Name), new CodePropertySetValueReferenceExpression()));
-                    cd.Members.Add(keyedEntityProperty);
+                    classDeclaration.Members.Add(keyedEntityProperty);
 
                     constructor = new CodeConstructor
                     {
@@ -315,7 +315,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     // the public parameterless constructor still runs before the field is set.
                     constructor.ChainedConstructorArgs.Add(new CodeSnippetExpression(""));
                     constructor.Statements.Add(new CodeSnippetExpression($"{keyedEntityField.Name} = keyedEntity"));
-                    cd.Members.Add(constructor);
+                    classDeclaration.Members.Add(constructor);
 
                     var keyValuesProperty = new CodeMemberProperty
                     {
@@ -328,21 +328,21 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     keyValuesProperty.GetStatements.Add(new CodeMethodReturnStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), keyedEntityField.Name + ".KeyValues")));
                     keyValuesProperty.AddNotMappedAttribute();
 
-                    cd.Members.Add(keyValuesProperty);
+                    classDeclaration.Members.Add(keyValuesProperty);
                 }
 
-                // key is "Owned" or "NotMapped" and names the attribute applied to the generated
+                // attributeName is "Owned" or "NotMapped" and names the attribute applied to the generated
                 // class.
-                var customAttribute = new CodeAttributeDeclaration(new CodeTypeReference(key));
+                var customAttribute = new CodeAttributeDeclaration(new CodeTypeReference(attributeName));
 
-                cd.CustomAttributes.Add(customAttribute);
+                classDeclaration.CustomAttributes.Add(customAttribute);
 
-                var className = codeNamespace.Name + "." + ci.Name;
+                var interfaceFullName = codeNamespace.Name + "." + interfaceDeclaration.Name;
                 // The class implements its own interface through the fully qualified name, e.g.
                 // "Sales.IAddress" for component Address in namespace Sales.
-                cd.BaseTypes.Add(new CodeTypeReference(className));
+                classDeclaration.BaseTypes.Add(new CodeTypeReference(interfaceFullName));
 
-                cd.AddDisplayNameAttribute(codeNamespace, composite.resources ?? mapping.resources, state);
+                classDeclaration.AddDisplayNameAttribute(codeNamespace, composite.resources ?? mapping.resources, state);
             }
         }
     }

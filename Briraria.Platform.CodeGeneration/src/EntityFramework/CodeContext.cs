@@ -17,7 +17,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
     /// </summary>
     public class CodeContext : IDisposable
     {
-        private readonly IDictionary<string, StringBuilder> _dictionary;
+        private readonly IDictionary<string, StringBuilder> _componentTexts;
 
         /// <summary>
         /// Initializes the class for code generation.
@@ -63,7 +63,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             GeneratorExecutionContext = generatorExecutionContext;
             ExternalMappings = externalMappings;
 
-            _dictionary = new Dictionary<string, StringBuilder>();
+            _componentTexts = new Dictionary<string, StringBuilder>();
             References = new ConcurrentDictionary<string, CachedReference>();
             Sources = new ConcurrentDictionary<string, CachedType>();
             // A null resources argument is replaced with an empty dictionary, so writers can add
@@ -206,12 +206,12 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 // Buffers are keyed by MetaId. The first access creates an empty buffer, so
                 // reading never fails for a new component, and two components sharing a MetaId
                 // share one buffer.
-                if (!_dictionary.ContainsKey(component.MetaId))
+                if (!_componentTexts.ContainsKey(component.MetaId))
                 {
-                    _dictionary.Add(component.MetaId, new StringBuilder());
+                    _componentTexts.Add(component.MetaId, new StringBuilder());
                 }
 
-                return _dictionary[component.MetaId];
+                return _componentTexts[component.MetaId];
             }
         }
 
@@ -223,7 +223,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
         {
             var builder = new StringBuilder();
             // Buffers are joined in dictionary enumeration order, each followed by a line break.
-            foreach (var kvp in _dictionary)
+            foreach (var kvp in _componentTexts)
             {
                 builder.AppendLine(kvp.Value.ToString());
             }
@@ -236,7 +236,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
         /// <param name="component">Component to remove.</param>
         public void Remove(IComponent component)
         {
-            _dictionary.Remove(component.MetaId);
+            _componentTexts.Remove(component.MetaId);
         }
 
         /// <summary>

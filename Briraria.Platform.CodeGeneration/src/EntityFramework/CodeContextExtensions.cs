@@ -50,24 +50,24 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
         {
             // First throws if the compile unit has no namespace named after the mapping, so that
             // namespace must be added before this is called.
-            CodeNamespace nsUnit = context.CompileUnit.Namespaces.OfType<CodeNamespace>().First(n => n.Name == mapping.@namespace);
+            CodeNamespace codeNamespace = context.CompileUnit.Namespaces.OfType<CodeNamespace>().First(n => n.Name == mapping.@namespace);
             var interfaceName = "I" + mapping.context;
             // SingleOrDefault throws if two types share the name, so the type is only ever created
             // once per namespace.
-            var interfaceUnit = nsUnit.Types.OfType<CodeTypeDeclaration>().SingleOrDefault(t => t.Name == interfaceName);
-            if (interfaceUnit != null)
-                return interfaceUnit;
+            var interfaceType = codeNamespace.Types.OfType<CodeTypeDeclaration>().SingleOrDefault(t => t.Name == interfaceName);
+            if (interfaceType != null)
+                return interfaceType;
 
             // HasFlag with a combined value is true only when both Interfaces and Context are set;
             // otherwise the declaration is built but not added to the namespace.
-            interfaceUnit = context.CreateTypeDeclaration(nsUnit, interfaceName, mapping, context.GenerationType.HasFlag(GenerationType.Interfaces | GenerationType.Context));
-            interfaceUnit.IsInterface = true;
-            interfaceUnit.IsPartial = true;
-            interfaceUnit.BaseTypes.Add(new CodeTypeReference("IDbContext"));
+            interfaceType = context.CreateTypeDeclaration(codeNamespace, interfaceName, mapping, context.GenerationType.HasFlag(GenerationType.Interfaces | GenerationType.Context));
+            interfaceType.IsInterface = true;
+            interfaceType.IsPartial = true;
+            interfaceType.BaseTypes.Add(new CodeTypeReference("IDbContext"));
 
-            interfaceUnit.AddContextInterfaceAttribute();
+            interfaceType.AddContextInterfaceAttribute();
 
-            return interfaceUnit;
+            return interfaceType;
         }
 
         /// <summary>
@@ -76,20 +76,20 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
         /// </summary>
         internal static CodeTypeDeclaration GetOrCreateExtensionsType(this CodeContext context, HbmMapping mapping, string extensionName)
         {
-            CodeNamespace nsUnit = context.CompileUnit.Namespaces.OfType<CodeNamespace>().First(n => n.Name == mapping.@namespace);
+            CodeNamespace codeNamespace = context.CompileUnit.Namespaces.OfType<CodeNamespace>().First(n => n.Name == mapping.@namespace);
             
-            var extensionUnit = nsUnit.Types.OfType<CodeTypeDeclaration>().SingleOrDefault(t => t.Name == extensionName);
-            if (extensionUnit != null)
-                return extensionUnit;
+            var extensionType = codeNamespace.Types.OfType<CodeTypeDeclaration>().SingleOrDefault(t => t.Name == extensionName);
+            if (extensionType != null)
+                return extensionType;
 
-            extensionUnit = context.CreateTypeDeclaration(nsUnit, extensionName, mapping, 
+            extensionType = context.CreateTypeDeclaration(codeNamespace, extensionName, mapping, 
                 context.GenerationType.HasFlag(GenerationType.Interfaces | GenerationType.Context));
-            extensionUnit.IsClass = true;
-            extensionUnit.TypeAttributes = TypeAttributes.Public;
-            extensionUnit.AddSharedAttribute();
-            extensionUnit.AddStaticAttribute();
+            extensionType.IsClass = true;
+            extensionType.TypeAttributes = TypeAttributes.Public;
+            extensionType.AddSharedAttribute();
+            extensionType.AddStaticAttribute();
 
-            return extensionUnit;
+            return extensionType;
         }
 
         internal static CodeTypeDeclaration CreateTypeDeclaration(this CodeContext codeContext, CodeNamespace codeNamespace, 

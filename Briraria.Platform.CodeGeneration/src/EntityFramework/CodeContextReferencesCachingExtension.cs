@@ -69,9 +69,8 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
         internal static CachedType? FindExternalOrSourceType(this CodeContext state, string fullName)
         {
-            CachedType? type = state.FindExternalType(fullName);
             // Source is searched only when no reference defines the name.
-            return type ?? state.FindSourceType(fullName);
+            return state.FindExternalType(fullName) ?? state.FindSourceType(fullName);
         }
 
         internal static CachedType? FindExternalOrSourceType(this CodeContext state, string namespaceName, string typeName)

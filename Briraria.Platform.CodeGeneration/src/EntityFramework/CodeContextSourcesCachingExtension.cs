@@ -26,18 +26,18 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             // The name search uses only the simple type name; the full-name check below removes
             // types with that name in other namespaces.
             var (_, typeName) = fullName.Deconstruct();
-            var generatedClassSymbol = compilation.GetSymbolsWithName(typeName)
+            var typeSymbol = compilation.GetSymbolsWithName(typeName)
                 .OfType<INamedTypeSymbol>()
                 .FirstOrDefault(symbol =>
                     symbol.TypeKind is TypeKind.Class or TypeKind.Enum or TypeKind.Interface
                     && symbol.ToString() == fullName);
 
-            if (generatedClassSymbol is null)
+            if (typeSymbol is null)
                 return null;
 
             // Only the first declaration is inspected.
             var cache = true;
-            var syntaxRef = generatedClassSymbol.DeclaringSyntaxReferences.First();
+            var syntaxRef = typeSymbol.DeclaringSyntaxReferences.First();
             if (syntaxRef.GetSyntax() is TypeDeclarationSyntax classSyntax)
             {
                 // Partial types are never cached, so they are looked up again on each call because
@@ -46,12 +46,12 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     cache = false;
             }
 
-            cachedType = new CachedType() { Name = fullName, IsEnum = generatedClassSymbol.TypeKind == TypeKind.Enum };
+            cachedType = new CachedType() { Name = fullName, IsEnum = typeSymbol.TypeKind == TypeKind.Enum };
             // Cached before properties are filled; the same instance is then filled in, so the
             // entry holds every property.
             if (cache)
                 state.Sources.TryAdd(fullName, cachedType);
-            foreach (var propertySymbol in generatedClassSymbol.GetMembers().OfType<IPropertySymbol>().ToArray())
+            foreach (var propertySymbol in typeSymbol.GetMembers().OfType<IPropertySymbol>().ToArray())
             {
                 cachedType.Properties.GetOrAdd(propertySymbol.Name, (s =>
                 {

@@ -58,8 +58,8 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
     public override CodeContext VisitHbmExtensionSubclass(HbmExtensionSubclass composite, CodeContext state)
     {
       ExtensionSubclasses.Push(composite);
-      var inter = TypeNamespaces.Peek().GetInterfaceByName(composite.Name);
-      Interfaces.Push(inter);
+      var extensionInterface = TypeNamespaces.Peek().GetInterfaceByName(composite.Name);
+      Interfaces.Push(extensionInterface);
 
       // Each target is walked as though it were an entity mapping, with the same stacks, so the
       // same members are generated onto the target type and its interface.
@@ -68,9 +68,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
         // The target name is resolved against the enclosing mapping's name, which serves as the
         // default namespace for unqualified names.
         var (entityMapping, _) = target.name.GetEntityMapping(state.Mappings, Mappings.Peek().Name);
-        var (@namespace, type, owner) = state.CompileUnit.GetTypeDeclaration(target.name, TypeNamespaces.Peek());
+        var (@namespace, interfaceType, owner) = state.CompileUnit.GetTypeDeclaration(target.name, TypeNamespaces.Peek());
         TypeNamespaces.Push(@namespace);
-        TypeInterfaces.Push(type);
+        TypeInterfaces.Push(interfaceType);
         Owners.Push(owner);
         // Types receives the owner declaration here, as it does for entity mappings, so code
         // peeking at Types always gets the owner rather than the interface.
@@ -110,12 +110,12 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
     public override CodeContext VisitEntityMapping(IEntityMapping composite, CodeContext state)
     {
-      var (@namespace, type, owner) = state.CompileUnit.GetTypeDeclaration(composite.Name, TypeNamespaces.Peek());
+      var (@namespace, interfaceType, owner) = state.CompileUnit.GetTypeDeclaration(composite.Name, TypeNamespaces.Peek());
       TypeNamespaces.Push(@namespace);
-      Interfaces.Push(type);
+      Interfaces.Push(interfaceType);
       Owners.Push(owner);
       Types.Push(owner);
-      TypeInterfaces.Push(type);
+      TypeInterfaces.Push(interfaceType);
       Classes.Push(composite);
       Parents.Push(composite);
       Indexes.Push(new IndexMap());
@@ -149,10 +149,10 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
       var namespaceName = composite.Class.GetNamespaceName() ?? InterfaceNamespaces.Peek().Name;
       var componentNamespace = state.CompileUnit.Namespaces.OfType<CodeNamespace>().SingleOrDefault(n => n.Name == namespaceName);
 
-      var (@namespace, type, owner) = state.CompileUnit.GetTypeDeclaration(composite.Class, componentNamespace);
+      var (@namespace, interfaceType, owner) = state.CompileUnit.GetTypeDeclaration(composite.Class, componentNamespace);
       Components.Push(composite);
       TypeNamespaces.Push(@namespace);
-      Interfaces.Push(type);
+      Interfaces.Push(interfaceType);
       Types.Push(owner);
       Parents.Push(composite);
       Indexes.Push(new IndexMap());
@@ -330,12 +330,12 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
       foreach (var set in memberSets)
       {
-        if (set.ElementRelationship is HbmOneToMany manyToMany)
+        if (set.ElementRelationship is HbmOneToMany oneToMany)
         {
           // The one-to-many class is resolved against the current type namespace. Identity with
           // the join class is compared by reference.
-          var otmClass = manyToMany.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name).entityMapping;
-          if (otmClass == joinClass)
+          var oneToManyClass = oneToMany.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name).entityMapping;
+          if (oneToManyClass == joinClass)
           {
             return set;
           }
@@ -362,9 +362,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
       {
         foreach (var manyToOne in relationships)
         {
-          var otoClass = manyToOne.Class.GetEntityMapping(state.Mappings, nsName).entityMapping;
-          var mtmClass = manyToMany.Class.GetEntityMapping(state.Mappings, nsName).entityMapping;
-          if (otoClass == mtmClass)
+          var manyToOneClass = manyToOne.Class.GetEntityMapping(state.Mappings, nsName).entityMapping;
+          var manyToManyClass = manyToMany.Class.GetEntityMapping(state.Mappings, nsName).entityMapping;
+          if (manyToOneClass == manyToManyClass)
           {
             // The join class's many-to-one must target the same class as the many-to-many and use
             // the same columns in the same order.

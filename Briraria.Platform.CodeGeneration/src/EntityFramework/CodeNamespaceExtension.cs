@@ -176,14 +176,14 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 			type.BaseTypes.Add($"IEntityTypeConfiguration<{className}>");
 			type.AddConfigurationAttribute();
 
-			var c = new CodeConstructor()
+			var constructor = new CodeConstructor()
 			{
 				Attributes = MemberAttributes.Public | MemberAttributes.Final
 			};
 			var extension = new CodeTypeReference("IModelOptionsExtension");
-			c.Parameters.Add(new CodeParameterDeclarationExpression(extension, "modelOptionsExtension"));
-			c.Statements.Add(new CodeSnippetExpression("_modelOptionsExtension = modelOptionsExtension"));
-			type.Members.Add(c);
+			constructor.Parameters.Add(new CodeParameterDeclarationExpression(extension, "modelOptionsExtension"));
+			constructor.Statements.Add(new CodeSnippetExpression("_modelOptionsExtension = modelOptionsExtension"));
+			type.Members.Add(constructor);
 
 			var optionsField = new CodeMemberField()
 			{
@@ -202,14 +202,14 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 			method.Parameters.Add(new CodeParameterDeclarationExpression($"EntityTypeBuilder<{className}>", "builder"));
 			method.Statements.Add(new CodeSnippetExpression($"var annotation = builder.Metadata.Model.GetAnnotation(Briraria.Platform.Metadata.Constants.ProviderType)"));
 			method.Statements.Add(new CodeSnippetExpression($"var providerType = (Briraria.Platform.Metadata.HbmProviderType) annotation.Value"));
-			var interfacedId = entityMapping.MetaId;
-			var interfaceNamespace = codeNamespace.Name + "." + interfaceName;
-			var type1 = $"typeof({className}).FullName";
+			var metaId = entityMapping.MetaId;
+			var interfaceFullName = codeNamespace.Name + "." + interfaceName;
+			var classFullNameExpression = $"typeof({className}).FullName";
 			// Maps the interface's full name to the class's full name, so the class can be looked
 			// up from the interface.
-			method.Statements.Add(new CodeSnippetExpression($"builder.Metadata.Model.SetAnnotation(\"{interfaceNamespace}\", {type1})"));
-			method.Statements.Add(new CodeSnippetExpression($"builder.Metadata.Model.SetAnnotation(\"InterfaceNameToMetaId:{interfaceNamespace}\", \"{interfacedId}\")"));
-			method.Statements.Add(new CodeSnippetExpression($"builder.Metadata.Model.SetAnnotation(\"MetaIdToInterfaceName:{interfacedId}\", \"{interfaceNamespace}\")"));
+			method.Statements.Add(new CodeSnippetExpression($"builder.Metadata.Model.SetAnnotation(\"{interfaceFullName}\", {classFullNameExpression})"));
+			method.Statements.Add(new CodeSnippetExpression($"builder.Metadata.Model.SetAnnotation(\"InterfaceNameToMetaId:{interfaceFullName}\", \"{metaId}\")"));
+			method.Statements.Add(new CodeSnippetExpression($"builder.Metadata.Model.SetAnnotation(\"MetaIdToInterfaceName:{metaId}\", \"{interfaceFullName}\")"));
 			type.Members.Add(method);
 
 			// Stored so GetConfigureMethod can add statements to Configure later; Add throws if

@@ -548,7 +548,7 @@ internal static class CodeTypeDeclarationExtension
         return codeMemberProperty;
     }
 
-    internal static CodeMemberProperty AddPropertyDeclaration(this CodeTypeDeclaration interfaceType, string propertyName, string propertyType, bool bNew = false, bool setter = true)
+    internal static CodeMemberProperty AddPropertyDeclaration(this CodeTypeDeclaration interfaceType, string propertyName, string propertyType, bool hideMember = false, bool setter = true)
     {
         // An existing declaration is kept as it is, even if its type differs from propertyType.
         var codeMemberProperty = interfaceType.FindProperty(propertyName);
@@ -559,7 +559,7 @@ internal static class CodeTypeDeclarationExtension
 
         var attributes = MemberAttributes.Public;
 
-        if (bNew)
+        if (hideMember)
         {
             attributes = MemberAttributes.Public | MemberAttributes.New;
         }
@@ -792,7 +792,7 @@ internal static class CodeTypeDeclarationExtension
         {
             var codePropertyByColumn = type.Members
                .OfType<CodeMemberProperty>()
-               .FirstOrDefault(p => p.UserData["Column"] is HashSet<string> codePropertyDb && codePropertyDb.Contains(columnName));
+               .FirstOrDefault(p => p.UserData["Column"] is HashSet<string> columnNames && columnNames.Contains(columnName));
             if (codePropertyByColumn != null)
             {
                 return codePropertyByColumn;

@@ -104,35 +104,35 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
         {
             CodeCompileUnit destination = new CodeCompileUnit();
 
-            foreach (CodeNamespace sn in source.Namespaces)
+            foreach (CodeNamespace sourceNamespace in source.Namespaces)
             {
-                CodeNamespace dn = new CodeNamespace(sn.Name);
-                foreach (CodeNamespaceImport cnsi in sn.Imports)
+                CodeNamespace destinationNamespace = new CodeNamespace(sourceNamespace.Name);
+                foreach (CodeNamespaceImport import in sourceNamespace.Imports)
                 {
-                    dn.Imports.Add(new CodeNamespaceImport(cnsi.Namespace));
+                    destinationNamespace.Imports.Add(new CodeNamespaceImport(import.Namespace));
                 }
                 // add special namespaces
                 foreach (string ns in imports)
                 {
                     // Extra imports are added to every namespace, even when they duplicate an
                     // import the source namespace already has.
-                    dn.Imports.Add(new CodeNamespaceImport(ns));
+                    destinationNamespace.Imports.Add(new CodeNamespaceImport(ns));
                 }
 
                 // Types marked External are always left out, whatever the predicate says.
-                var query = from CodeTypeDeclaration t in sn.Types
+                var query = from CodeTypeDeclaration t in sourceNamespace.Types
                             where predicate(t) && t.CustomAttributes.OfType<CodeAttributeDeclaration>().All(a => a.Name != "Briraria.Platform.Metadata.Attributes.External")
                             select t;
                 foreach (CodeTypeDeclaration t in query)
                 {
-                    dn.Types.Add(t);
+                    destinationNamespace.Types.Add(t);
                 }
 
                 // Namespaces left with no types are dropped, so no empty namespace blocks are
                 // emitted.
-                if (dn.Types.Count > 0)
+                if (destinationNamespace.Types.Count > 0)
                 {
-                    destination.Namespaces.Add(dn);
+                    destination.Namespaces.Add(destinationNamespace);
                 }
             }
 

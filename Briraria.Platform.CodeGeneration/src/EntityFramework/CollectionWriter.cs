@@ -62,11 +62,11 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     // generated earlier.
                     var ctor = Types.Peek().Members.OfType<CodeConstructor>().First();
 
-                    var lexical = new CodePropertyReferenceExpression(new CodeThisReferenceExpression(), formatter.FormatText(leaf.Name));
+                    var collectionReference = new CodePropertyReferenceExpression(new CodeThisReferenceExpression(), formatter.FormatText(leaf.Name));
 
                     // Fills the set in the constructor so a new entity never has a null
                     // collection.
-                    ctor.Statements.Add(new CodeAssignStatement(lexical, new CodeSnippetExpression($"new HashSet<{typeName}>()")));
+                    ctor.Statements.Add(new CodeAssignStatement(collectionReference, new CodeSnippetExpression($"new HashSet<{typeName}>()")));
                 }
 
                 return base.VisitHbmSet(leaf, state);

@@ -18,34 +18,34 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             {
                 case HbmClass persistent:
                     if (persistent.Items != null)
-                        persistent.Items = ((object[]) persistent.Items).Except(new[] {property}).ToArray();
+                        persistent.Items = persistent.Items.Except(new[] {property}).ToArray();
                     // For a class, queries go in Items2; for subclasses and components they go in
                     // Items1.
-                    persistent.Items2 = ((object[]) persistent.Items2 ?? new object[0]).Concat(new[] {hbmQuery}).ToArray();
+                    persistent.Items2 = (persistent.Items2 ?? new object[0]).Concat(new[] {hbmQuery}).ToArray();
                     break;
                 case HbmSubclass subclass:
                     if (subclass.Items != null)
-                        subclass.Items = ((object[]) subclass.Items).Except(new[] {property}).ToArray();
-                    subclass.Items1 = ((object[]) subclass.Items1 ?? new object[0]).Concat(new[] {hbmQuery}).ToArray();
+                        subclass.Items = subclass.Items.Except(new[] {property}).ToArray();
+                    subclass.Items1 = (subclass.Items1 ?? new object[0]).Concat(new[] {hbmQuery}).ToArray();
                     break;
                 case HbmJoinedSubclass joinedSubclass:
                     if (joinedSubclass.Items != null)
-                        joinedSubclass.Items = ((object[]) joinedSubclass.Items).Except(new[] {property}).ToArray();
-                    joinedSubclass.Items1 = ((object[]) joinedSubclass.Items1 ?? new object[0]).Concat(new[] {hbmQuery}).ToArray();
+                        joinedSubclass.Items = joinedSubclass.Items.Except(new[] {property}).ToArray();
+                    joinedSubclass.Items1 = (joinedSubclass.Items1 ?? new object[0]).Concat(new[] {hbmQuery}).ToArray();
                     break;
                 case HbmUnionSubclass unionSubclass:
                     if (unionSubclass.Items != null)
-                        unionSubclass.Items = ((object[]) unionSubclass.Items).Except(new[] {property}).ToArray();
-                    unionSubclass.Items1 = ((object[]) unionSubclass.Items1 ?? new object[0]).Concat(new[] {hbmQuery}).ToArray();
+                        unionSubclass.Items = unionSubclass.Items.Except(new[] {property}).ToArray();
+                    unionSubclass.Items1 = (unionSubclass.Items1 ?? new object[0]).Concat(new[] {hbmQuery}).ToArray();
                     break;
                 case HbmExtensionSubclass extensionSubclass:
                     if (extensionSubclass.Items != null)
-                        extensionSubclass.Items = ((object[]) extensionSubclass.Items).Except(new[] {property}).ToArray();
-                    extensionSubclass.Items1 = ((object[]) extensionSubclass.Items1 ?? new object[0]).Concat(new[] {hbmQuery}).ToArray();
+                        extensionSubclass.Items = extensionSubclass.Items.Except(new[] {property}).ToArray();
+                    extensionSubclass.Items1 = (extensionSubclass.Items1 ?? new object[0]).Concat(new[] {hbmQuery}).ToArray();
                     break;
                 case HbmComponent hbmComponent:
                     if (hbmComponent.Items != null)
-                        hbmComponent.Items = ((object[]) hbmComponent.Items).Except(new[] {property}).ToArray();
+                        hbmComponent.Items = hbmComponent.Items.Except(new[] {property}).ToArray();
                     // Unlike the other cases, this builds on HqlQueries instead of the raw Items1
                     // array.
                     hbmComponent.Items1 = hbmComponent.HqlQueries.Concat(new[] {hbmQuery}).ToArray();

@@ -30,26 +30,26 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             {
                 // If the component class has no namespace of its own, the current mapping's name
                 // is used.
-                string compileUnitNamespace = composite.Class.GetNamespaceName() ?? Mappings.Peek().Name;
+                string namespaceName = composite.Class.GetNamespaceName() ?? Mappings.Peek().Name;
 
-                var (compositeNamespace, declaringType, compositeType) = state
+                var (compositeNamespace, componentInterface, compositeType) = state
                         .CompileUnit
                         .GetTypeDeclaration(composite.Class, state
                                 .CompileUnit
                                 .Namespaces
                                 .OfType<CodeNamespace>()
-                                .FirstOrDefault(n => n.Name == compileUnitNamespace));
+                                .FirstOrDefault(n => n.Name == namespaceName));
 
                 if (Classes.Peek().Mapped)
                 {
                     CodeTypeReference referenceType = new CodeTypeReference($"{compositeNamespace.Name}.{compositeType.Name}");
-                    CodeTypeReference embeddableType = new CodeTypeReference($"{compositeNamespace.Name}.{declaringType.Name}");
+                    CodeTypeReference embeddableType = new CodeTypeReference($"{compositeNamespace.Name}.{componentInterface.Name}");
                     // Within the same namespace the short type names are used, otherwise the full
                     // names.
                     if (compositeNamespace.Name == Types.Peek().GetNamespace().Name)
                     {
                         referenceType = new CodeTypeReference(compositeType.Name);
-                        embeddableType = new CodeTypeReference(declaringType.Name);
+                        embeddableType = new CodeTypeReference(componentInterface.Name);
                     }
                     string methodName = $"Create{compositeType.Name}";
                     var interfaceType = Interfaces.Peek();

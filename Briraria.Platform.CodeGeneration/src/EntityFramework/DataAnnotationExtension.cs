@@ -13,41 +13,41 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
         /// </summary>
         public static void AddMaxLengthAttribute(this CodeMemberProperty memberProperty, string resources, int maxLength, CodeContext state, string className)
         {
-            CodeAttributeDeclaration member = new CodeAttributeDeclaration(new CodeTypeReference("MaxLength"),
+            CodeAttributeDeclaration attribute = new CodeAttributeDeclaration(new CodeTypeReference("MaxLength"),
                 new CodeAttributeArgument(new CodePrimitiveExpression(maxLength)));
 
             // The && short-circuits, so the search stops at the first key found; if none is found
             // the attribute keeps only its default message.
-            if (!UseResourceKey(member, resources, state, className + "_" + memberProperty.Name + "_maxlength") &&
-                !UseResourceKey(member, resources, state, "maxlength"))
-                UseResourceKey(member, PlatformResources, state, "maxlength");
+            if (!UseResourceKey(attribute, resources, state, className + "_" + memberProperty.Name + "_maxlength") &&
+                !UseResourceKey(attribute, resources, state, "maxlength"))
+                UseResourceKey(attribute, PlatformResources, state, "maxlength");
 
-            memberProperty.CustomAttributes.Add(member);
+            memberProperty.CustomAttributes.Add(attribute);
         }
 
         public static void AddRangeAttribute<T>(this CodeMemberProperty memberProperty, string resources, T minValue, T maxValue, CodeContext state, string className)
         {
-            CodeAttributeDeclaration member = new CodeAttributeDeclaration(new CodeTypeReference("Range"),
+            CodeAttributeDeclaration attribute = new CodeAttributeDeclaration(new CodeTypeReference("Range"),
                 new CodeAttributeArgument(new CodePrimitiveExpression(minValue)),
                 new CodeAttributeArgument(new CodePrimitiveExpression(maxValue))
                 );
 
-            if (!UseResourceKey(member, resources, state, className + "_" + memberProperty.Name + "_range") &&
-                !UseResourceKey(member, resources, state, "range"))
-                UseResourceKey(member, PlatformResources, state, "range");
+            if (!UseResourceKey(attribute, resources, state, className + "_" + memberProperty.Name + "_range") &&
+                !UseResourceKey(attribute, resources, state, "range"))
+                UseResourceKey(attribute, PlatformResources, state, "range");
 
-            memberProperty.CustomAttributes.Add(member);
+            memberProperty.CustomAttributes.Add(attribute);
         }
 
         public static void AddRequiredAttribute(this CodeMemberProperty memberProperty, string resources, CodeContext state, string className)
         {
-            CodeAttributeDeclaration member = new CodeAttributeDeclaration(new CodeTypeReference("Required"));
+            CodeAttributeDeclaration attribute = new CodeAttributeDeclaration(new CodeTypeReference("Required"));
 
-            if (!UseResourceKey(member, resources, state, className + "_" + memberProperty.Name + "_required") &&
-                !UseResourceKey(member, resources, state, "required"))
-                UseResourceKey(member, PlatformResources, state, "required");
+            if (!UseResourceKey(attribute, resources, state, className + "_" + memberProperty.Name + "_required") &&
+                !UseResourceKey(attribute, resources, state, "required"))
+                UseResourceKey(attribute, PlatformResources, state, "required");
 
-            memberProperty.CustomAttributes.Add(member);
+            memberProperty.CustomAttributes.Add(attribute);
         }
 
         public static void AddNotMappedAttribute(this CodeTypeMember codeTypeMember)
@@ -66,38 +66,32 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
         {
             // The Context, Configuration, Shared and External markers set here are the names
             // CodeWriter uses to split types into compile units.
-            CodeAttributeDeclaration ca = new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.Context"));
-            type.CustomAttributes.Add(ca);
+            type.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.Context")));
         }
 
         public static void AddContextInterfaceAttribute(this CodeTypeDeclaration type)
         {
-            CodeAttributeDeclaration ca = new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.ContextInterface"));
-            type.CustomAttributes.Add(ca);
+            type.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.ContextInterface")));
         }
 
         public static void AddConfigurationAttribute(this CodeTypeDeclaration type)
         {
-            CodeAttributeDeclaration ca = new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.Configuration"));
-            type.CustomAttributes.Add(ca);
+            type.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.Configuration")));
         }
 
         public static void AddSharedAttribute(this CodeTypeDeclaration type)
         {
-            CodeAttributeDeclaration ca = new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.Shared"));
-            type.CustomAttributes.Add(ca);
+            type.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.Shared")));
         }
 
         public static void AddStaticAttribute(this CodeTypeDeclaration type)
         {
-            CodeAttributeDeclaration ca = new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.Static"));
-            type.CustomAttributes.Add(ca);
+            type.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.Static")));
         }
 
         public static void AddExternalAttribute(this CodeTypeDeclaration type)
         {
-            CodeAttributeDeclaration ca = new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.External"));
-            type.CustomAttributes.Add(ca);
+            type.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference("Briraria.Platform.Metadata.Attributes.External")));
         }
 
         private static bool UseResourceKey(this CodeAttributeDeclaration attribute, string resources, CodeContext state, string key)

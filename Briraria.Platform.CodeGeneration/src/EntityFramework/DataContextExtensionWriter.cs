@@ -47,33 +47,33 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
             public override CodeContext VisitHbmSet(HbmSet leaf, CodeContext state)
             {
-                var o = (HbmOneToMany) leaf.ElementRelationship;
+                var oneToMany = (HbmOneToMany) leaf.ElementRelationship;
 
-                var hbmSetEntityMapping = StringExtension.GetEntityMapping(o.Class, state.Mappings, TypeNamespaces.Peek().Name).Item1;
+                var hbmSetEntityMapping = StringExtension.GetEntityMapping(oneToMany.Class, state.Mappings, TypeNamespaces.Peek().Name).entityMapping;
 
                 // The clause stays empty for non-polymorphic sets, which makes
                 // CreateMethodByKeyRecords choose the plain ByPk naming.
                 var discriminatorClause = "";
                 if (leaf.IsPolymorphic)
                 {
-                    var discriminatorpropertyrefExpression = "c." + o.discriminatorpropertyref;
+                    var discriminatorpropertyrefExpression = "c." + oneToMany.discriminatorpropertyref;
 
-                    var discriminatorpropertyref = hbmSetEntityMapping
+                    var discriminatorProperty = hbmSetEntityMapping
                         .GetChildren(state.Mappings, true, true)
                         .OfType<IProperty>()
-                        .FirstOrDefault(p => p.Name == o.discriminatorpropertyref);
+                        .FirstOrDefault(p => p.Name == oneToMany.discriminatorpropertyref);
                     // A discriminator declared on an extension subclass needs a cast to that
                     // extension's interface, qualified by the subclass parent's name.
-                    if (discriminatorpropertyref?.Parent is HbmExtensionSubclass)
+                    if (discriminatorProperty?.Parent is HbmExtensionSubclass)
                     {
                         // if source is also extension, it goes to somewhere
                         discriminatorpropertyrefExpression =
-                            $"(({discriminatorpropertyref.Parent.Parent.Name}.I{discriminatorpropertyref.Parent.Name})c)." + o.discriminatorpropertyref;
+                            $"(({discriminatorProperty.Parent.Parent.Name}.I{discriminatorProperty.Parent.Name})c)." + oneToMany.discriminatorpropertyref;
                     }
 
                     // Each comma-separated value becomes one equality, joined with ||. Empty
                     // entries are dropped. For "1,2" the result is "c.X == 1 || c.X == 2".
-                    var discriminatorExpressions = o.discriminatorvalues
+                    var discriminatorExpressions = oneToMany.discriminatorvalues
                         .Split(new[] {","}, StringSplitOptions.RemoveEmptyEntries)
                         .Select(v => discriminatorpropertyrefExpression + " == " + v);
                     discriminatorClause = string.Join(" || ", discriminatorExpressions);
@@ -81,7 +81,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                 var hbmColumnsFoundProperties = leaf.Key
                     .Columns
-                    .Select(c => CodeCompileUnitExtension.FindProperty(state.CompileUnit, o.Class, TypeNamespaces.Peek(), null, null, c.name))
+                    .Select(c => CodeCompileUnitExtension.FindProperty(state.CompileUnit, oneToMany.Class, TypeNamespaces.Peek(), null, null, c.name))
                     .Select(p => new FoundProperty(p))
                     .ToArray()
                     ;
@@ -90,9 +90,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 // The set's key columns are matched against properties on the child class by
                 // column name, so the child is queried by its foreign key against the parent's
                 // keys.
-                CodeMemberMethod fkByPkProperties = CreateMethodByKeyRecords(o.Class, hbmColumnsFoundProperties, leaf.name, state, discriminatorClause, false, currentKeyProperties.Select(f => f.Name).ToArray());
+                CodeMemberMethod baseMethod = CreateMethodByKeyRecords(oneToMany.Class, hbmColumnsFoundProperties, leaf.name, state, discriminatorClause, false, currentKeyProperties.Select(f => f.Name).ToArray());
 
-                CreateMethodByEntityCollection(o.Class, leaf.name, state, fkByPkProperties, currentKeyProperties);
+                CreateMethodByEntityCollection(oneToMany.Class, leaf.name, state, baseMethod, currentKeyProperties);
 
                 return base.VisitHbmSet(leaf, state);
             }
@@ -101,7 +101,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             {
                 var keyOfOne = new HashSet<string>();
 
-                var entityMapping = StringExtension.GetEntityMapping(leaf.Class, state.Mappings, TypeNamespaces.Peek().Name).Item1;
+                var entityMapping = StringExtension.GetEntityMapping(leaf.Class, state.Mappings, TypeNamespaces.Peek().Name).entityMapping;
 
                 var pkKeyNames = entityMapping.GetHbmClass(state.Mappings).GetKeyNames();
                 if (!string.IsNullOrEmpty(leaf.propertyref))
@@ -145,18 +145,18 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             public override CodeContext VisitHbmManyToOne(HbmManyToOne leaf, CodeContext state)
             {
                 var keyOfMany = new HashSet<string>();
-                var entityMapping = StringExtension.GetEntityMapping(leaf.Class, state.Mappings, TypeNamespaces.Peek().Name).Item1;
+                var entityMapping = StringExtension.GetEntityMapping(leaf.Class, state.Mappings, TypeNamespaces.Peek().Name).entityMapping;
 
-                var manyToM = ((IPropertiesContainerMapping) entityMapping).Properties
+                var inverseSet = entityMapping.Properties
                     .OfType<HbmSet>()
                     .FirstOrDefault(o => o.ElementRelationship is HbmOneToMany r && r.Class.GetClassName() == Types.Peek().Name);
                 // A one-to-many set on the target that points back at the current type takes
                 // precedence; its key property-ref is used before the many-to-one's own
                 // property-ref.
-                if (!string.IsNullOrWhiteSpace(manyToM?.Key.propertyref))
+                if (!string.IsNullOrWhiteSpace(inverseSet?.Key.propertyref))
                 {
                     // manyToOne with manyToMany, use propertyref
-                    keyOfMany.Add(manyToM.Key.propertyref);
+                    keyOfMany.Add(inverseSet.Key.propertyref);
                 }
                 
                 // The many-to-one's own property-ref is used only when the reverse set gave none.
@@ -220,31 +220,31 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 foreach (var metaValues in leaf.MetaValues.ToLookup(m => m.@class))
                 {
                     // any can make polymorphic
-                    var (any, hbmMapping) = StringExtension.GetEntityMapping(metaValues.Key, state.Mappings, TypeNamespaces.Peek().Name);
-                    var (_, any2, _) = CodeCompileUnitExtension.GetTypeDeclaration(state.CompileUnit, metaValues.Key, TypeNamespaces.Peek());
+                    var (targetEntity, hbmMapping) = StringExtension.GetEntityMapping(metaValues.Key, state.Mappings, TypeNamespaces.Peek().Name);
+                    var (_, targetInterface, _) = CodeCompileUnitExtension.GetTypeDeclaration(state.CompileUnit, metaValues.Key, TypeNamespaces.Peek());
                     // The first non-empty property-ref in the group, if any, selects the key to
                     // look up by; otherwise the target's primary or unique key is used.
                     var propertyRef = metaValues.FirstOrDefault(meta => !string.IsNullOrEmpty(meta.propertyref))?.propertyref;
-                    CodeMemberMethod baseMethod = GetOrCreateMethodByPkOrUniqueProperty(any, state, propertyRef);
+                    CodeMemberMethod baseMethod = GetOrCreateMethodByPkOrUniqueProperty(targetEntity, state, propertyRef);
                     // A target without a lookup method (unmapped, or with no key) gets no method.
                     if (baseMethod == null)
                     {
                         continue;
                     }
                     var childClassName = metaValues.Key.GetClassName();
-                    var childPropertyName = any2.Name;
+                    var childPropertyName = targetInterface.Name;
                     // A target in another mapping is referred to through that mapping's name.
                     if (Mappings.Peek().Name != hbmMapping.Name)
                     {
-                        childPropertyName = hbmMapping.Name + "." + any2.Name;
+                        childPropertyName = hbmMapping.Name + "." + targetInterface.Name;
                     }
-                    var collectionMethods = CreateNewMethodByCollection(leaf.Name + "_" + childClassName, childPropertyName);
+                    var method = CreateNewMethodByCollection(leaf.Name + "_" + childClassName, childPropertyName);
                     //add Method above class
-                    ExtensionTypes.Peek().Value.Members.Add(collectionMethods);
+                    ExtensionTypes.Peek().Value.Members.Add(method);
 
                     var contextParam =
-                        new CodeParameterDeclarationExpression("this " + any2.GetContextInterfaceFullName(), "context");
-                    collectionMethods.Parameters.Add(contextParam);
+                        new CodeParameterDeclarationExpression("this " + targetInterface.GetContextInterfaceFullName(), "context");
+                    method.Parameters.Add(contextParam);
 
                     var nsName = TypeNamespaces.Peek().Name;
                     nsName = nsName != Mappings.Peek().@namespace ? nsName + "." : "";
@@ -252,7 +252,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                         new CodeTypeReference(nsName + TypeInterfaces.Peek().Name).AsEnumerableType();
                     var parentInstanceParam =
                         new CodeParameterDeclarationExpression(childInterfaceTypeRef, "parents");
-                    collectionMethods.Parameters.Add(parentInstanceParam);
+                    method.Parameters.Add(parentInstanceParam);
 
                     var keyBaseExpressions = new StringBuilder();
                     keyBaseExpressions.Append($"{parentInstanceParam.Name}.Where(p =>");
@@ -273,9 +273,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                                 var prefix = "I" + ext.Name;
                                 if (ext.Parent != null)
                                 {
-                                    if (ext.Parent is HbmMapping hbmMapping2)
+                                    if (ext.Parent is HbmMapping extensionMapping)
                                     {
-                                        prefix = hbmMapping2.@namespace + "." + prefix;
+                                        prefix = extensionMapping.@namespace + "." + prefix;
                                     }
                                 }
                                 keyBaseExpression = "((" + prefix + ")" + keyBaseExpression + ")";
@@ -291,16 +291,16 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     keyBaseExpressions.Length -= 3;
                     keyBaseExpressions.Append(")" + GetExpression(new[] {new FoundProperty((keyValuePropertyMember, null, null))}));
 
-                    var pksAsQueryable = new CodeVariableDeclarationStatement("var", "keyRecords",
+                    var keyRecordsDeclaration = new CodeVariableDeclarationStatement("var", "keyRecords",
                         new CodeSnippetExpression(keyBaseExpressions.ToString()));
 
-                    collectionMethods.Statements.Add(pksAsQueryable);
+                    method.Statements.Add(keyRecordsDeclaration);
 
-                    collectionMethods.Statements.Add(new CodeMethodReturnStatement(
+                    method.Statements.Add(new CodeMethodReturnStatement(
                         new CodeMethodInvokeExpression(
                             new CodeVariableReferenceExpression(contextParam.Name), 
                             baseMethod.Name,
-                            new CodeVariableReferenceExpression(pksAsQueryable.Name))
+                            new CodeVariableReferenceExpression(keyRecordsDeclaration.Name))
                         ));
                 }
 
@@ -309,11 +309,11 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
             public override CodeContext VisitHbmQuery(HbmQuery leaf, CodeContext state)
             {
-                var returnObj = leaf.Items.OfType<HbmReturn>().SingleOrDefault();
+                var queryReturn = leaf.Items.OfType<HbmReturn>().SingleOrDefault();
                 // Only named queries with exactly one return, exactly one parameter typed as this
                 // mapping's context interface, and a resolvable return interface produce a method.
                 // All others are passed through untouched.
-                if (returnObj == null)
+                if (queryReturn == null)
                 {
                     return base.VisitHbmQuery(leaf, state);
                 }
@@ -329,27 +329,27 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     return base.VisitHbmQuery(leaf, state);
                 }
 
-                var childInterface = TypeNamespaces.Peek().GetInterfaceByName(returnObj.@class);
+                var childInterface = TypeNamespaces.Peek().GetInterfaceByName(queryReturn.@class);
                 if (childInterface == null)
                 {
                     return base.VisitHbmQuery(leaf, state);
                 }
 
-                var collectionMethods = CreateNewMethodHbmQuery(leaf.Name, childInterface.Name, state);
+                var method = CreateNewMethodHbmQuery(leaf.Name, childInterface.Name, state);
                 //add Method above class
-                ExtensionTypes.Peek().Value.Members.Add(collectionMethods);
+                ExtensionTypes.Peek().Value.Members.Add(method);
 
                 var pkKeyType = Classes.Peek().GetKeyRecordTypeReference(state.Mappings, TypeNamespaces.Peek().Name);
 
                 var contextParam = new CodeParameterDeclarationExpression("this " + hbmQueryParams[0].type, hbmQueryParams[0].name);
-                collectionMethods.Parameters.Add(contextParam);
+                method.Parameters.Add(contextParam);
 
                 var pksParam = new CodeParameterDeclarationExpression(pkKeyType.AsEnumerableType(), Types.Peek().Name.ToFirstLetterLowerCase() + "PkRecords");
-                collectionMethods.Parameters.Add(pksParam);
+                method.Parameters.Add(pksParam);
 
                 var pksAsQueryable = new CodeVariableDeclarationStatement("var", "pksAsQueryable", new CodeSnippetExpression($"{contextParam.Name}.AsQueryable({pksParam.Name})"));
 
-                collectionMethods.Statements.Add(pksAsQueryable);
+                method.Statements.Add(pksAsQueryable);
 
                 var joinToChild = leaf.Text.JoinString().Trim();
                 // The query text is rewritten to run inside SelectMany, where "this" (plain or in
@@ -369,7 +369,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 var entityEqualExpression = Classes.Peek().GenerateCsPrimaryKeyAndEntityDynamicExpressions(state.Mappings, TypeNamespaces.Peek().Name, "pk", "entity");
                 // Each key is joined to its entities, and the rewritten query body is then
                 // flattened over each join result.
-                collectionMethods.Statements.Add(
+                method.Statements.Add(
                     new CodeMethodReturnStatement(
                         new CodeSnippetExpression($"{pksAsQueryable.Name}.SelectMany(pk => {contextParam.Name}.{Classes.Peek().PluralName}.Where(entity => {entityEqualExpression}), {resultSelector} ).SelectMany(joinResult => {joinToChild})")));
 
@@ -394,13 +394,13 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 // The child interface is namespace-qualified only when it lies outside the current
                 // mapping namespace.
                 childNamespaceName = childNamespaceName != Mappings.Peek().@namespace ? childNamespaceName + "." : "";
-                var childProperty = CreateNewMethodByCollection(propertyName, childNamespaceName + childInterface.Name);
+                var collectionMethod = CreateNewMethodByCollection(propertyName, childNamespaceName + childInterface.Name);
                 //add Method above class
-                ExtensionTypes.Peek().Value.Members.Add(childProperty);
+                ExtensionTypes.Peek().Value.Members.Add(collectionMethod);
 
 
                 var contextParam = new CodeParameterDeclarationExpression("this " + childInterface.GetContextInterfaceFullName(), "context");
-                childProperty.Parameters.Add(contextParam);
+                collectionMethod.Parameters.Add(contextParam);
 
                 var parent = TypeInterfaces.Peek();
                 var parentNamespace = parent.GetNamespace();
@@ -408,14 +408,14 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 var parentParam =
                     new CodeParameterDeclarationExpression(
                         new CodeTypeReference((Mappings.Peek().@namespace != parentNamespace.Name ? parentNamespace.Name + "." : "") + parent.Name).AsEnumerableType(), "parents");
-                childProperty.Parameters.Add(parentParam);
+                collectionMethod.Parameters.Add(parentParam);
 
-                var pksAsQueryable = new CodeVariableDeclarationStatement("var", "keyRecords",
+                var keyRecordsDeclaration = new CodeVariableDeclarationStatement("var", "keyRecords",
                     new CodeSnippetExpression($"{parentParam.Name}{GetExpression(keyProperties)}"));
 
-                childProperty.Statements.Add(pksAsQueryable);
+                collectionMethod.Statements.Add(keyRecordsDeclaration);
 
-                childProperty.Statements.Add(new CodeMethodReturnStatement(new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(contextParam.Name), baseMethod.Name, new CodeVariableReferenceExpression(pksAsQueryable.Name))));
+                collectionMethod.Statements.Add(new CodeMethodReturnStatement(new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(contextParam.Name), baseMethod.Name, new CodeVariableReferenceExpression(keyRecordsDeclaration.Name))));
             }
 
             private IReadOnlyList<string> GetKeyNames(IEntityMapping entityMapping, CodeContext state)
@@ -493,13 +493,13 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     ns = null;
                 }
 
-                var collectionMethods = new CodeMemberMethod
+                var method = new CodeMemberMethod
                 {
                     Name = methodName,
                     Attributes = MemberAttributes.Static | MemberAttributes.Public,
                     ReturnType = new CodeTypeReference(ns + "I" + entityMapping.Name).AsQueryableType(),
                 };
-                ExtensionTypes.Peek().Value.Members.Add(collectionMethods);
+                ExtensionTypes.Peek().Value.Members.Add(method);
 
                 string firstExpression = "c => ";
 
@@ -507,12 +507,12 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                 var (_, _, childImpl) = CodeCompileUnitExtension.GetTypeDeclaration(state.CompileUnit, entityMapping.Name, codeNamespace);
                 var contextParam = new CodeParameterDeclarationExpression("this " + childImpl.GetContextInterfaceFullName(), "context");
-                collectionMethods.Parameters.Add(contextParam);
+                method.Parameters.Add(contextParam);
                 var pkParam = new CodeParameterDeclarationExpression(pkKeyType.AsEnumerableType(), entityMapping.Name.ToFirstLetterLowerCase() + "PkRecords");
-                collectionMethods.Parameters.Add(pkParam);
+                method.Parameters.Add(pkParam);
                 var pksAsQueryable = new CodeVariableDeclarationStatement("var", "pksAsQueryable", new CodeSnippetExpression($"{contextParam.Name}.AsQueryable({pkParam.Name})"));
 
-                collectionMethods.Statements.Add(pksAsQueryable);
+                method.Statements.Add(pksAsQueryable);
 
 
                 // Each key property is compared with the tuple slot at the same index, 1-based.
@@ -521,10 +521,10 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 var expression = keyProperties.Select((property, index) => string.Format("c.{0} == k.Item{1}", property.Name, index + 1));
                 firstExpression += pksAsQueryable.Name + ".Any(k => " + string.Join(" && ", expression) + ")";
 
-                collectionMethods.Statements.Add(
+                method.Statements.Add(
                     new CodeMethodReturnStatement(
                         new CodeSnippetExpression($"context.{entityMapping.PluralName}.Where({firstExpression})")));
-                return collectionMethods;
+                return method;
             }
 
             private CodeMemberMethod CreateMethodByKeyRecords(string fullClassName, IReadOnlyList<FoundProperty> keyProperties, string propertyName, CodeContext state, string addWhereExpression = null, bool byFkKeys = false, IReadOnlyCollection<string> sourceKeyPropertyNames = null)
@@ -582,23 +582,23 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 var pkKeyType = columnProperties.Select(p => p.Type).GetKeyRecordTypeReference();
 
 
-                var collectionMethods = new CodeMemberMethod
+                var method = new CodeMemberMethod
                 {
                     Name = methodName,
                     Attributes = MemberAttributes.Static | MemberAttributes.Public,
                     ReturnType = new CodeTypeReference(childNamespaceName + childInterface.Name).AsQueryableType(),
                 };
-                ExtensionTypes.Peek().Value.Members.Add(collectionMethods);
+                ExtensionTypes.Peek().Value.Members.Add(method);
 
                 var contextParam = new CodeParameterDeclarationExpression("this " + childInterface.GetContextInterfaceFullName(), "context");
-                collectionMethods.Parameters.Add(contextParam);
+                method.Parameters.Add(contextParam);
 
                 var pkParam = new CodeParameterDeclarationExpression(pkKeyType.AsEnumerableType(), Types.Peek().Name.ToFirstLetterLowerCase() + (byFkKeys ? "Fk" : "Pk") + "Records");
-                collectionMethods.Parameters.Add(pkParam);
+                method.Parameters.Add(pkParam);
 
                 var pksAsQueryable = new CodeVariableDeclarationStatement("var", "pksAsQueryable", new CodeSnippetExpression($"{contextParam.Name}.AsQueryable({pkParam.Name})"));
 
-                collectionMethods.Statements.Add(pksAsQueryable);
+                method.Statements.Add(pksAsQueryable);
 
                 // Properties declared on an extension subclass are reached through a cast to their
                 // extension interface, because the base entity type does not expose them.
@@ -614,10 +614,10 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     firstExpression += " && (" + addWhereExpression + ")";
                 }
 
-                collectionMethods.Statements.Add(
+                method.Statements.Add(
                     new CodeMethodReturnStatement(
                         new CodeSnippetExpression($"{contextParam.Name}.{entityMapping.PluralName}.Where({firstExpression})")));
-                return collectionMethods;
+                return method;
             }
 
             private string GetExpression(IReadOnlyCollection<FoundProperty> foundProperties)
@@ -650,13 +650,13 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     mapToExpression.Append(")");
                 }
 
-                var selectArgurments = columnProperties
+                var selectArguments = columnProperties
                     .Select(p => new CodeSnippetExpression(GetPropertyName(p, "entity", componentPath) + (p.IsNullable ? ".Value" : "")))
                     .ToArray();
 
                 var selectExpression = new CodeObjectCreateExpression(
                     columnProperties.Select(f => f.Type).GetKeyRecordTypeReference(),
-                    selectArgurments);
+                    selectArguments);
 
                 mapToExpression.Append(".Select(entity => ");
                 mapToExpression.Append(selectExpression.GetCode());
@@ -738,9 +738,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             {
                 // Every mapping's shared extensions class is named after its context class, with
                 // "GeneratedExtensions" appended.
-                var ext = hbmMapping.context.GetClassName() + "GeneratedExtensions";
+                var extensionName = hbmMapping.context.GetClassName() + "GeneratedExtensions";
 
-                var existedMethod = codeContext.GetOrCreateExtensionsType(hbmMapping, ext)
+                var existedMethod = codeContext.GetOrCreateExtensionsType(hbmMapping, extensionName)
                     .Members
                     .OfType<CodeMemberMethod>()
                     .FirstOrDefault(m => m.Name == methodName);

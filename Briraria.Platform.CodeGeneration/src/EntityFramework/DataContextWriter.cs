@@ -266,15 +266,15 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 mainInterface = $"{mapping.@namespace}.{mainInterface}";
             }
             
-            var dataContextTypeName = className;
+            var entityTypeName = className;
             if (mainNamespace.Name != codeNamespace.Name)
             {
-                dataContextTypeName = $"{mapping.@namespace}.{dataContextTypeName}";
+                entityTypeName = $"{mapping.@namespace}.{entityTypeName}";
             }
             
             if (mapped)
             {
-                var dataSetTypeName = $"DbSet<{dataContextTypeName}>";
+                var dataSetTypeName = $"DbSet<{entityTypeName}>";
                 // The field name is derived from the plural name made unique against members
                 // already on the class, so two entities with the same plural name do not collide.
                 var dataSetName = "_" + pluralName.MakeUnique(dataContextType);
@@ -320,7 +320,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 Attributes = MemberAttributes.Public | MemberAttributes.Final,
             };
             // The factory builds the concrete entity type and hands it back as its interface type.
-            createMethod.Statements.Add(new CodeSnippetExpression($"return new {dataContextTypeName}()"));
+            createMethod.Statements.Add(new CodeSnippetExpression($"return new {entityTypeName}()"));
             dataContextType.Members.Add(createMethod);
         }
 

@@ -27,15 +27,15 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 var roots = context.BaseTypes.Keys.TopologicalSort(key => context.BaseTypes[key]).OfType<HbmClass>();
                 foreach (var root in roots)
                 {
-                    var (discriminator, discriminatorColumn) = root.FindDiscriminator(context.Mappings);
+                    var (discriminator, rootDiscriminatorValue) = root.FindDiscriminator(context.Mappings);
 
                     if (discriminator != null)
                     {
                         var builder = new StringBuilder();
                         var rootMapping = context.HbmMappings[root];
 
-                        var (dataType, classPropertyType, _, _, converter) = DataTypeExtension.GetPropertyType(discriminator.type, state: context);
-                        var discriminatorValue = GetDiscriminatorValue(discriminator, root, classPropertyType, converter, discriminatorColumn);
+                        var (_, classPropertyType, _, _, converter) = DataTypeExtension.GetPropertyType(discriminator.type, state: context);
+                        var discriminatorValue = GetDiscriminatorValue(discriminator, root, classPropertyType, converter, rootDiscriminatorValue);
 
                         // Indentation starts from the first line's position inside
                         // OnModelCreating, so the chained calls sit a few levels deeper than the

@@ -31,8 +31,8 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
             var stringTables = new ConcurrentDictionary<string, ConcurrentDictionary<string, string>>();
             
-            var packages = new List<string>();
-            var packagesFiles = new HashSet<HbmMapping>();
+            var packageFiles = new List<string>();
+            var packageMappings = new HashSet<HbmMapping>();
 
             foreach (var additionalFileStringTable in context.AdditionalFiles.Where(at => at.Path.EndsWith(".resx") && File.Exists(at.Path)))
             {
@@ -151,7 +151,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                             allFiles.AddRange(files);
 
                             // Помечаем эти файлы как получаемые из пакета
-                            packages.AddRange(files);
+                            packageFiles.AddRange(files);
 
                             var packageParameters = $"EntitiesGenerator: File={additionalFileHbmXml.Path} -> ({String.Join(", ", files)}); ContextName={contextName}; GenerationType={generationTypeParameter}; PackageName={packageName}; PackageVersion={packageVersion}";
 
@@ -183,11 +183,11 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                                     var hbmMapping = parser.Parse(fs);
                                     hbmMappings.Add(hbmMapping);
 
-                                    // packages grows across groups, so a path listed by any
+                                    // packageFiles grows across groups, so a path listed by any
                                     // earlier group is also matched here.
-                                    if (packages.Contains(file))
+                                    if (packageFiles.Contains(file))
                                     {
-                                        packagesFiles.Add(hbmMapping);
+                                        packageMappings.Add(hbmMapping);
                                     }
                                 }
                             }
@@ -209,7 +209,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                         // A fresh pipeline and writer are used for each group; the writer's text
                         // becomes the group's source.
-                        using (var codeContext = new CodeContext(hbmMappings, contextName, generationType, new StringWriter(), stringTables, context, packagesFiles))
+                        using (var codeContext = new CodeContext(hbmMappings, contextName, generationType, new StringWriter(), stringTables, context, packageMappings))
                         {
                             pipeline.Invoke(codeContext).GetAwaiter().GetResult();
 

@@ -286,7 +286,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 						}
 						else if (propertyType == DataType.CHAR || propertyType == DataType.BYTE || propertyType == DataType.SHORT || propertyType == DataType.INT || propertyType == DataType.LONG)
 						{
-							String mappingPropertyType = leaf.Type.name.GetPropertyType(null, state).Item2;
+							String mappingPropertyType = leaf.Type.name.GetPropertyType(null, state).PropertyCType;
 							// Integral and char defaults get a cast to the mapped CLR type, so for
 							// example a default of 5 on a short property becomes "(short)5".
 							defaultValue = "(" + mappingPropertyType + ")" + defaultValue;
@@ -438,7 +438,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 			}
 
 			HbmColumn[] columns = leaf.Columns.ToArray();
-			IEntityMapping type = leaf.Class.GetEntityMapping(state.Mappings, Mappings.Peek().Name).Item1;
+			IEntityMapping type = leaf.Class.GetEntityMapping(state.Mappings, Mappings.Peek().Name).entityMapping;
 			if (type != null)
 			{
 				// Navigation Property
@@ -492,7 +492,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 			}
 
 			// Principal
-			IEntityMapping type = leaf.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name).Item1;
+			IEntityMapping type = leaf.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name).entityMapping;
 
 			// Dependent
 			HbmOneToOne[] oneToOneInTypes = type.GetChildren(state.Mappings, true, true).OfType<HbmOneToOne>().ToArray();
@@ -574,7 +574,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 				String principalKey = null;
 				HbmColumn[] columns = leaf.Key.Columns.ToArray();
 				ITypeMapping[] typeMappings = Owners.Peek().GetTypeMappings(state.Mappings, TypeNamespaces.Peek());
-				IEntityMapping type = oneToMany.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name).Item1;
+				IEntityMapping type = oneToMany.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name).entityMapping;
 
 				bool manytomany = FindManyToManyFromOneToMany(parent, leaf, oneToMany, type, state) != null;
 				if (manytomany) return base.VisitHbmSet(leaf, state);
@@ -632,14 +632,14 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 						}
 					}
 
-					var (countedType, countedMapping) = manyToMany.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
-					String countedTypeFullName = countedType.Name;
-					if (countedMapping.Name != TypeNamespaces.Peek().Name)
+					var (targetType, targetMapping) = manyToMany.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
+					String targetTypeFullName = targetType.Name;
+					if (targetMapping.Name != TypeNamespaces.Peek().Name)
 					{
-						countedTypeFullName = countedMapping.Name + "." + countedType.Name;
+						targetTypeFullName = targetMapping.Name + "." + targetType.Name;
 					}
 
-					HbmSet inverseSet = FindInverseManyToManySet(leaf, manyToMany, countedType, state);
+					HbmSet inverseSet = FindInverseManyToManySet(leaf, manyToMany, targetType, state);
 
 					String principalColumn = manyToMany.Columns.First().name;
 					String foreignColumn = leaf.Key.Columns.First().name;
@@ -686,18 +686,18 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 					}
 					String joinExpression = state.JoinTableKeyExpressions[leaf.table];
 
-					HbmSet countedSet = FindJoinClassSet(countedType, inverseSet, joinClass, state);
+					HbmSet targetSet = FindJoinClassSet(targetType, inverseSet, joinClass, state);
 					String principalNavigation = null;
-					if (countedSet != null)
+					if (targetSet != null)
 					{
-						principalNavigation = "e => e." + countedSet.Name;
+						principalNavigation = "e => e." + targetSet.Name;
 					}
 
-					HbmSet entitySet = FindJoinClassSet(parent, leaf, joinClass, state);
-					String countedNavigation = null;
-					if (entitySet != null)
+					HbmSet parentSet = FindJoinClassSet(parent, leaf, joinClass, state);
+					String parentNavigation = null;
+					if (parentSet != null)
 					{
-						countedNavigation = "e => e." + entitySet.Name;
+						parentNavigation = "e => e." + parentSet.Name;
 					}
 
 					HbmManyToOne principalManyToOne = FindJoinClassManyToOne(joinClass, leaf, state);
@@ -707,11 +707,11 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 						principalForeignKey = "e => e." + principalManyToOne.Name;
 					}
 
-					HbmManyToOne countedManyToOne = FindJoinClassManyToOne(joinClass, inverseSet, state);
-					String countedForeignKey = null;
-					if (countedManyToOne != null)
+					HbmManyToOne parentManyToOne = FindJoinClassManyToOne(joinClass, inverseSet, state);
+					String parentForeignKey = null;
+					if (parentManyToOne != null)
 					{
-						countedForeignKey = "e => e." + countedManyToOne.Name;
+						parentForeignKey = "e => e." + parentManyToOne.Name;
 					}
 
 					if (inverseSet is null)
@@ -723,7 +723,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 							state[Classes.Peek()].Indent(Indent + 1).AppendLine(".WithMany()");
 							state[Classes.Peek()].Indent(Indent + 1).AppendLine(".UsingEntity(");
 							state[Classes.Peek()].Indent(Indent + 2).AppendLine("\"" + leaf.table + "\",");
-							state[Classes.Peek()].Indent(Indent + 2).AppendLine("l => l.HasOne(typeof(" + countedTypeFullName + ")).WithMany().HasForeignKey(\"" + principalColumn + "\"),");
+							state[Classes.Peek()].Indent(Indent + 2).AppendLine("l => l.HasOne(typeof(" + targetTypeFullName + ")).WithMany().HasForeignKey(\"" + principalColumn + "\"),");
 							state[Classes.Peek()].Indent(Indent + 2).AppendLine("r => r.HasOne(typeof(" + parent.Name + ")).WithMany().HasForeignKey(\"" + foreignColumn + "\"),");
 							state[Classes.Peek()].Indent(Indent + 2).AppendLine("j => j.HasKey(" + joinExpression + "));");
 						}
@@ -733,8 +733,8 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 							state[Classes.Peek()].Indent(Indent + 1).AppendLine(".HasMany(e => e." + leaf.Name + ")");
 							state[Classes.Peek()].Indent(Indent + 1).AppendLine(".WithMany()");
 							state[Classes.Peek()].Indent(Indent + 1).AppendLine(".UsingEntity<" + joinType + ">(");
-							state[Classes.Peek()].Indent(Indent + 2).AppendLine("l => l.HasOne<" + countedTypeFullName + ">(" + principalForeignKey + ").WithMany(" + principalNavigation + ").HasForeignKey(e => e." + principalColumn + "),");
-							state[Classes.Peek()].Indent(Indent + 2).AppendLine("r => r.HasOne<" + parent.Name + ">(" + countedForeignKey + ").WithMany(" + countedNavigation + ").HasForeignKey(e => e." + foreignColumn + "),");
+							state[Classes.Peek()].Indent(Indent + 2).AppendLine("l => l.HasOne<" + targetTypeFullName + ">(" + principalForeignKey + ").WithMany(" + principalNavigation + ").HasForeignKey(e => e." + principalColumn + "),");
+							state[Classes.Peek()].Indent(Indent + 2).AppendLine("r => r.HasOne<" + parent.Name + ">(" + parentForeignKey + ").WithMany(" + parentNavigation + ").HasForeignKey(e => e." + foreignColumn + "),");
 							state[Classes.Peek()].Indent(Indent + 2).AppendLine("j => j.HasKey(" + joinExpression + "));");
 						}
 					}
@@ -747,7 +747,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 							state[Classes.Peek()].Indent(Indent + 1).AppendLine(".WithMany(e => e." + inverseSet.Name + ")");
 							state[Classes.Peek()].Indent(Indent + 1).AppendLine(".UsingEntity(");
 							state[Classes.Peek()].Indent(Indent + 2).AppendLine("\"" + leaf.table + "\",");
-							state[Classes.Peek()].Indent(Indent + 2).AppendLine("l => l.HasOne(typeof(" + countedTypeFullName + ")).WithMany().HasForeignKey(\"" + principalColumn + "\"),");
+							state[Classes.Peek()].Indent(Indent + 2).AppendLine("l => l.HasOne(typeof(" + targetTypeFullName + ")).WithMany().HasForeignKey(\"" + principalColumn + "\"),");
 							state[Classes.Peek()].Indent(Indent + 2).AppendLine("r => r.HasOne(typeof(" + parent.Name + ")).WithMany().HasForeignKey(\"" + foreignColumn + "\"),");
 							state[Classes.Peek()].Indent(Indent + 2).AppendLine("j => j.HasKey(" + joinExpression + "));");
 						}
@@ -757,8 +757,8 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 							state[Classes.Peek()].Indent(Indent + 1).AppendLine(".HasMany(e => e." + leaf.Name + ")");
 							state[Classes.Peek()].Indent(Indent + 1).AppendLine(".WithMany(e => e." + inverseSet.Name + ")");
 							state[Classes.Peek()].Indent(Indent + 1).AppendLine(".UsingEntity<" + joinType + ">(");
-							state[Classes.Peek()].Indent(Indent + 2).AppendLine("l => l.HasOne<" + countedTypeFullName + ">(" + principalForeignKey + ").WithMany(" + principalNavigation + ").HasForeignKey(e => e." + principalColumn + "),");
-							state[Classes.Peek()].Indent(Indent + 2).AppendLine("r => r.HasOne<" + parent.Name + ">(" + countedForeignKey + ").WithMany(" + countedNavigation + ").HasForeignKey(e => e." + foreignColumn + "),");
+							state[Classes.Peek()].Indent(Indent + 2).AppendLine("l => l.HasOne<" + targetTypeFullName + ">(" + principalForeignKey + ").WithMany(" + principalNavigation + ").HasForeignKey(e => e." + principalColumn + "),");
+							state[Classes.Peek()].Indent(Indent + 2).AppendLine("r => r.HasOne<" + parent.Name + ">(" + parentForeignKey + ").WithMany(" + parentNavigation + ").HasForeignKey(e => e." + foreignColumn + "),");
 							state[Classes.Peek()].Indent(Indent + 2).AppendLine("j => j.HasKey(" + joinExpression + "));");
 						}
 					}

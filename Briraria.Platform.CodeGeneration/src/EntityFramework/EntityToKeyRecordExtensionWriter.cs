@@ -108,7 +108,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 CodeTypeReference keyRecordGenericType = foundProperty.Type.GetKeyRecordTypeReference();
 
                 //Creates a method definition for entities key.
-                AddMemderToTypeDeclaration(CSNames.GetEntityToPKField(foundProperty.Name), variableName, CSNames.GetCSInterfaceName(entityMapping.Name) ?? "", keyRecordGenericType, componentIfNeedPath, typeDeclaration, foundProperty);
+                AddMemberToTypeDeclaration(CSNames.GetEntityToPKField(foundProperty.Name), variableName, CSNames.GetCSInterfaceName(entityMapping.Name) ?? "", keyRecordGenericType, componentIfNeedPath, typeDeclaration, foundProperty);
             }
 
             private void CreateKeyRecordFieldForEntity(IEntityMapping entityMapping, CodeContext state)
@@ -132,7 +132,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 {
                     // For a view without declared keys, the properties whose first column is
                     // unique stand in as the key.
-                    keyProperties = ((IComposite)entityMapping).Children.OfType<HbmProperty>().Where(p => p.Columns.FirstOrDefault()?.unique ?? false).Select(p => p.Name).ToArray();
+                    keyProperties = entityMapping.Children.OfType<HbmProperty>().Where(p => p.Columns.FirstOrDefault()?.unique ?? false).Select(p => p.Name).ToArray();
                 }
 
                 FoundProperty[] foundProperties = keyProperties
@@ -152,10 +152,10 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                 string componentIfNeedPath = GetComponentIfNeed();
 
-                AddMemderToTypeDeclaration("GetPrimaryKeyRecord", variableName, CSNames.GetCSInterfaceName(entityMapping.Name.GetClassName()) ?? "", keyRecordGenericType, componentIfNeedPath, _extensionDeclaration.Value, foundProperties);
+                AddMemberToTypeDeclaration("GetPrimaryKeyRecord", variableName, CSNames.GetCSInterfaceName(entityMapping.Name.GetClassName()) ?? "", keyRecordGenericType, componentIfNeedPath, _extensionDeclaration.Value, foundProperties);
             }
 
-            private void AddMemderToTypeDeclaration(string methodName, string variableName, string entityInterfaceName, CodeTypeReference keyRecordGenericType, string components, CodeTypeDeclaration typeDeclaration, params FoundProperty[] keyProperties)
+            private void AddMemberToTypeDeclaration(string methodName, string variableName, string entityInterfaceName, CodeTypeReference keyRecordGenericType, string components, CodeTypeDeclaration typeDeclaration, params FoundProperty[] keyProperties)
             {
                 var thisArgument = new CodeParameterDeclarationExpression($"this {entityInterfaceName}", variableName);
                 // Methods are matched by name and by the base type of the this-parameter, so a

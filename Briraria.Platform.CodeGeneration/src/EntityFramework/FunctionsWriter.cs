@@ -56,11 +56,11 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                 foreach (HbmQueryParam parameter in parameters)
                 {
-                    var (genericType, shortName, dataType, mapIsOptional, typeName) 
+                    var (propertyType, propertyCType, _, isValueType, _) 
                         = parameter.type.GetPropertyType(null, state);
                     // Nullable parameter types get a "?" suffix, for example "int" becomes "int?".
-                    var resolveType = genericType ?? shortName;
-                    if (mapIsOptional)
+                    var resolveType = propertyType ?? propertyCType;
+                    if (isValueType)
                     {
                         resolveType += "?";
                     }
@@ -182,10 +182,10 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                 foreach (HbmQueryParam parameter in parameters)
                 {
-                    var (genericType, shortName, dataType, mapIsOptional, typeName)
+                    var (propertyType, propertyCType, _, isValueType, _)
                         = parameter.type.GetPropertyType(null, state);
-                    var resolveType = genericType ?? shortName;
-                    if (mapIsOptional)
+                    var resolveType = propertyType ?? propertyCType;
+                    if (isValueType)
                     {
                         resolveType += "?";
                     }

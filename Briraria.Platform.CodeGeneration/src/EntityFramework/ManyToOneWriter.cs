@@ -27,15 +27,15 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 // Checks the target class's namespace before its interface name is derived.
                 CheckNamespaceName(leaf, leaf.Class, state);
 
-                var (_, namespaceName, name) = leaf.Class.MakeInterfaceName(TypeNamespaces.Peek().Name);
+                var (_, interfaceName, typeName) = leaf.Class.MakeInterfaceName(TypeNamespaces.Peek().Name);
                 var clazz = Classes.Peek();
                 var interfaceNamespace = GetInterfaceNamespace();
 
                 // The backing field name is the property name with the "_" prefix formatter
                 // applied.
                 Types.Peek().AddProperty(clazz, TypeNamespaces.Peek(), Interfaces.Peek(), interfaceNamespace,
-                                           leaf.Name, name, new Metadata.TextFormatter.PrefixedTextFormatter("_").FormatText(leaf.Name), 
-                                           namespaceName, Mappings.Peek().resources, MappedMetaData.Peek(), state);
+                                           leaf.Name, typeName, new Metadata.TextFormatter.PrefixedTextFormatter("_").FormatText(leaf.Name), 
+                                           interfaceName, Mappings.Peek().resources, MappedMetaData.Peek(), state);
 
                 return base.VisitHbmManyToOne(leaf, state);
             }

@@ -126,7 +126,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
             {
                 // A mapping-level id is reported by namespace alone, so Entity and Property stay
                 // null and add no dots.
-                Validate(composite.MetaId, new Obj { Mapping = composite.@namespace }, state);
+                Validate(composite.MetaId, new IdLocation { Mapping = composite.@namespace }, state);
             }
 
             private void Validate(IEntityMapping composite, CodeContext state)
@@ -135,7 +135,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 // would leave metaMapping null and fail on the namespace access.
                 _mappings.TryPeek(out var metaMapping);
 
-                Validate(composite.MetaId, new Obj { Mapping = metaMapping.@namespace, Entity = composite.Name }, state);
+                Validate(composite.MetaId, new IdLocation { Mapping = metaMapping.@namespace, Entity = composite.Name }, state);
             }
 
             private void Validate(IComponent component, CodeContext state)
@@ -145,19 +145,19 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                 // Entity is null when the component is not inside an entity, which drops that
                 // segment from the reported path.
-                var current = new Obj { Mapping = metaMapping.@namespace, Entity = metaClass?.Name, Property = component.Name };
+                var current = new IdLocation { Mapping = metaMapping.@namespace, Entity = metaClass?.Name, Property = component.Name };
 
                 Validate(component.MetaId, current, state);
 
                 ValidatePropertyApiAccess(component, state, current);
             }
 
-            private static void Validate(string id, Obj current, CodeContext state)
+            private static void Validate(string id, IdLocation current, CodeContext state)
             {
                 // The compile unit's UserData serves as the registry of ids seen so far across all
                 // mappings, keyed by the id string.
-                var entity = (Obj)state.CompileUnit.UserData[id];
-                if (entity == null)
+                var firstLocation = (IdLocation)state.CompileUnit.UserData[id];
+                if (firstLocation == null)
                 {
                     // The first occurrence is recorded with its location so a later duplicate can
                     // name both places.
@@ -165,14 +165,14 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     return;
                 }
 
-                var message = $"The \"id\" attribute with value {id} is not unique, it is repeated in {entity} and {current}.";
+                var message = $"The \"id\" attribute with value {id} is not unique, it is repeated in {firstLocation} and {current}.";
 
                 // With no generator execution context the duplicate is silently ignored and the
                 // first location stays registered.
                 state.GeneratorExecutionContext?.LogErrorAndStopBuild(message);
             }
 
-            private static void ValidatePropertyApiAccess(IComponent component, CodeContext state, Obj obj)
+            private static void ValidatePropertyApiAccess(IComponent component, CodeContext state, IdLocation location)
             {
                 // Only components that are both API accessible and scalar properties are checked;
                 // collection properties may carry these flags.
@@ -183,7 +183,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                         apiAccessibleProperty.ApiAccess.HasFlag(HbmPropertyApiAccess.Update) ||
                         apiAccessibleProperty.ApiAccess.HasFlag(HbmPropertyApiAccess.Query))
                     {
-                        var message = $"The scalar property '{obj}' contains the access flags '{apiAccessibleProperty.ApiAccess}' of the collection property.";
+                        var message = $"The scalar property '{location}' contains the access flags '{apiAccessibleProperty.ApiAccess}' of the collection property.";
 
                         state.GeneratorExecutionContext?.LogWarning(message, Warning.Validation);
                     }
@@ -195,7 +195,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
         /// Location of an id used in messages, printed as Mapping.Entity.Property, e.g.
         /// "Ns.Order.Total", or "Ns.Order" when Property is null.
         /// </summary>
-        class Obj
+        class IdLocation
         {
             public string Mapping { get; set; }
             public string Entity { get; set; }

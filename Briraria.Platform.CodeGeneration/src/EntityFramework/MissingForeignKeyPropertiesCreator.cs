@@ -54,7 +54,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     }
                     // For a one-to-many set the key columns live on the child entity, so the
                     // properties are added there, not on the parent.
-                    AddForeignKeyProperties(oneToMany.Class.GetEntityMapping(state.Mappings, Mappings.Peek().Name).Item1, primaryKeyProperties, foreignKeyColumns, state);
+                    AddForeignKeyProperties(oneToMany.Class.GetEntityMapping(state.Mappings, Mappings.Peek().Name).entityMapping, primaryKeyProperties, foreignKeyColumns, state);
                 }
 
                 return base.VisitHbmSet(leaf, state);

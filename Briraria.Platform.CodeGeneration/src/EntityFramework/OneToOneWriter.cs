@@ -32,7 +32,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                 // The interface name is resolved against the namespace of the type currently being
                 // generated, so it comes out relative when both are the same.
-                var (_, interfaceId, name) = leaf.Class.MakeInterfaceName(TypeNamespaces.Peek().Name);
+                var (_, interfaceName, typeName) = leaf.Class.MakeInterfaceName(TypeNamespaces.Peek().Name);
                 var interfaceNamespace = GetInterfaceNamespace();
 
                 Types.Peek().AddProperty(
@@ -41,9 +41,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     Interfaces.Peek(),
                     interfaceNamespace,
                     leaf.Name,
-                    name,
+                    typeName,
                     new PrefixedTextFormatter("_").FormatText(leaf.Name),
-                    interfaceId,
+                    interfaceName,
                     Mappings.Peek().resources,
                     MappedMetaData.Peek(),
                     state);

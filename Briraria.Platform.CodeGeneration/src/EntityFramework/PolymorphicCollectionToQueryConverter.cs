@@ -66,8 +66,8 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                     var columns = leaf.Key.Columns.ToArray();
 
-                    var (mapping, target) = oneToMany.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
-                    var targetProperties = mapping.GetChildren(state.Mappings, true, true).OfType<IProperty>().ToArray();
+                    var (targetEntity, targetMapping) = oneToMany.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
+                    var targetProperties = targetEntity.GetChildren(state.Mappings, true, true).OfType<IProperty>().ToArray();
 
                     // Each key column is matched to the target property whose first column has the
                     // same name; columns with no match are dropped, so the pairing with the owner
@@ -99,7 +99,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                         }
                         else
                         {
-                            expression += rightSide + " == ((" + ((IComponent)parent.Parent).Name + ".I" + ((IComponent)parent).Name + ")this)." + property.Name;
+                            expression += rightSide + " == ((" + parent.Parent.Name + ".I" + parent.Name + ")this)." + property.Name;
                         }
                     }
 
@@ -117,9 +117,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 
                     expression = expression + " && (" + constraints + ")";
 
-                    var body = $"return context.{mapping.PluralName}.Where({expression})";
+                    var body = $"return context.{targetEntity.PluralName}.Where({expression})";
 
-                    var targetNamespace = target.@namespace;
+                    var targetNamespace = targetMapping.@namespace;
                     // The context parameter type is qualified only when the target lives in
                     // another namespace; the trailing dot lets the namespace be joined straight to
                     // the type name.
@@ -128,7 +128,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     else
                         targetNamespace += ".";
 
-                    var type = state.GetOrCreateDataContextInterfaceType(target);
+                    var type = state.GetOrCreateDataContextInterfaceType(targetMapping);
 
                     var contextQueryParam = new HbmQueryParam
                     {

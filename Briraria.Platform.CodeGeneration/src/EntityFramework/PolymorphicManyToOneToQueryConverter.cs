@@ -63,23 +63,23 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 {
                     CheckNamespaceName(leaf, metaValue.@class, state);
 
-                    var (mapping, target) = metaValue.@class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
+                    var (targetEntity, targetMapping) = metaValue.@class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name);
 
-                    var body = mapping.PluralName;
+                    var entitySetName = targetEntity.PluralName;
 
-                    var targetClassProperties = mapping.GetHbmClass(state.Mappings);
+                    var targetClass = targetEntity.GetHbmClass(state.Mappings);
 
                     // The lookup key is the target's id by default; a property-ref overrides it.
                     // If neither gives a key, a single property whose first column is unique is
                     // used, and more than one such property makes SingleOrDefault throw.
-                    IProperty key = targetClassProperties.GetTypeMappings().OfType<HbmId>().FirstOrDefault();
+                    IProperty key = targetClass.GetTypeMappings().OfType<HbmId>().FirstOrDefault();
                     if (!string.IsNullOrWhiteSpace(metaValue.propertyref))
                     {
-                        key = targetClassProperties.Children.OfType<HbmProperty>().SingleOrDefault(p => p.Name == metaValue.propertyref);
+                        key = targetClass.Children.OfType<HbmProperty>().SingleOrDefault(p => p.Name == metaValue.propertyref);
                     }
                     if (key is null)
                     {
-                        key = targetClassProperties.Children.OfType<HbmProperty>().SingleOrDefault(p => p.Columns.First().unique);
+                        key = targetClass.Children.OfType<HbmProperty>().SingleOrDefault(p => p.Columns.First().unique);
                         if (key is null)
                             throw new ArgumentOutOfRangeException(nameof(metaValue.@class), metaValue.@class, "has neither a key nor a single unique column");
                     }
@@ -92,9 +92,9 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     var contextQueryName = "context";
                     // Targets from another mapping are reached by casting the context to that
                     // mapping's context interface.
-                    if (Mappings.Peek().Name != target.Name)
-                        contextQueryName = "((" + target.Name + ".I" + target.context + ")" + contextQueryName + ")";
-                    expression.Indent(4).Append("return " + contextQueryName + "." + body + ".Where(x => x." + key.Name + " == " + right + ")");
+                    if (Mappings.Peek().Name != targetMapping.Name)
+                        contextQueryName = "((" + targetMapping.Name + ".I" + targetMapping.context + ")" + contextQueryName + ")";
+                    expression.Indent(4).Append("return " + contextQueryName + "." + entitySetName + ".Where(x => x." + key.Name + " == " + right + ")");
 
                     if (leaf.singlerow)
                         expression.Append(".Take(1)");
@@ -107,7 +107,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                 // never silently get null.
                 expression.Indent(3).AppendLine("throw new ArgumentOutOfRangeException(\"" + leftProp.Name + "\", " + left + ", null)");
 
-                var body2 = expression.ToString();
+                var body = expression.ToString();
 
                 var contextQueryParam = new HbmQueryParam
                 {
@@ -125,7 +125,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
                     name = leaf.Name,
                     id = leaf.id,
                     Items = new object[] { contextQueryParam, returnValue },
-                    Text = new[] { body2 },
+                    Text = new[] { body },
                     singlerow = leaf.singlerow,
                 };
 

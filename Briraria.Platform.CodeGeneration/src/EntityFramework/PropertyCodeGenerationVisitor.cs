@@ -112,9 +112,9 @@ public abstract class PropertyCodeGenerationVisitor : CodeGenerationVisitor
 		// component.
 		string className = Types.Peek().Name;
 
-		// Item1 is the entity mapping; one-to-one children of the related entity are gathered to
+		// entityMapping is the related entity's mapping; its one-to-one children are gathered to
 		// find the partner pointing back here.
-		var children = leaf.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name).Item1
+		var children = leaf.Class.GetEntityMapping(state.Mappings, TypeNamespaces.Peek().Name).entityMapping
 			.GetChildren(state.Mappings, true, true)
 			.OfType<HbmOneToOne>()
 			.ToArray();
@@ -184,12 +184,12 @@ public abstract class PropertyCodeGenerationVisitor : CodeGenerationVisitor
 			{
 				className = Components.Last().Class;
 				
-				var componentLeaf = Components.Last();
+				var component = Components.Last();
 				// Only the first column of the many-to-one is matched, and First throws if no
 				// property of the last component maps a column with that name.
-				var p = componentLeaf.Children.OfType<HbmProperty>().First(p => p.Columns.Any(c => c.name == leaf.Columns.First().name));
+				var columnProperty = component.Children.OfType<HbmProperty>().First(p => p.Columns.Any(c => c.name == leaf.Columns.First().name));
 
-				found.Add(new FoundProperty(state.CompileUnit.FindProperty(className, TypeNamespaces.Peek(), propertyName: p.Name)));
+				found.Add(new FoundProperty(state.CompileUnit.FindProperty(className, TypeNamespaces.Peek(), propertyName: columnProperty.Name)));
 			}
 			else 
 				found.UnionWith(leaf.Columns

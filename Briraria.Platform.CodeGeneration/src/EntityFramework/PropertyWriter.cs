@@ -41,11 +41,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 				// flag is changed on the mapping itself, so later writers see the demoted value.
 				if (column.notnull == false && leaf.ApiNotNull)
 				{
-					var className = namespaceInterface;
-					var classProp = Types.Peek();
-					var entityProp = leaf;
-
-					var message = $"PropertyWriter: Property {className.Name}.{classProp.Name}.{entityProp.Name} is not nullable, but has a null column {column.name}, so property will be generated as nullable.";
+					var message = $"PropertyWriter: Property {namespaceInterface.Name}.{Types.Peek().Name}.{leaf.Name} is not nullable, but has a null column {column.name}, so property will be generated as nullable.";
 					state.GeneratorExecutionContext?.LogWarning(message, Warning.CodeGeneration);
 					leaf.ApiNotNull = false;
 				}
@@ -77,14 +73,13 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 			public override CodeContext VisitHbmComponent(HbmComponent composite, CodeContext state)
 			{
 				var namespaceName = composite.Class.GetNamespaceName() ?? Mappings.Peek().Name;
-				var (_, item2, item3) = state.CompileUnit.GetTypeDeclaration(composite.Class, state.CompileUnit.Namespaces.OfType<CodeNamespace>().FirstOrDefault(n => n.Name == namespaceName));
-				var (compositeType, compositeBaseType) = (item2, item3);
+				var (_, compositeInterface, compositeClass) = state.CompileUnit.GetTypeDeclaration(composite.Class, state.CompileUnit.Namespaces.OfType<CodeNamespace>().FirstOrDefault(n => n.Name == namespaceName));
 
 				var namespaceInterface = GetInterfaceNamespace();
 				CodeTypeDeclarationExtension.AddProperty(Types.Peek(), Classes.Peek(), TypeNamespaces.Peek(), 
 					Interfaces.Peek(), namespaceInterface, 
-					composite.Name, compositeBaseType.GetRelativeName(TypeNamespaces.Peek()), 
-					_prefixedTextFormatter.FormatText(composite.Name), compositeType.GetRelativeName(TypeNamespaces.Peek()), 
+					composite.Name, compositeClass.GetRelativeName(TypeNamespaces.Peek()), 
+					_prefixedTextFormatter.FormatText(composite.Name), compositeInterface.GetRelativeName(TypeNamespaces.Peek()), 
 					Mappings.Peek().resources, MappedMetaData.Peek(), state);
 				return base.VisitHbmComponent(composite, state);
 			}

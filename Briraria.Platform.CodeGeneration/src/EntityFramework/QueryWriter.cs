@@ -33,8 +33,8 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 				// query method is actually added; it is popped before returning.
 				ExtensionTypes.Push(new Lazy<CodeTypeDeclaration>(() => state.GetOrCreateExtensionsType(Mappings.Peek(), "Queries")));
 
-				var hbmReturn = ((object[])leaf.Items).OfType<HbmReturn>().SingleOrDefault();
-				var hbmReturnScalar = ((object[])leaf.Items).OfType<HbmReturnScalar>().SingleOrDefault();
+				var hbmReturn = leaf.Items.OfType<HbmReturn>().SingleOrDefault();
+				var hbmReturnScalar = leaf.Items.OfType<HbmReturnScalar>().SingleOrDefault();
 				// Exactly one of 'return' and 'return-scalar' is required; any other combination
 				// is a mapping error.
 				if ((hbmReturn == null) && (hbmReturnScalar == null))
@@ -47,7 +47,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 					throw new MappingException("QueryWriter: both elements 'return' and element 'return-scalar' are specified");
 				}
 
-				var parameters = ((object[])leaf.Items).OfType<HbmQueryParam>().ToArray();
+				var parameters = leaf.Items.OfType<HbmQueryParam>().ToArray();
 				var contextInterfaceType = state.GetOrCreateDataContextInterfaceType(Mappings.Peek());
 				var contextType = state.CompileUnit.GetMainDataContextType();
 
@@ -71,8 +71,8 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 				var mapType = typedef?.@class ?? hbmReturnScalar?.type;
 				mapType ??= hbmReturn?.@class;
 
-				var interfaceType1 = mapType;
-				var type1 = mapType;
+				var interfacePropertyType = mapType;
+				var classPropertyType = mapType;
 
 				var propertyName = leaf.Name;
 				CodeMemberProperty memberProperty = null;
@@ -96,13 +96,13 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 					// ICollection<Ns.IOrder>.
 					if (leaf.singlerow)
 					{
-						interfaceType1 = mappedName;
-						type1 = mappedNameWithNamespace;
+						interfacePropertyType = mappedName;
+						classPropertyType = mappedNameWithNamespace;
 					}
 					else
 					{
-						interfaceType1 = $"IEnumerable<{mappedName}>";
-						type1 = $"ICollection<{mappedNameWithNamespace}>";
+						interfacePropertyType = $"IEnumerable<{mappedName}>";
+						classPropertyType = $"ICollection<{mappedNameWithNamespace}>";
 					}
 
 					if (state.GenerationType.HasFlag(GenerationType.Classes))
@@ -136,7 +136,7 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 							var namespaceInterface = GetInterfaceNamespace();
 
 							memberProperty = type.AddProperty(mapping, TypeNamespaces.Peek(), interfaceType, namespaceInterface,
-								propertyName, type1, fieldName, interfaceType1, Mappings.Peek().resources, metaData, state);
+								propertyName, classPropertyType, fieldName, interfacePropertyType, Mappings.Peek().resources, metaData, state);
 							if (memberProperty != null)
 							{
 								memberProperty.AddNotMappedAttribute();
@@ -156,8 +156,8 @@ namespace Briraria.Platform.CodeGeneration.EntityFramework
 					};
 					foreach (var param in parameters)
 					{
-						var (interfacePropertyType, classPropertyType, _, _, _) = param.type.GetPropertyType(null, state);
-						var propType = interfacePropertyType ?? classPropertyType;
+						var (propertyType, propertyCType, _, _, _) = param.type.GetPropertyType(null, state);
+						var propType = propertyType ?? propertyCType;
 						methodProperty.Parameters.Add(new CodeParameterDeclarationExpression(propType, param.name));
 					}
 
