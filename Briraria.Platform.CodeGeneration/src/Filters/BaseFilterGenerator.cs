@@ -19,7 +19,7 @@ namespace Briraria.Platform.CodeGeneration.Filters
     public abstract class BaseFilterGenerator
     {
         /// <summary>
-        /// These names appear in generated lambdas. Line 65 writes "link =&gt;" as a literal, so
+        /// These names appear in generated lambdas. The query bodies below write "link =&gt;" as a literal, so
         /// LinkedVariable must stay "link" for the predicate and the lambda parameter to match.
         /// </summary>
         private const string OwnerVariable = "owner";
@@ -82,10 +82,10 @@ namespace Briraria.Platform.CodeGeneration.Filters
 
             // The discriminator values are OR-joined, so any one match keeps the record. For
             // example, values 1 and 2 give "x == 1 || x == 2".
-            var array =
+            var discriminatorConditions =
                 propertyInfo.DiscriminatorValues.Select(v => $"{propertyInfo.GetFullCastedMemberName(linkedEntity, LinkedVariable)} == {v}");
 
-            var query = string.Join(" || ", array);
+            var query = string.Join(" || ", discriminatorConditions);
 
             body += $".Where(link => {query})";
 
@@ -131,10 +131,10 @@ namespace Briraria.Platform.CodeGeneration.Filters
 
             var body = $"{parameterExpression.Name}.{linkedEntity.PluralName}.Where(link => {predicate})";
 
-            var array =
+            var discriminatorConditions =
                 linkedEntityInfo.Select(m => $"{predicateOwnerVariable}.{manyToAnyInfo.DiscriminatorProperty.Name} == {m.Item2.value}");
 
-            var query = string.Join(" || ", array);
+            var query = string.Join(" || ", discriminatorConditions);
 
             // This filter reads only the owner's discriminator, so the record parameter is
             // discarded as "_".
@@ -172,16 +172,16 @@ namespace Briraria.Platform.CodeGeneration.Filters
 
             // The lambda parameter is named after the query's owner in lower camel case. For
             // example, "Order" gives "order".
-            var connection = hqlQueryInfo.Owner.Name.ToFirstLetterLowerCase();
+            var ownerParameterName = hqlQueryInfo.Owner.Name.ToFirstLetterLowerCase();
             // When emitting for another owner and the query belongs to an extension, references
             // are cast to the extension's interface.
-            var connection2 = ownerAdapterType.Name != hqlQueryInfo.Owner.Name && hqlQueryInfo.Owner is ExtensionAdapter ? $"(({hqlQueryInfo.Owner.CSInterfaceFullName}){connection})" : connection;
+            var ownerReference = ownerAdapterType.Name != hqlQueryInfo.Owner.Name && hqlQueryInfo.Owner is ExtensionAdapter ? $"(({hqlQueryInfo.Owner.CSInterfaceFullName}){ownerParameterName})" : ownerParameterName;
 
             // Rewrites "this." and casted "((IX)this)." so they point at the lambda parameter. For
             // example, "this.Id" becomes "order.Id".
             var body = hqlQueryInfo.Text
-                .Replace("this.", connection2 + ".")
-                .Replace(")this).", ")" + connection2 + ").");
+                .Replace("this.", ownerReference + ".")
+                .Replace(")this).", ")" + ownerReference + ").");
 
             // Finds the query parameter whose type, by its last dotted segment, is this context's
             // data-context interface.
@@ -191,10 +191,10 @@ namespace Briraria.Platform.CodeGeneration.Filters
                 // Compares against the full or short interface name, whichever form the declared
                 // type uses. That parameter's name is then swapped for the generated data-context
                 // parameter.
-                var dataContext = queryParam.Type.Split('.').Length > 1
+                var dataContextInterfaceName = queryParam.Type.Split('.').Length > 1
                     ? linkedEntity.DataContextInterface.FullName
                     : linkedEntity.DataContextInterface.Name;
-                if (queryParam.Type == dataContext)
+                if (queryParam.Type == dataContextInterfaceName)
                 {
                     body = body.Replace(queryParam.Name, parameterExpression.Name);
                 }
@@ -202,7 +202,7 @@ namespace Briraria.Platform.CodeGeneration.Filters
 
             // The parameter stays uncast. Only the references in the body carry the cast.
             codeMemberMethod.Statements.Add(
-                new CodeMethodReturnStatement(new CodeSnippetExpression($"{connection} => {body}"))
+                new CodeMethodReturnStatement(new CodeSnippetExpression($"{ownerParameterName} => {body}"))
             );
         }
 
@@ -229,13 +229,13 @@ namespace Briraria.Platform.CodeGeneration.Filters
         protected void AddNavigationAttribute(CodeMemberProperty codeProperty,
             ITypeWithPropertiesAdapter linkedType)
         {
-            var arguments = new CodeAttributeDeclaration(
+            var navigationAttribute = new CodeAttributeDeclaration(
                 new CodeTypeReference("NavigationProperty"));
 
-            arguments.Arguments.Add(
+            navigationAttribute.Arguments.Add(
                 new CodeAttributeArgument(new CodeSnippetExpression($"typeof({linkedType.CSInterfaceName.ConsiderNamespace(Type, linkedType)})")));
 
-            codeProperty.CustomAttributes.Add(arguments);
+            codeProperty.CustomAttributes.Add(navigationAttribute);
         }
 
         protected void AddPolymorphicAttribute(CodeMemberProperty codeProperty, TypeWithPropertiesAdapter linkedType)
@@ -269,17 +269,17 @@ namespace Briraria.Platform.CodeGeneration.Filters
 
             // The key records are turned into a queryable via the data context, so that Any
             // composes into one query over entities.
-            var eKeys = new CodeVariableDeclarationStatement("var", "pksAsQueryable",
+            var pksAsQueryableStatement = new CodeVariableDeclarationStatement("var", "pksAsQueryable",
                 new CodeSnippetExpression($"{parameterExpression.Name}.AsQueryable({keyRecordsParameter.Name})"));
 
-            codeMemberMethod.Statements.Add(eKeys);
+            codeMemberMethod.Statements.Add(pksAsQueryableStatement);
 
             var linkedConditionAsQueryable = pk.GenerateCsPrimaryKeyAndEntityDynamicExpressions(pk.Properties, "pk",
                 "entity", Type.CSInterfaceFullName);
 
             codeMemberMethod.Statements.Add(
                 new CodeMethodReturnStatement(
-                    new CodeSnippetExpression($"entity => {eKeys.Name}.Any(pk => {linkedConditionAsQueryable})")));
+                    new CodeSnippetExpression($"entity => {pksAsQueryableStatement.Name}.Any(pk => {linkedConditionAsQueryable})")));
 
         }
 
@@ -290,21 +290,21 @@ namespace Briraria.Platform.CodeGeneration.Filters
         /// </summary>
         protected void AddPolymorphicAttribute(CodeMemberProperty codeProperty, string owner, string linked, string propertyName = null)
         {
-            var arguments = new CodeAttributeDeclaration(
+            var polymorphicAttribute = new CodeAttributeDeclaration(
                 new CodeTypeReference("Polymorphic"));
 
-            arguments.Arguments.Add(
+            polymorphicAttribute.Arguments.Add(
                 new CodeAttributeArgument(new CodeSnippetExpression($"typeof({Type.DataContextInterface.Name})")));
 
             // A null property name becomes "", the same value the custom-query generator passes in
             // that position.
-            arguments.Arguments.Add(
+            polymorphicAttribute.Arguments.Add(
                 new CodeAttributeArgument(new CodeSnippetExpression($"nameof(_LambdaExpressions.{CSMethodNames.LinkedQueryable(propertyName ?? "", linked, owner)})")));
 
-            arguments.Arguments.Add(
+            polymorphicAttribute.Arguments.Add(
                 new CodeAttributeArgument(new CodeSnippetExpression("typeof(_LambdaExpressions)")));
 
-            codeProperty.CustomAttributes.Add(arguments);
+            codeProperty.CustomAttributes.Add(polymorphicAttribute);
         }
     }
 }

@@ -210,8 +210,8 @@ public class FilterCodeGenerator : BaseFilterGenerator
                 case EntitySetInfo set:
                     AddCollectionOperationSet(set);
                     break;
-                case EntityManyToOneInfo m2os:
-                    AddXToOneOperationSet(m2os);
+                case EntityManyToOneInfo m2o:
+                    AddXToOneOperationSet(m2o);
                     break;
                 case EntityOneToOneInfo o2o:
                     AddXToOneOperationSet(o2o);

@@ -25,12 +25,12 @@ public class FiltersGenerator : ISourceGenerator
     {
         // Mapping CSV files apply to every domain below; a listed file that no longer exists on
         // disk is skipped here rather than failing later.
-        var additionalXmlFiles = context.AdditionalFiles
+        var externalTypeMapFiles = context.AdditionalFiles
             .Where(at => at.Path.EndsWith(".map.csv", StringComparison.InvariantCultureIgnoreCase) && File.Exists(at.Path))
             .ToArray();
 
         // Only .hbm.xml files whose GenerationType option includes the Filters flag take part.
-        var additionalCsFiles = context.AdditionalFiles
+        var filterHbmFiles = context.AdditionalFiles
             .Where(at => at.Path.EndsWith(".hbm.xml"))
             .Where(at =>
             {
@@ -42,16 +42,16 @@ public class FiltersGenerator : ISourceGenerator
                 // Pipe and semicolon separators become commas so Enum.TryParse reads a combined
                 // flags value such as "Filters|Schema".
                 generationType = generationType?.Replace("|", ",").Replace(";", ",");
-                // A missing or unparsable value leaves gq at its default, so the file is dropped
+                // A missing or unparsable value leaves generationTypeParsed at its default, so the file is dropped
                 // unless that default has the Filters flag.
-                _ = Enum.TryParse<GenerationType>(generationType, out var gq);
+                _ = Enum.TryParse<GenerationType>(generationType, out var generationTypeParsed);
 
-                return gq.HasFlag(GenerationType.Filters);
+                return generationTypeParsed.HasFlag(GenerationType.Filters);
             })
             .ToArray();
 
         // With no matching mapping files nothing is logged and no source is added.
-        if (!additionalCsFiles.Any())
+        if (!filterHbmFiles.Any())
         {
             return;
         }
@@ -64,7 +64,7 @@ public class FiltersGenerator : ISourceGenerator
 
         // Files are grouped by DomainName, falling back to ContextName when the domain name is
         // blank; the key also names the emitted file.
-        foreach (var domain in additionalCsFiles.GroupBy(at =>
+        foreach (var domain in filterHbmFiles.GroupBy(at =>
         {
             var options = context.AnalyzerConfigOptions.GetOptions(at);
             options.TryGetValue("Build_Metadata.AdditionalFiles.DomainName", out var domainName);
@@ -117,23 +117,23 @@ public class FiltersGenerator : ISourceGenerator
             }
 
             var aggregator = new MappingDocumentAggregator();
-            foreach (var addMap in mappings)
+            foreach (var mappingPath in mappings)
             {
-                aggregator.Add(addMap);
+                aggregator.Add(mappingPath);
             }
             
-            var list = aggregator.List();
+            var hbmMappings = aggregator.List();
             
             // Extra type mappings are applied after aggregation so they act on the combined list
             // of the domain.
-            foreach (var customXmlFile in additionalXmlFiles)
+            foreach (var mapFile in externalTypeMapFiles)
             {
-                ExternalTypeMappings.Apply(context, customXmlFile.Path, list);
+                ExternalTypeMappings.Apply(context, mapFile.Path, hbmMappings);
             }
 
             // Schema generation is switched off because this metadata is used only for consumer
             // code.
-            var codeGenMetadataAdapter = new CodeGenerationMetadataAdapter(new MetadataAdapter(list)
+            var codeGenMetadataAdapter = new CodeGenerationMetadataAdapter(new MetadataAdapter(hbmMappings)
             {
                 WillBeUsedForSchemaGeneration = false
             });

@@ -16,8 +16,8 @@ public class PolymorphFilterGenerator : BaseFilterGenerator
 {
     private readonly EntityManyToAnyInfo _entityManyToAnyInfo;
     
-    public PolymorphFilterGenerator(CodeNamespace codeNamespace, TypeWithPropertiesAdapter baseType, EntityManyToAnyInfo manyToAnyInfo)
-        : base(codeNamespace, baseType)
+    public PolymorphFilterGenerator(CodeNamespace codeNamespace, TypeWithPropertiesAdapter ownerType, EntityManyToAnyInfo manyToAnyInfo)
+        : base(codeNamespace, ownerType)
     {
         _entityManyToAnyInfo = manyToAnyInfo;
     }
@@ -37,9 +37,8 @@ public class PolymorphFilterGenerator : BaseFilterGenerator
 
         // Each linked entity gets a property named after the entity itself, so the property names
         // follow the distinct linked entities.
-        foreach (var at in _entityManyToAnyInfo.UniqueLinkedEntities)
+        foreach (var linkedEntity in _entityManyToAnyInfo.UniqueLinkedEntities)
         {
-            var linkedEntity = at;
             var className = CSNames.FilterClassName(linkedEntity).ConsiderNamespace(Type, linkedEntity);
             var ct = new CodeTypeReference($@"CollectionOperationSet<{className}>");
             var prop = ResultType.AddSimpleProperty(ct, linkedEntity.Name);

@@ -399,7 +399,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                                         new CodeVariableReferenceExpression(DLContext),
                                         "GetOrAddBatchLoader",
                                         new[] {PrimaryKeyCodeGenerationExtensions.KeyRecordType(pk),
-                                               new CodeTypeReference(((TypePartAdapter)pk.Owner).CSInterfaceName.ConsiderNamespace(Type, pk.Owner))}),
+                                               new CodeTypeReference(pk.Owner.CSInterfaceName.ConsiderNamespace(Type, pk.Owner))}),
                         paramExpressions.ToArray());
             var loaderVarDeclar = new CodeVariableDeclarationStatement("var", LoaderVarName, loaderMethod);
             addStatement(loaderVarDeclar);
@@ -431,8 +431,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                     // being added twice.
                     if (Type.Namespace != owner.Namespace)
                     {
-                        var import = CodeNamespace.Imports.OfType<CodeNamespaceImport>().Any(x => x.Namespace == owner.Namespace);
-                        if (!import) CodeNamespace.Imports.Add(new CodeNamespaceImport(owner.Namespace));
+                        var importExists = CodeNamespace.Imports.OfType<CodeNamespaceImport>().Any(x => x.Namespace == owner.Namespace);
+                        if (!importExists) CodeNamespace.Imports.Add(new CodeNamespaceImport(owner.Namespace));
                     }
                     string resultMethodName = exactPkMatch ? "GetPrimaryKeyRecord" : CSNames.GetEntityToPKField(pk.Properties[0].Name);
                     return new CodeSnippetExpression(converterClassName + "." + resultMethodName);
@@ -450,8 +450,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                                                     .ConsiderNamespace(Type, pk.Owner);
                     if (Type.Namespace != pk.Owner.Namespace)
                     {
-                        var import = CodeNamespace.Imports.OfType<CodeNamespaceImport>().Any(x => x.Namespace == pk.Owner.Namespace);
-                        if (!import) CodeNamespace.Imports.Add(new CodeNamespaceImport(pk.Owner.Namespace));
+                        var importExists = CodeNamespace.Imports.OfType<CodeNamespaceImport>().Any(x => x.Namespace == pk.Owner.Namespace);
+                        if (!importExists) CodeNamespace.Imports.Add(new CodeNamespaceImport(pk.Owner.Namespace));
                     }
                     string resultMethodName = "GetPrimaryKeyRecord";
                     return new CodeSnippetExpression(converterClassName + "." + resultMethodName);

@@ -136,10 +136,10 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             var fieldName = $"{csTypeInfo.DefaultFieldName}{index}";
             var variableName = $"{csTypeInfo.DefaultVariableName}{index}";
 
-            // True when no field already uses this name; the flag name reads the other way round.
-            var isNameContains = typeDeclaration.Members.OfType<CodeMemberField>().All(f => f.Name != fieldName);
+            // True when no field already uses this name.
+            var isNameFree = typeDeclaration.Members.OfType<CodeMemberField>().All(f => f.Name != fieldName);
 
-            if (isNameContains)
+            if (isNameFree)
             {
                 field = new CodeMemberField
                 {
@@ -150,7 +150,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
                 typeDeclaration.Members.Add(field);
 
-                var constructor = (CodeMemberMethod)typeDeclaration.Members.OfType<CodeConstructor>().First();
+                var constructor = typeDeclaration.Members.OfType<CodeConstructor>().First();
                 var parameter = new CodeParameterDeclarationExpression()
                 {
                     Name = variableName,

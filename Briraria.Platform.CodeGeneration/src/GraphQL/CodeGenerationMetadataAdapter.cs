@@ -92,10 +92,10 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                 {
                     // Distinct keeps the query class from receiving the same data context
                     // interface twice when several types share it.
-                    var contacts = namespaceTypeGroup.Select(type => type.DataContextInterface).Distinct();
+                    var dataContextInterfaces = namespaceTypeGroup.Select(type => type.DataContextInterface).Distinct();
 
                     queryCodeGenerator = new QueryCodeGenerator(codeNamespace);
-                    queryCodeGenerator.EnsureClass(contacts);
+                    queryCodeGenerator.EnsureClass(dataContextInterfaces);
                 }
 
                 foreach (var graphqlType in namespaceTypeGroup)

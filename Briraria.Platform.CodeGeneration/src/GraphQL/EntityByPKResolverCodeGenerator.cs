@@ -65,7 +65,7 @@ public CodeMemberField EnsureEntityToKeyFunc(List<EntitySimplePropertyInfo> simp
     var entity = this.Entity;
     
     // For example, entity Order with properties Id and Year yields OrderToIdAndYearKeyFunc.
-    string funcFieldName = ((TypePartAdapter)Entity).Name + "To" + string.Join("And", simplePropertyInfos.Select(p => p.Name)) + "KeyFunc";
+    string funcFieldName = Entity.Name + "To" + string.Join("And", simplePropertyInfos.Select(p => p.Name)) + "KeyFunc";
     var funcField = ResultType.Members.OfType<CodeMemberField>().FirstOrDefault(x => x.Name == funcFieldName); 
     if (funcField != null)
         return funcField;

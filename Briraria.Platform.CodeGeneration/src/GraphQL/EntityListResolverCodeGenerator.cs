@@ -72,7 +72,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             AddConnectionContextVariable(method, entity);
             var providerCreationArgs = new List<CodeExpression>();
             var queryClassGetEntityFn = CSMethodNames.QueryClassGetEntitiesConnection(entity);
-            var providerParamsFn = CSMethodNames.QueryClassGetEntitiesConnectionLoaderConfigNameCode(entity, ConnectionTypeParamName);
+            var loaderConfigNameCode = CSMethodNames.QueryClassGetEntitiesConnectionLoaderConfigNameCode(entity, ConnectionTypeParamName);
 
             // Регистрация имен конфигов, чтобы они попали в DataLoaderBuilder.Configurations
             entity.RegisterDataLoaderConfigName(ConnectionTypeEnum.Legacy.GetLoaderConfigName(entity.PluralName), false);
@@ -81,7 +81,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             // Формирование ID и имени конфига лоадера
             var uniqueKey = $"nameof(query.{queryClassGetEntityFn})" + " + connectionType + \"|\" + connectionContext.GetUniqueLoaderKey()";
 
-            AddLoaderKeyAndConfigName(method, uniqueKey, providerParamsFn);
+            AddLoaderKeyAndConfigName(method, uniqueKey, loaderConfigNameCode);
 
             providerCreationArgs.Add(new CodeSnippetExpression(LoaderKeyVarName));
             // The lambda defers the query call until the loader is actually created.

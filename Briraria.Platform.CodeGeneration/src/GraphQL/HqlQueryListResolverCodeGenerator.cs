@@ -39,14 +39,13 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
         private void AddResolveMethod()
         {
-            var resultTypeRef = ResultType;
             var entityAdapter = (EntityAdapter)Type;
             var method = new CodeMemberMethod
             {
                 Attributes = ResolveMethodAttributes,
                 Name = CSMethodNames.ResolveEntities(_queryAdapter)
             };
-            resultTypeRef.Members.Add(method);
+            ResultType.Members.Add(method);
             // The list resolver returns the entity interface type, not the concrete entity.
             method.ReturnType = new CodeTypeReference(VariousCodeGenerator.ResolverReturnType($"IEnumerable<{entityAdapter.CSInterfaceName}>"));
             AddParameters(method);

@@ -48,7 +48,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			method.ReturnType = new CodeTypeReference(VariousCodeGenerator.ResolverReturnType("IEnumerable<" + linkedEntityName + ">"));
 			AddParameters(method);
 
-			string loader3Name = "ResolveLinkedItems";
+			string resolveHelperName = "ResolveLinkedItems";
 			string queryClassNameLinkedEntity = "_Query";
 
 			string queryMethodName = CSMethodNames.QueryClassGetOneToManyEntitiesLookupAsync(propertyInfo, Type);
@@ -77,7 +77,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			// An empty has-value check means the key can never be missing, so the generated call
 			// gets "null" and never skips the lookup.
 			ifParameter = ifParameter.HasValue() ? "owner => " + ifParameter : "null";
-			CodeExpression[] resolve2Args =
+			CodeExpression[] resolveLinkedItemsArguments =
 				{
 						new CodeSnippetExpression(ResolverArgs),
 						new CodeSnippetExpression("\"" + keyName + "\""),
@@ -91,12 +91,12 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			CodeMethodReturnStatement methodReturnStatement = new CodeMethodReturnStatement(new CodeMethodInvokeExpression(
 				new CodeMethodReferenceExpression(
 					null,
-					loader3Name,
+					resolveHelperName,
 					new CodeTypeReference(queryClassNameLinkedEntity),
 					new CodeTypeReference(Type.CSInterfaceName),
 					usedPK.KeyRecordType(),
 					new CodeTypeReference(linkedEntityName)),
-				resolve2Args));
+				resolveLinkedItemsArguments));
 
 			method.Statements.Add(methodReturnStatement);
 		}
@@ -172,18 +172,18 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
 			// The loader name must include the argument hash for the same reason as in the
 			// property-based overload: one loader per distinct set of connection arguments.
-			CodeVariableDeclarationStatement bathLoaderKeyVariable = new CodeVariableDeclarationStatement(
+			CodeVariableDeclarationStatement batchLoaderKeyVariable = new CodeVariableDeclarationStatement(
 				"var",
 				"bathLoaderKeyVariable",
 				new CodeSnippetExpression(
 					"\"" + methodName + "_\" + " + connectionContext.Name + ".GetArgumentsHash()"));
-			method.Statements.Add(bathLoaderKeyVariable);
+			method.Statements.Add(batchLoaderKeyVariable);
 
 			AddCallInfo(method);
 			AddGetOwner(method);
 
 			List<CodeExpression> getLoaderParameters = new List<CodeExpression>();
-			getLoaderParameters.Add(new CodeVariableReferenceExpression(bathLoaderKeyVariable.Name));
+			getLoaderParameters.Add(new CodeVariableReferenceExpression(batchLoaderKeyVariable.Name));
 			getLoaderParameters.Add(new CodeSnippetExpression(
 				"(sources) => query." + methodName + "(connectionContext, sources)"));
 			CodeMethodInvokeExpression invokeLoader = new CodeMethodInvokeExpression(
@@ -271,25 +271,24 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			method.ReturnType = new CodeTypeReference(VariousCodeGenerator.ResolverReturnType(linkedEntityName));
 			AddParameters(method);
 
-			string loader3Name = "ResolveLinkedItem";
+			string resolveHelperName = "ResolveLinkedItem";
 			string queryClassNameLinkedEntity = "_Query".ConsiderNamespace(Type, linkInfo.LinkedEntity);
 
 			string queryMethodName = CSMethodNames.QueryClassGetEntitiesByPKs(linkedUsedKey);
-			var info = LoaderKeys.GetEntitiesByPKsKeys(linkedUsedKey, Type);
-			string keyConfigName = info.Item2;
+			string keyConfigName = LoaderKeys.GetEntitiesByPKsKeys(linkedUsedKey, Type).Item2;
 			Type.RegisterDataLoaderConfigName(keyConfigName, true);
 			// The owner is cast to the interface that declares the link; when that interface is
 			// the resolver's own type, the owner variable is used without a cast.
-			string loader3 = "((" + linkInfo.CSInterfaceFullName + ")owner)";
+			string ownerReference = "((" + linkInfo.CSInterfaceFullName + ")owner)";
 			if (linkInfo.CSInterfaceFullName == Type.CSInterfaceFullName)
 			{
-				loader3 = OwnerVarName;
+				ownerReference = OwnerVarName;
 			}
-			string fkParameter = "owner => " + loader3 + "." + linkInfo.Name;
+			string fkParameter = "owner => " + ownerReference + "." + linkInfo.Name;
 			string ifAssociationParameter = "null";
 			string ifParameter = linkedUsedKey.GenerateFKHasValue(OwnerVarName, fkFields, Type.CSInterfaceFullName);
 			ifParameter = ifParameter.HasValue() ? "owner => " + ifParameter : "null";
-			CodeExpression[] resolve2Args =
+			CodeExpression[] resolveLinkedItemArguments =
 				{
 						new CodeSnippetExpression(ResolverArgs),
 						new CodeSnippetExpression("\"" + keyConfigName + "\""),
@@ -304,12 +303,12 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			CodeMethodReturnStatement methodReturnStatement = new CodeMethodReturnStatement(new CodeMethodInvokeExpression(
 				new CodeMethodReferenceExpression(
 					null,
-					loader3Name,
+					resolveHelperName,
 					new CodeTypeReference(queryClassNameLinkedEntity),
 					new CodeTypeReference(Type.CSInterfaceName),
 					linkedUsedKey.KeyRecordType(),
 					new CodeTypeReference(resultTypeName)),
-				resolve2Args));
+				resolveLinkedItemArguments));
 
 			method.Statements.Add(methodReturnStatement);
 		}
@@ -359,7 +358,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			AddParameters(method);
 			AddGetOwner(method);
 			string ownerVarName = OwnerVarName;
-			var FKProperties = mtaInfo.FKProperties;
+			var fkProperties = mtaInfo.FKProperties;
 			var ownerInterfaceName = this.Type.CSInterfaceFullName;
 			string ownerDotDiscriminator = mtaInfo.DiscriminatorProperty.CastedObjectDotPropertyName(ownerVarName, false, ownerInterfaceName);
 			// Meta values are grouped by entity so that an entity mapped by several discriminator
@@ -390,15 +389,15 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 				{
 					trueStatements.Add(st);
 				};
-				string DbContextTypeNameForMtaLinkedEntity = linkedEntity.DataContextInterface.Name.ConsiderNamespace(Type, linkedEntity);
+				string dbContextTypeName = linkedEntity.DataContextInterface.Name.ConsiderNamespace(Type, linkedEntity);
 				// The database context is switched to the linked entity's own context before the
 				// standard variables and loader are declared, because those statements depend on
 				// it.
-				addStatement(new CodeExpressionStatement(new CodeSnippetExpression("resolverArgs.SetDb<" + DbContextTypeNameForMtaLinkedEntity + ">()")));
+				addStatement(new CodeExpressionStatement(new CodeSnippetExpression("resolverArgs.SetDb<" + dbContextTypeName + ">()")));
 				AddCallInfo(addStatement);
 				this.AddStandardVariables(addStatement, linkedEntity);
 				AddBatchLoaderPolymorph(addStatement, linkedEntity.PK, true, key);
-				AddReturnLinked(ownerVarName, FKProperties, key, addStatement);
+				AddReturnLinked(ownerVarName, fkProperties, key, addStatement);
 
 				CodeConditionStatement conditionStatement = new CodeConditionStatement(new CodeSnippetExpression(ifParameter), trueStatements.ToArray());
 				method.Statements.Add(conditionStatement);
@@ -444,21 +443,21 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			method.ReturnType = new CodeTypeReference(VariousCodeGenerator.ResolverReturnType(linkedEntityName));
 			AddParameters(method);
 
-			string loader3Name = "ResolveLinkedItem";
+			string resolveHelperName = "ResolveLinkedItem";
 			string queryClassNameLinkedEntity = "_Query";
 
 			string queryMethodName = CSMethodNames.LinkedHqlQueryEntities(propertyInfo, Type);
 			string keyConfigName = LoaderKeys.GetOneToOneHqlQueryConfigName(propertyInfo, Type);
 			Type.RegisterDataLoaderConfigName(keyConfigName, true);
-			string loader2 = OwnerVarName;
+			string ownerReference = OwnerVarName;
 
 			// The cast is needed when the property is declared on a different entity than the one
 			// being generated, for example an inherited base type.
 			if (propertyInfo.Owner.Name != Type.Name)
 			{
-				loader2 = "((" + propertyInfo.Owner.CSInterfaceFullName + ")" + loader2 + ")";
+				ownerReference = "((" + propertyInfo.Owner.CSInterfaceFullName + ")" + ownerReference + ")";
 			}
-			string ifAssociationParameter = "owner => " + loader2 + "." + propertyInfo.Name;
+			string ifAssociationParameter = "owner => " + ownerReference + "." + propertyInfo.Name;
 			string ifParameter = Type.PK.GeneratePKHasValue(OwnerVarName);
 			string fkParameter = "owner => " + Type.PK.CreateKeyRecord(OwnerVarName, Type.CSInterfaceFullName).GetCode();
 
@@ -475,7 +474,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			CodeMethodReturnStatement methodReturnStatement = new CodeMethodReturnStatement(new CodeMethodInvokeExpression(
 				new CodeMethodReferenceExpression(
 					null,
-					loader3Name,
+					resolveHelperName,
 					new CodeTypeReference(queryClassNameLinkedEntity),
 					new CodeTypeReference(Type.CSInterfaceName),
 					Type.PK.KeyRecordType(),

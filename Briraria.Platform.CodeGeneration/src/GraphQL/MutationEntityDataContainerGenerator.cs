@@ -43,10 +43,10 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                 // Every action in MutationActionTypeExtensions.Values except DELETE becomes a
                 // property per type, so a root with two derived types yields 1 + 3 × 3 = 10
                 // properties when Values holds the four actions.
-                foreach (MutationActionType va in MutationActionTypeExtensions.Values)
+                foreach (MutationActionType action in MutationActionTypeExtensions.Values)
                 {
-                    if (va != MutationActionType.Delete)
-                        AddEntityDataProperty(container, entity, va);
+                    if (action != MutationActionType.Delete)
+                        AddEntityDataProperty(container, entity, action);
                 }
 
             }
@@ -60,11 +60,9 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
         private void RecursivePushDerivedTypes(List<ITypeWithPropertiesAdapter> entities, ITypeWithPropertiesAdapter type)
         {
             entities.Add(type);
-            // The cast to the concrete TypeWithPropertiesAdapter fails at runtime if DerivedTypes
-            // yields any other implementation of the interface.
-            foreach (TypeWithPropertiesAdapter td in type.DerivedTypes)
+            foreach (TypeWithPropertiesAdapter derivedType in type.DerivedTypes)
             {
-                RecursivePushDerivedTypes(entities, td);
+                RecursivePushDerivedTypes(entities, derivedType);
             }
         }
 

@@ -43,10 +43,10 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                     {
                         // The lowercased type name becomes the parameter name of the generated
                         // lambda, and CastIfNeed wraps that same name.
-                        var parameterType = Type.Name.ToLower();
-                        var castedHandleProperty = CastIfNeed(simplePropInfo, parameterType);
+                        var parameterName = Type.Name.ToLower();
+                        var castedHandleProperty = CastIfNeed(simplePropInfo, parameterName);
                         parameters.Add(new CodeSnippetExpression("value"));
-                        parameters.Add(new CodeSnippetExpression($"({parameterType}) => {castedHandleProperty}." + simplePropInfo.Name));
+                        parameters.Add(new CodeSnippetExpression($"({parameterName}) => {castedHandleProperty}." + simplePropInfo.Name));
                         methodName = CSMethodNames.MutationEntityData_AddHandlePropertyNode;
                     }
                     else
@@ -211,11 +211,11 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             var isHandle = propertyInfo.IsHandle;
 
             var typeRef = new CodeTypeReference(csType.GetFinalName(propertyInfo.Namespace));
-            var addHierarhyExpression = PropertyToWasSetExpression(propertyInfo, makeNullable);
+            var wasSetExpression = PropertyToWasSetExpression(propertyInfo, makeNullable);
 
             var property = ResultType.AddSimpleProperty(typeRef, 
                 propertyInfo.Name,
-                setStatements => setStatements.Add(addHierarhyExpression));
+                setStatements => setStatements.Add(wasSetExpression));
 
             // Handle properties are marked with a Handle category and are not part of the
             // representation.
@@ -261,16 +261,16 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
         private void AddEntityTypeProp()
         {
-            var type = new CodeMemberProperty()
+            var entityTypeProperty = new CodeMemberProperty()
             {
                 Type = new CodeTypeReference("Type"),
                 Attributes = MemberAttributes.Family | MemberAttributes.Override,
                 Name = CSNames.MutationEntityData_EntityType_PropertyName
             };
 
-            type.GetStatements.Add(new CodeMethodReturnStatement(new CodeSnippetExpression($"typeof({Type.Name})")));
+            entityTypeProperty.GetStatements.Add(new CodeMethodReturnStatement(new CodeSnippetExpression($"typeof({Type.Name})")));
 
-            ResultType.Members.Add(type);
+            ResultType.Members.Add(entityTypeProperty);
         }
 
         private void AddFindMethod(string xInterfaceMatchesCurrentPkCondition)
@@ -293,13 +293,13 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             {
                 findResultMethod.ReturnType = new CodeTypeReference($"async {taskbase}");
 
-                var middlwareArgsVar = VariousCodeGenerator.GenerateMiddlewareArgs(Type.CSInterfaceName);
+                var middlewareArgsVar = VariousCodeGenerator.GenerateMiddlewareArgs(Type.CSInterfaceName);
 
                 // This throws unless Type is an EntityAdapter with a data context interface.
                 var dataContextInterface = GetDataContextInterface().Name;
 
                 findResultMethod.Statements.Add(new CodeMethodReturnStatement(new
-                    CodeSnippetExpression($"await (({dataContextInterface})db).{Type.PluralName}.FirstOrDefaultAsync(x => {xInterfaceMatchesCurrentPkCondition}, {middlwareArgsVar})")));
+                    CodeSnippetExpression($"await (({dataContextInterface})db).{Type.PluralName}.FirstOrDefaultAsync(x => {xInterfaceMatchesCurrentPkCondition}, {middlewareArgsVar})")));
             }
             else
             {
@@ -366,13 +366,13 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
         {
             // The condition is built against the lambda parameter "x", which the generated
             // FirstOrDefaultAsync call uses.
-            string findMathcessAllPkFieldsCondition = Type.PK?.GenerateInterfacePKMatchesAllFieldsHolder("x");
+            string matchesAllPkFieldsCondition = Type.PK?.GenerateInterfacePKMatchesAllFieldsHolder("x");
 
             // These overrides are added before the properties, so they come first in the generated
             // class.
             AddEntityTypeProp();
             AddCreateMethod();
-            AddFindMethod(findMathcessAllPkFieldsCondition);
+            AddFindMethod(matchesAllPkFieldsCondition);
             IEnumerable<string> keyNames = Type.PK?.GeneratePKKeysList() ?? Enumerable.Empty<string>();
             AddKeyValues(keyNames);
 
@@ -423,13 +423,12 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             // the property. The key check that follows then decides whether it is returned.
             if (linkedEntity.LoadsFromDbSeparately)
             {
-                var castedQueryedEntity = entityArgName;
                 var queryName = "query";
-                var middlwareArgsVar = VariousCodeGenerator.GenerateMiddlewareArgs(linkedMutationEntityType);
+                var middlewareArgsVar = VariousCodeGenerator.GenerateMiddlewareArgs(linkedMutationEntityType);
 
                 method.Statements.Add(new CodeSnippetStatement($"if ({loadAsReferencedParamName})\r\n{{\r\n    var {queryName} = " +
-                                                               $"db.Entry({castedQueryedEntity}).Reference<{linkedMutationEntityType}>(\"{propertyInfo.Name}\").Query();\r\n" +
-                                                               $"    await {queryName}.LoadAsync({middlwareArgsVar});\r\n}}\r\n" +
+                                                               $"db.Entry({entityArgName}).Reference<{linkedMutationEntityType}>(\"{propertyInfo.Name}\").Query();\r\n" +
+                                                               $"    await {queryName}.LoadAsync({middlewareArgsVar});\r\n}}\r\n" +
                                                                $"else\r\n    {castedProperty} = ({linkedMutationEntityType})await {linkedEntityArgName}.{CSMethodNames.MutationEntityData_FindEntity}(db, serviceProvider, baseContextData);\r\n"));
 
 
@@ -473,8 +472,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
             var typeRef = new CodeTypeReference(isCollection ? $"List<{mutEntityName}>" : mutEntityName);
 
-            var addHierarhyExpression = PropertyToWasSetExpression(propertyInfo);
-            ResultType.AddSimpleProperty(typeRef, propertyInfo.Name, setStatements => setStatements.Add(addHierarhyExpression));
+            var wasSetExpression = PropertyToWasSetExpression(propertyInfo);
+            ResultType.AddSimpleProperty(typeRef, propertyInfo.Name, setStatements => setStatements.Add(wasSetExpression));
         }
 
         private void EnsurePolymorphicContainerGenerator()
@@ -497,8 +496,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                 .Name;
 
             var typeRef = new CodeTypeReference(containerTypeName);
-            var addPolimorphicExpression = PolymorphicPropertyToWasSetExpression(propertyInfo, propertyInfo.DiscriminatorProperty);
-            ResultType.AddSimpleProperty(typeRef, propertyInfo.Name, setStatements => setStatements.Add(addPolimorphicExpression));
+            var wasSetExpression = PolymorphicPropertyToWasSetExpression(propertyInfo, propertyInfo.DiscriminatorProperty);
+            ResultType.AddSimpleProperty(typeRef, propertyInfo.Name, setStatements => setStatements.Add(wasSetExpression));
         }
 
         private void ConsiderAddCollectionProperty(EntityBasePropertyInfo propertyInfo, EntityAdapter linkedEntity)
@@ -524,20 +523,19 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
             // ResultType must be set before any Add* call, because they all write their members
             // into it.
-            CodeTypeDeclaration resulTypeDeclaration = entityType;
             ResultType = entityType;
-            CodeNamespace.Types.Add(resulTypeDeclaration);
+            CodeNamespace.Types.Add(entityType);
 
             // A derived type inherits from its base type's mutation class; only a root type
             // derives from MutationEntityData<T> directly.
             if (Type.BaseType != null)
             {
-                resulTypeDeclaration.BaseTypes.Add(new CodeTypeReference(
+                entityType.BaseTypes.Add(new CodeTypeReference(
                     CSNames.MutationEntityTypeName(Type.BaseType).ConsiderNamespace(Type, Type.BaseType)));
             }
             else
             {
-                resulTypeDeclaration.BaseTypes.Add(new CodeTypeReference($"MutationEntityData<{Type.CSInterfaceName}>"));
+                entityType.BaseTypes.Add(new CodeTypeReference($"MutationEntityData<{Type.CSInterfaceName}>"));
             }
 
             // Key fields are emitted only on the root type, and derived types get them through
@@ -586,8 +584,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                         AddComplexProperty(manyToOne, manyToOne.LinkedEntity, false);
                         break;
                     // Полиморфные связи.
-                    case EntityManyToAnyInfo fk:
-                        AddManyToAnyProperty(fk);
+                    case EntityManyToAnyInfo manyToAny:
+                        AddManyToAnyProperty(manyToAny);
                         break;
                     // Связи 1:1.
                     case EntityOneToOneInfo oneToOne:

@@ -113,7 +113,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
         /// </summary>
         CodeMemberMethod GenerateMutateEntityPayloadType()
         {
-            CodeMemberMethod mutationPayloadProperty = new CodeMemberMethod()
+            CodeMemberMethod createPayloadMethod = new CodeMemberMethod()
             {
                 ReturnType = new CodeTypeReference("MutationPayload"),
                 Attributes = MemberAttributes.Override | MemberAttributes.Public,
@@ -122,9 +122,9 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
             // Refers to the payload class by name, so AddMutateEntityPayloadType must also run for
             // the generated code to compile.
-            mutationPayloadProperty.Statements.Add(new CodeMethodReturnStatement(new CodeSnippetExpression($"new {CSNames.MutateEntityPayloadTypeName(Type)}()")));
+            createPayloadMethod.Statements.Add(new CodeMethodReturnStatement(new CodeSnippetExpression($"new {CSNames.MutateEntityPayloadTypeName(Type)}()")));
 
-            return mutationPayloadProperty;
+            return createPayloadMethod;
         }
 
         CodeTypeDeclaration AddMutateEntityPayloadType()

@@ -101,17 +101,15 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
         private static CodeMemberProperty AddField(ITypeWithPropertiesAdapter  type,
                                                    CodeTypeDeclaration         resultType,
-                                                   string                      property,
+                                                   string                      propertyName,
                                                    ITypeWithPropertiesAdapter linkedEntity)
         {
             // When the linked type lives in another namespace, ConsiderNamespace adjusts the name
             // of its ordering class.
-            CodeTypeReference tpeReference =
+            CodeTypeReference orderItemTypeReference =
                 new CodeTypeReference(CSNames.OrderItemClassName(linkedEntity).ConsiderNamespace(type, linkedEntity));
 
-            CodeMemberProperty codeProperty = resultType.AddSimpleProperty(tpeReference, property);
-
-            return codeProperty;
+            return resultType.AddSimpleProperty(orderItemTypeReference, propertyName);
         }
 
         private void AddPropertyOwnerAttribute(CodeMemberProperty codeProperty, EntityBasePropertyInfo propertyInfo)
@@ -156,26 +154,26 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             // The score is the element after the key values in the key-with-score record, e.g. a
             // two-property key gives "Item3".
             int               ftItemCount = Type.PK.Properties.Count + 1;
-            CodeAttributeDeclaration polymorphicAttribute = new CodeAttributeDeclaration(new CodeTypeReference("FtScore"));
+            CodeAttributeDeclaration ftScoreAttribute = new CodeAttributeDeclaration(new CodeTypeReference("FtScore"));
 
-            polymorphicAttribute.Arguments.Add(new CodeAttributeArgument(new CodeSnippetExpression("typeof(_LambdaExpressions)")));
+            ftScoreAttribute.Arguments.Add(new CodeAttributeArgument(new CodeSnippetExpression("typeof(_LambdaExpressions)")));
 
-            polymorphicAttribute.Arguments.Add(
+            ftScoreAttribute.Arguments.Add(
                                                new CodeAttributeArgument(new CodeSnippetExpression("nameof(_LambdaExpressions."
                                                                                                    + CSMethodNames.LambdaExpressionByFullTextRecord(Type)
                                                                                                    + ")")));
 
-            polymorphicAttribute.Arguments.Add(
+            ftScoreAttribute.Arguments.Add(
                                                new CodeAttributeArgument(new CodeSnippetExpression("typeof("
                                                                                                    + Type.DataContextInterface.Name + ")")));
 
-            polymorphicAttribute.Arguments.Add(
+            ftScoreAttribute.Arguments.Add(
                                                new CodeAttributeArgument(new CodeTypeOfExpression(Type.PK.KeyRecordWithScoreType())));
 
-            polymorphicAttribute.Arguments.Add(
+            ftScoreAttribute.Arguments.Add(
                                                new CodeAttributeArgument(new CodeSnippetExpression($"\"Item{ftItemCount}\"")));
 
-            ftScoreProperty.CustomAttributes.Add(polymorphicAttribute);
+            ftScoreProperty.CustomAttributes.Add(ftScoreAttribute);
         }
 
         /// <summary>
@@ -187,7 +185,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             if (Type.PK == null)
                 return;
 
-            CodeMemberField codeProperty =
+            CodeMemberField defaultItemsField =
                 new CodeMemberField
                 {
                     Attributes = MemberAttributes.Public | MemberAttributes.Static,
@@ -207,9 +205,9 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
                                          Type.PK.Properties.Select(f =>
                                                                        $"new {ResultType.Name}() {{ {f.Name} = Briraria.Platform.Storage.Ordering.SortDirection.Asc }}"));
 
-            codeProperty.InitExpression = new CodeSnippetExpression($"() => new {ResultType.Name}[] {{ {properties} }}");
+            defaultItemsField.InitExpression = new CodeSnippetExpression($"() => new {ResultType.Name}[] {{ {properties} }}");
 
-            ResultType.Members.Add(codeProperty);
+            ResultType.Members.Add(defaultItemsField);
         }
 
         /// <summary>
@@ -227,11 +225,11 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
             CodeNamespace.Types.Add(codeClass);
 
-            var orderEnum     = new CodeTypeReference("Briraria.Platform.GraphQL.Services.Ordering.OrderItem");
-            var graphQLOrder = new CodeTypeReference(CSNames.IOrderItemInterface(Type));
+            var orderItemBaseType = new CodeTypeReference("Briraria.Platform.GraphQL.Services.Ordering.OrderItem");
+            var orderItemInterface = new CodeTypeReference(CSNames.IOrderItemInterface(Type));
 
-            codeClass.BaseTypes.Add(orderEnum);
-            codeClass.BaseTypes.Add(graphQLOrder);
+            codeClass.BaseTypes.Add(orderItemBaseType);
+            codeClass.BaseTypes.Add(orderItemInterface);
 
             // Runs before the key fields are added, so the static default-ordering field comes
             // first among the class members.
@@ -310,10 +308,10 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
             foreach (EntityAdapter linkedEntity in manyToAnyInfo.UniqueLinkedEntities)
             {
-                CodeMemberProperty simpleProperty = AddField(Type, manyToAnyClass, linkedEntity.Name, linkedEntity);
-                AddPropertyOwnerAttribute(Type, simpleProperty, manyToAnyInfo);
+                CodeMemberProperty linkedEntityProperty = AddField(Type, manyToAnyClass, linkedEntity.Name, linkedEntity);
+                AddPropertyOwnerAttribute(Type, linkedEntityProperty, manyToAnyInfo);
 
-                AddPolymorphicAttribute(simpleProperty, Type, linkedEntity, linkedEntity.Name, manyToAnyInfo.Name);
+                AddPolymorphicAttribute(linkedEntityProperty, Type, linkedEntity, linkedEntity.Name, manyToAnyInfo.Name);
             }
 
             // With no linked entities the nested class would be empty, so neither the class nor
@@ -362,20 +360,20 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
             codeMethod.Parameters.Add(keyParameter);
 
-            CodeVariableDeclarationStatement pksAsQueryableStatment =
+            CodeVariableDeclarationStatement pksAsQueryableStatement =
                 new CodeVariableDeclarationStatement("var", "pksAsQueryable",
                                                      new CodeSnippetExpression(
                                                                                $"{dataContextParameter.Name}.AsQueryable({keyParameter.Name})"));
 
-            codeMethod.Statements.Add(pksAsQueryableStatment);
+            codeMethod.Statements.Add(pksAsQueryableStatement);
 
             string filter = PrimaryKeyCodeGenerationExtensions.GenerateCsPrimaryKeyAndEntityDynamicExpressions(Type.PK, "pk", "entity", Type.CSInterfaceFullName, true);
 
-            var linqFilterStatment = new CodeMethodReturnStatement(
+            var linqFilterStatement = new CodeMethodReturnStatement(
                                                                    new CodeSnippetExpression(
-                                                                                             $"entity => {pksAsQueryableStatment.Name}.Where({filter})"));
+                                                                                             $"entity => {pksAsQueryableStatement.Name}.Where({filter})"));
 
-            codeMethod.Statements.Add(linqFilterStatment);
+            codeMethod.Statements.Add(linqFilterStatement);
         }
 
         private void AddField(EntityHqlQueryInfo hqlQueryInfo)

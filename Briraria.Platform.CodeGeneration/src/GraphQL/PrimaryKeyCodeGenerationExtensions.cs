@@ -283,8 +283,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             for (int idx = 0; idx < keyProperties.Count; idx++)
             {
                 string csCast = propertyInfos[idx].CastedObjectDotPropertyName(fkEntityVariable, true, interfaceTypeFullName);
-                var viewContextName = "Item" + (idx + 1);
-                csCondition += $"{pkVariable}.{viewContextName} == {csCast}";
+                var itemMemberName = "Item" + (idx + 1);
+                csCondition += $"{pkVariable}.{itemMemberName} == {csCast}";
                 if (idx < keyProperties.Count - 1)
                 {
                     csCondition += " && ";
@@ -325,9 +325,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
         /// </summary>
         public static CodeTypeReference KeyRecordType(this IEnumerable<EntitySimplePropertyInfo> entitySimplePropertyInfos)
         {
-            CodeTypeReference[] baseCTypes = entitySimplePropertyInfos.Select(propInfo => new CodeTypeReference(propInfo.CsNotNullableType.Name)).ToArray();
-            var ctypePK = new CodeTypeReference("KeyRecord", baseCTypes);
-            return ctypePK;
+            CodeTypeReference[] typeArguments = entitySimplePropertyInfos.Select(propInfo => new CodeTypeReference(propInfo.CsNotNullableType.Name)).ToArray();
+            return new CodeTypeReference("KeyRecord", typeArguments);
         }
 
         public static CodeObjectCreateExpression CreateKeyRecord(this BasePKInfo pkInfo, 
@@ -409,11 +408,10 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
         /// </summary>
         public static CodeTypeReference KeyRecordWithScoreType(this BasePKInfo pkInfo)
         {
-            var baseCTypes = pkInfo.Properties
+            var typeArguments = pkInfo.Properties
                 .Select(propInfo => new CodeTypeReference(propInfo.CsNotNullableType.Name)).ToList();
-            baseCTypes.Add(new CodeTypeReference(typeof(double)));
-            var ctypePK = new CodeTypeReference("KeyRecord", baseCTypes.ToArray());
-            return ctypePK;
+            typeArguments.Add(new CodeTypeReference(typeof(double)));
+            return new CodeTypeReference("KeyRecord", typeArguments.ToArray());
         }
         
         public static CodeTypeReference KeyRecordWithScoreEnumerableType(this BasePKInfo pkInfo)

@@ -44,11 +44,11 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
             for (int i = 0; i < PK.Properties.Count; i++)
             {
-                EntitySimplePropertyInfo type = PK.Properties[i];
+                EntitySimplePropertyInfo property = PK.Properties[i];
 
                 // Case-insensitive string parts use an ignore-case compare; all other parts use
                 // ==.
-                if (type.IsStringType && !type.CaseSensitive)
+                if (property.IsStringType && !property.CaseSensitive)
                 {
                     conditions.Add(string.Format("string.Compare(x.Item{0}, y.Item{1}, true) == 0", i + 1, i + 1));
 
@@ -81,12 +81,12 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
             for (int i = 0; i < PK.Properties.Count; i++)
             {
-                EntitySimplePropertyInfo type = PK.Properties[i];
+                EntitySimplePropertyInfo property = PK.Properties[i];
 
                 // Case-insensitive strings are left out of the hash because their own hash codes
                 // differ by case, which would break the rule that equal keys hash alike; keys
                 // differing only in those parts collide.
-                if (type.IsStringType && !type.CaseSensitive)
+                if (property.IsStringType && !property.CaseSensitive)
                     continue;
 
                 // The generated code calls GetHashCode on each part directly, so a null part
@@ -110,12 +110,11 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
             // The key record type is both the comparer's type argument and the parameter type of
             // both methods.
             var     primaryKeyClassName = PK.KeyRecordType();
-            CodeTypeDeclaration addedClass;
 
-            CodeNamespace.Types.Add(addedClass = codeClass);
+            CodeNamespace.Types.Add(codeClass);
 
-            addedClass.BaseTypes.Add(new CodeTypeReference("IEqualityComparer",
-                                                           primaryKeyClassName));
+            codeClass.BaseTypes.Add(new CodeTypeReference("IEqualityComparer",
+                                                          primaryKeyClassName));
 
             AddEqualsMethod(primaryKeyClassName);
             AddGetHashCodeMethod(primaryKeyClassName);

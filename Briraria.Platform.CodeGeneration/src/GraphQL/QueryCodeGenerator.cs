@@ -324,8 +324,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 				$"await {pksAsQueryable.Name}.SelectMany(pk => {fieldName}.{entity.PluralName}" +
 				$".Where(entity => {condition})).AsNoTracking().ToListAsync({listAsyncBody})";
 
-			CodeMethodReturnStatement returnStatement;
-			method.Statements.Add(returnStatement = new CodeMethodReturnStatement
+			method.Statements.Add(new CodeMethodReturnStatement
 			{
 				Expression = new CodeSnippetExpression(body)
 			});
@@ -396,11 +395,10 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 				// the same order.
 				foreach (var (argumentName, argumentType) in hqlQueryInfo.Arguments)
 				{
-					var argument = argumentName;
-					var argumentParameter = new CodeParameterDeclarationExpression(argumentType.Name, argument);
+					var argumentParameter = new CodeParameterDeclarationExpression(argumentType.Name, argumentName);
 					method.Parameters.Add(argumentParameter);
 
-					hqlArguments += ", " + argument;
+					hqlArguments += ", " + argumentName;
 				}
 			}
 
@@ -638,18 +636,18 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			method.Attributes = _methodAttributes;
 			method.Name = CSMethodNames.QueryClassGetOneToManyEntitiesConnectionDictionary(propertyInfo, owner);
 
-			var parameter1 = new CodeParameterDeclarationExpression("BaseResolveConnectionContext", "context");
-			method.Parameters.Add(parameter1);
+			var contextParameter = new CodeParameterDeclarationExpression("BaseResolveConnectionContext", "context");
+			method.Parameters.Add(contextParameter);
 			var pksParameter = new CodeParameterDeclarationExpression(usedPK.KeyRecordEnumerableType(), "pks");
 			method.Parameters.Add(pksParameter);
 			var linkedEntityInterface = linkedEntity.CSInterfaceName.ConsiderNamespace(owner, linkedEntity);
 			method.ReturnType = new CodeTypeReference("async Task",
 				new CodeTypeReference("IDictionary", usedPK.KeyRecordType(), new CodeTypeReference($"PlatformConnection<{linkedEntityInterface}>")));
 
-			var ownerFieldName = GetOrAddField(ResultType, linkedEntity.DataContextInterface).Name;
+			var linkedEntityFieldName = GetOrAddField(ResultType, linkedEntity.DataContextInterface).Name;
 
 			var variableStatement = new CodeVariableDeclarationStatement("var", "pksAsQueryable",
-				new CodeSnippetExpression($"{ownerFieldName}.AsQueryable({pksParameter.Name})"));
+				new CodeSnippetExpression($"{linkedEntityFieldName}.AsQueryable({pksParameter.Name})"));
 			method.Statements.Add(variableStatement);
 
 			var methodGetLinkedEntitiesByPksName = CSMethodNames.QueryClassGetOneToManyEntitiesByPkQueryable(propertyInfo, owner);
@@ -657,8 +655,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			{
 				new CodeSnippetExpression($"{methodGetLinkedEntitiesByPksName}({variableStatement.Name})"),
 				new CodeSnippetExpression(pksParameter.Name),
-				new CodeSnippetExpression(parameter1.Name),
-				new CodeSnippetExpression(ownerFieldName),
+				new CodeSnippetExpression(contextParameter.Name),
+				new CodeSnippetExpression(linkedEntityFieldName),
 			};
 
 			CodeMethodReturnStatement returnStatement;
@@ -821,8 +819,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			method.Attributes = _methodAttributes;
 			method.Name = CSMethodNames.QueryClassGetOneToManyEntitiesConnection(propertyInfo, type);
 
-			var parameter1 = new CodeParameterDeclarationExpression("BaseResolveConnectionContext", "context");
-			method.Parameters.Add(parameter1);
+			var contextParameter = new CodeParameterDeclarationExpression("BaseResolveConnectionContext", "context");
+			method.Parameters.Add(contextParameter);
 
 			var parameter = new CodeParameterDeclarationExpression(pkParameterType, "pk");
 			method.Parameters.Add(parameter);
@@ -838,7 +836,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			// serves the non-batched connection.
 			var body =
 				$"await QueryManager.GetConnectionAsync<{linkedEntityInterface}>" +
-				$"({methodName}(new[] {{ {parameter.Name} }}), {parameter1.Name}, {fieldName})";
+				$"({methodName}(new[] {{ {parameter.Name} }}), {contextParameter.Name}, {fieldName})";
 
 			var returnStatement = new CodeMethodReturnStatement(
 				new CodeSnippetExpression(body));
@@ -941,8 +939,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			// Add hqlQuery parameters
 			foreach (var (name, type) in hqlQueryInfo.Arguments)
 			{
-				var parameterName = name;
-				var parameterOfHqlFunction = new CodeParameterDeclarationExpression(type.Name, parameterName);
+				var parameterOfHqlFunction = new CodeParameterDeclarationExpression(type.Name, name);
 				method.Parameters.Add(parameterOfHqlFunction);
 			}
 
@@ -1015,8 +1012,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			method.Attributes = _methodAttributes;
 			method.Name = CSMethodNames.QueryClassGetOneToManyEntitiesConnectionDictionary(propertyInfo, type);
 
-			var parameter1 = new CodeParameterDeclarationExpression("BaseResolveConnectionContext", "context");
-			method.Parameters.Add(parameter1);
+			var contextParameter = new CodeParameterDeclarationExpression("BaseResolveConnectionContext", "context");
+			method.Parameters.Add(contextParameter);
 			var pksParameter = new CodeParameterDeclarationExpression(usedPK.KeyRecordEnumerableType(), "pks");
 			method.Parameters.Add(pksParameter);
 			var linkedEntityInterface = linkedEntity.CSInterfaceName.ConsiderNamespace(type, linkedEntity);
@@ -1037,7 +1034,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 				new CodeSnippetExpression(
 					$"entity => {usedPK.CreateKeyRecord("entity", linkedEntityFKFields, linkedEntity.CSInterfaceFullName).GetCode()}"),
 				new CodeSnippetExpression(pksParameter.Name),
-				new CodeSnippetExpression(parameter1.Name),
+				new CodeSnippetExpression(contextParameter.Name),
 				new CodeSnippetExpression(fieldName),
 			};
 			CodeMethodReturnStatement returnStatement;
@@ -1072,8 +1069,8 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			method.Attributes = _methodAttributes;
 			method.Name = CSMethodNames.QueryClassGetOneToManyEntitiesConnectionDictionary(propertyInfo, type);
 
-			var parameter1 = new CodeParameterDeclarationExpression("BaseResolveConnectionContext", "context");
-			method.Parameters.Add(parameter1);
+			var contextParameter = new CodeParameterDeclarationExpression("BaseResolveConnectionContext", "context");
+			method.Parameters.Add(contextParameter);
 			var pksParameter = new CodeParameterDeclarationExpression(usedPK.KeyRecordEnumerableType(), "pks");
 			method.Parameters.Add(pksParameter);
 			var linkedEntityInterface = linkedEntity.CSInterfaceName.ConsiderNamespace(type, linkedEntity);
@@ -1091,7 +1088,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			{
 				new CodeSnippetExpression($"{methodGetLinkedEntitiesName}({arguments})"),
 				new CodeSnippetExpression(pksParameter.Name),
-				new CodeSnippetExpression(parameter1.Name),
+				new CodeSnippetExpression(contextParameter.Name),
 				new CodeSnippetExpression(fieldName),
 			};
 
@@ -1120,16 +1117,16 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 			method.Attributes = _methodAttributes;
 			method.Name = CSMethodNames.LinkedHqlQueryEntities(hqlQueryInfo, owner);
 
-			var ownerInterface = linkedEntity.CSInterfaceName.ConsiderNamespace(owner, linkedEntity);
+			var linkedEntityInterface = linkedEntity.CSInterfaceName.ConsiderNamespace(owner, linkedEntity);
 
 			method.ReturnType = new CodeTypeReference("async Task",
-				new CodeTypeReference("IDictionary", ownerPK.KeyRecordType(), new CodeTypeReference(ownerInterface)));
+				new CodeTypeReference("IDictionary", ownerPK.KeyRecordType(), new CodeTypeReference(linkedEntityInterface)));
 
 			var parameter = new CodeParameterDeclarationExpression(ownerPK.KeyRecordEnumerableType(), "pks");
 			method.Parameters.Add(parameter);
 
 			AddMiddlewareParameters(method);
-			var listAsyncBody = GenerateListAsyncBody(ownerInterface);
+			var listAsyncBody = GenerateListAsyncBody(linkedEntityInterface);
 
 			// The awaited by-keys call is emitted as the receiver text, and ToOwnerDictionaryAsync
 			// is then invoked on its result with explicit key, owner and linked type arguments.
@@ -1139,7 +1136,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 						new CodeVariableReferenceExpression($"await {methodName}({parameter.Name})"),
 						nameof(LinqExtensions.ToOwnerDictionaryAsync),
 						ownerPK.KeyRecordType(), new CodeTypeReference(owner.CSInterfaceName),
-						new CodeTypeReference(ownerInterface)),
+						new CodeTypeReference(linkedEntityInterface)),
 					new CodeSnippetExpression(listAsyncBody))));
 		}
 
@@ -1189,9 +1186,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 						var body =
 							$"await {fieldName}.{queryableMethod}({parameter.Name}).AsNoTracking().ToListAsync({listAsyncBody})";
 
-						CodeMethodReturnStatement returnStatement;
-
-						method.Statements.Add(returnStatement = new CodeMethodReturnStatement
+						method.Statements.Add(new CodeMethodReturnStatement
 						{
 							Expression = new CodeSnippetExpression(body)
 						});
@@ -1209,11 +1204,10 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 		{
 			foreach (var (name, type) in propertyInfo.Arguments)
 			{
-				var argDataType = type;
 				// "{0}" is a format placeholder filled below, so the type name must not contain
 				// braces.
-				var hqlInvocationStatement = contextPath + ".GetHqlQueryArgument<" + argDataType.Name + ">(\"{0}\")" +
-				                             (argDataType.IsNullable() ? ".Value" : "");
+				var hqlInvocationStatement = contextPath + ".GetHqlQueryArgument<" + type.Name + ">(\"{0}\")" +
+				                             (type.IsNullable() ? ".Value" : "");
 
 				arguments += ", " + string.Format(hqlInvocationStatement, $"{propertyInfo.Name}.{name}");
 			}

@@ -70,7 +70,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
 			// DomainName wins over ContextName; files with neither share a null key and land in
 			// one group.
-			var apiTypes = externalResolversHbmFiles.GroupBy(at =>
+			var fileGroups = externalResolversHbmFiles.GroupBy(at =>
 			{
 				var analyzerConfigOptions = context.AnalyzerConfigOptions.GetOptions(at);
 
@@ -86,7 +86,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 				return contextName;
 			});
 
-			foreach (var group in apiTypes)
+			foreach (var group in fileGroups)
 			{
 				var metadataFiles = new List<string>();
 
@@ -115,18 +115,18 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 					{
 						var packageVersion = context.GetPackageVersion(packageName);
 
-						var metadataFile = ContentFilesProvider.GetContentFiles(packageName, packageVersion, ".hbm.xml");
+						var packageMetadataFiles = ContentFilesProvider.GetContentFiles(packageName, packageVersion, ".hbm.xml");
 
 						// An empty package is only logged; the group continues with whatever other
 						// files it has.
-						if (metadataFile.Length == 0)
+						if (packageMetadataFiles.Length == 0)
 						{
 							context.LogInformation("Ни одного файла разметки не найдено");
 						}
 
-						metadataFiles.AddRange(metadataFile);
+						metadataFiles.AddRange(packageMetadataFiles);
 
-						var message = $"Генерация резолверов: File={path} -> ({string.Join(", ", metadataFile)}); BlobApiName={blobApiName}; PackageName={packageName}; PackageVersion={packageVersion}";
+						var message = $"Генерация резолверов: File={path} -> ({string.Join(", ", packageMetadataFiles)}); BlobApiName={blobApiName}; PackageName={packageName}; PackageVersion={packageVersion}";
 
 						context.LogInformation(message);
 					}
@@ -156,13 +156,13 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 					ExternalTypeMappings.Apply(context, mapPath.Path, documents);
 				}
 
-				var finalTypeAdapter = new MetadataAdapter(documents)
+				var metadataAdapter = new MetadataAdapter(documents)
 				{
 					// Сгенерированный код резолверов никогда не будет использоваться для генерации GraphQL схемы
 					WillBeUsedForSchemaGeneration = false
 				};
 
-				var codeGenMetaAdapter = new CodeGenerationMetadataAdapter(finalTypeAdapter, blobApiName);
+				var codeGenMetaAdapter = new CodeGenerationMetadataAdapter(metadataAdapter, blobApiName);
 
 				try
 				{
@@ -170,10 +170,10 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
 					// An error in one group stops the build via the catch below, though groups
 					// already added stay added.
-					var cx = new CodeContext(documents, "_", GenerationType.NotSpecified, null, null, context);
+					var codeContext = new CodeContext(documents, "_", GenerationType.NotSpecified, null, null, context);
 
 					var consumerCode = codeGenMetaAdapter
-						.GenerateConsumerCode(GenerationContentType.All, cx)
+						.GenerateConsumerCode(GenerationContentType.All, codeContext)
 						.WriteCode();
 
 					var contextSource = SourceText.From(consumerCode, Encoding.UTF8);

@@ -74,9 +74,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL
 
 		public static string DataLoader_Load(string args = "")
 		{
-			var call = LoadAsync + "(" + args + ")";
-
-			return call;
+			return LoadAsync + "(" + args + ")";
 		}
 
 		/// <summary>

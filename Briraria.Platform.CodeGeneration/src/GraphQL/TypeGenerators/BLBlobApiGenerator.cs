@@ -46,15 +46,15 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
             EntitiesWithHandles = allEntities.Where(e => e.HandleRoutesIncludingBase.Count > 0 && e.PK?.Properties?.Count > 0).ToList();
         }
 
-        private void EnsureUsings(CodeNamespace nm)
+        private void EnsureUsings(CodeNamespace codeNamespace)
         {
-            nm.Imports.Add(new CodeNamespaceImport("System"));
-            nm.Imports.Add(new CodeNamespaceImport("System.Linq"));
-            nm.Imports.Add(new CodeNamespaceImport("System.Threading.Tasks"));
-            nm.Imports.Add(new CodeNamespaceImport("Microsoft.Extensions.DependencyInjection"));
-            nm.Imports.Add(new CodeNamespaceImport("Microsoft.EntityFrameworkCore"));
-            nm.Imports.Add(new CodeNamespaceImport("Briraria.Platform.Storage.Blob"));
-            nm.Imports.Add(new CodeNamespaceImport("Briraria.Platform.Storage.Middleware"));
+            codeNamespace.Imports.Add(new CodeNamespaceImport("System"));
+            codeNamespace.Imports.Add(new CodeNamespaceImport("System.Linq"));
+            codeNamespace.Imports.Add(new CodeNamespaceImport("System.Threading.Tasks"));
+            codeNamespace.Imports.Add(new CodeNamespaceImport("Microsoft.Extensions.DependencyInjection"));
+            codeNamespace.Imports.Add(new CodeNamespaceImport("Microsoft.EntityFrameworkCore"));
+            codeNamespace.Imports.Add(new CodeNamespaceImport("Briraria.Platform.Storage.Blob"));
+            codeNamespace.Imports.Add(new CodeNamespaceImport("Briraria.Platform.Storage.Middleware"));
         }
 
         private void AddConstructors()
@@ -67,9 +67,9 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
             // The generated instance methods reach this field to resolve data contexts, so the
             // constructor must set it before any of them run.
             CodeFieldReferenceExpression serviceProvider = new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), BLBlobApiGenerator.ServiceProviderField);
-            CodeArgumentReferenceExpression paramPath = new CodeArgumentReferenceExpression("serviceProvider");
+            CodeArgumentReferenceExpression serviceProviderArgument = new CodeArgumentReferenceExpression("serviceProvider");
 
-            constructor.Statements.Add(new CodeAssignStatement(serviceProvider, paramPath));
+            constructor.Statements.Add(new CodeAssignStatement(serviceProvider, serviceProviderArgument));
 
             // The static constructor registers every (interface type, path) pair once per
             // generated type, before any instance is used.
@@ -142,7 +142,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
 
             // The generated method returns null when no row matches or when the client path
             // matches none of the entity's routes.
-            var invlocation = new CodeSnippetStatement($@"
+            var invocation = new CodeSnippetStatement($@"
             var dbObject = await {dataContextVarName}.{entity.PluralName}.FirstOrDefaultAsync(f =>
                 {comparePKCode},
                 {ServiceProviderField},
@@ -156,7 +156,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
             return null;
 ");
 
-            method.Statements.Add(invlocation);
+            method.Statements.Add(invocation);
 
             Type.Members.Add(method);
         }
@@ -176,14 +176,12 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
             method.Parameters.Add(new CodeParameterDeclarationExpression(idType, "pkValue"));
 
             var dbContextType = entity.DataContextInterface.GetFinalName();
-            CodeSnippetExpression expr;
             var codeSnippetExpression = new CodeSnippetExpression()
             {
                 Value = $@"var db = _serviceProvider.GetRequiredService<{dbContextType}>();
             return !db.{pluralHeavyPart}.Any(x => x.{idName} == pkValue && x.{sourceColumn} != null)"
             };
-            expr = codeSnippetExpression;
-            method.Statements.Add(expr);
+            method.Statements.Add(codeSnippetExpression);
             return method;
         }
 
@@ -257,7 +255,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
             {
                 // The entity id is cast to the key type taken from the mapping, so the argument
                 // fits the parameter of the generated check.
-                var type = entity.Id.Type.name.GetPropertyType().Item2;
+                var type = entity.Id.Type.name.GetPropertyType().PropertyCType;
                 var predicateMethod = GenerateIsNullEntityMethod(entity, handle, heavyPart.PluralName, type, heavyPartIdMapping.Name, idProp.Name);
                 Type.Members.Add(predicateMethod);
                 // For example, an entity Doc with a route File, linked from DocContents, makes a
@@ -294,12 +292,12 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
             AddClientHandleParam(method, paramName_clientHandle);
             AddBaseContextDataParam(method, paramName_baseContextData);
 
-            string comparePKCode = $"{paramName_clientHandle}.PKValues";
+            string pkValuesExpression = $"{paramName_clientHandle}.PKValues";
 
             // A client handle with no key values returns null at once, before any data context is
             // resolved.
             var returnStmt = new CodeConditionStatement(
-                new CodeSnippetExpression(comparePKCode + " == null || " + comparePKCode + ".Length == 0"),
+                new CodeSnippetExpression(pkValuesExpression + " == null || " + pkValuesExpression + ".Length == 0"),
                 new CodeMethodReturnStatement(new CodePrimitiveExpression(null))
             );
             method.Statements.Add(returnStmt);

@@ -36,7 +36,6 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
 		/// </summary>
 		private void GenerateLinkedEntityMethods(EntityBasePropertyInfo propInfo, QueryCodeGenerator queryGenerator)
 		{
-			const string parentPKsParamName = "parentPKs";
 			if (propInfo is EntitySetInfo)
 			{
 				var set = ((EntitySetInfo)propInfo).Set;
@@ -51,45 +50,45 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
 
 					// Stays null unless the set refers to a parent property other than the PK;
 					// then the parent gets an alternative key built for that property.
-					var parentAltPKProperties = (AltPKInfo)null;
+					AltPKInfo parentAltPK = null;
 
 					if (((EntitySetInfo)propInfo).PropertyRefName.HasValue())
 					{
-						parentAltPKProperties = Type.EnsureAlternativePKFor(((EntitySetInfo)propInfo).PropertyRefName);
+						parentAltPK = Type.EnsureAlternativePKFor(((EntitySetInfo)propInfo).PropertyRefName);
 					}
 
-					queryGenerator.AddGetLinkedEntitiesByParentPkQueryable(Type, propInfo, linkedEntity, FKProperties, parentAltPKProperties);
+					queryGenerator.AddGetLinkedEntitiesByParentPkQueryable(Type, propInfo, linkedEntity, FKProperties, parentAltPK);
 
-					queryGenerator.AddGetLinkedEntitiesByParentPKsMethod(Type, propInfo, linkedEntity, FKProperties, parentAltPKProperties, true);
+					queryGenerator.AddGetLinkedEntitiesByParentPKsMethod(Type, propInfo, linkedEntity, FKProperties, parentAltPK, true);
 
-					queryGenerator.AddGetLinkedEntitiesLookupByParentPKsMethod(Type, propInfo, linkedEntity, FKProperties, parentAltPKProperties);
+					queryGenerator.AddGetLinkedEntitiesLookupByParentPKsMethod(Type, propInfo, linkedEntity, FKProperties, parentAltPK);
 
-					queryGenerator.AddGetLinkedEntitiesConnectionByParentPKMethod(Type, propInfo, linkedEntity, parentAltPKProperties);
+					queryGenerator.AddGetLinkedEntitiesConnectionByParentPKMethod(Type, propInfo, linkedEntity, parentAltPK);
 
-					queryGenerator.AddGetSelectManyEntitiesByFk(Type, propInfo, linkedEntity, FKProperties, parentAltPKProperties);
+					queryGenerator.AddGetSelectManyEntitiesByFk(Type, propInfo, linkedEntity, FKProperties, parentAltPK);
 
-					queryGenerator.AddGetLinkedEntitiesBatchingConnectionByParentPKMethod(Type, propInfo, linkedEntity, FKProperties, parentAltPKProperties);
+					queryGenerator.AddGetLinkedEntitiesBatchingConnectionByParentPKMethod(Type, propInfo, linkedEntity, FKProperties, parentAltPK);
 
-					_linkedEntitiesResolverGenerator.AddGetOneToManyEntitiesResolverMethod(propInfo, linkedEntity, parentAltPKProperties);
+					_linkedEntitiesResolverGenerator.AddGetOneToManyEntitiesResolverMethod(propInfo, linkedEntity, parentAltPK);
 				}
 				else if (((EntitySetInfo)propInfo).Set.Item is HbmManyToMany)
 				{
 					var linkedEntity = ((EntitySetInfo)propInfo).LinkedEntity;
 
-					AltPKInfo parentAltPKProperties = null;
+					AltPKInfo parentAltPK = null;
 
 					if (((EntitySetInfo)propInfo).PropertyRefName.HasValue())
 					{
-						parentAltPKProperties = Type.EnsureAlternativePKFor(((EntitySetInfo)propInfo).PropertyRefName);
+						parentAltPK = Type.EnsureAlternativePKFor(((EntitySetInfo)propInfo).PropertyRefName);
 					}
 
-					queryGenerator.AddGetLinkedEntitiesByPksForManyToManyConnection(Type, propInfo, linkedEntity, parentAltPKProperties);
+					queryGenerator.AddGetLinkedEntitiesByPksForManyToManyConnection(Type, propInfo, linkedEntity, parentAltPK);
 					// Many-to-many has no FK on the linked entity, so the parent PK properties are
 					// passed in their place, with no alternative key.
 					queryGenerator.AddGetLinkedEntitiesByParentPKsMethod(Type, propInfo, linkedEntity, Type.PK.Properties, null, true);
-					queryGenerator.AddGetLinkedEntitiesLookupByOwnerEntitiesPKsMethod(Type, propInfo, linkedEntity, parentAltPKProperties);
-					queryGenerator.AddGetLinkedEntitiesByOwnerPksDictionaryPKMethod(Type, propInfo, linkedEntity, parentAltPKProperties);
-					_linkedEntitiesResolverGenerator.AddGetOneToManyEntitiesResolverMethod(propInfo, linkedEntity, parentAltPKProperties);
+					queryGenerator.AddGetLinkedEntitiesLookupByOwnerEntitiesPKsMethod(Type, propInfo, linkedEntity, parentAltPK);
+					queryGenerator.AddGetLinkedEntitiesByOwnerPksDictionaryPKMethod(Type, propInfo, linkedEntity, parentAltPK);
+					_linkedEntitiesResolverGenerator.AddGetOneToManyEntitiesResolverMethod(propInfo, linkedEntity, parentAltPK);
 				}
 			}
 			else if (propInfo is EntityManyToOneInfo)
@@ -135,7 +134,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
 		/// Filter and resolver imports are added only for the content kinds requested, so
 		/// filter-only output does not reference the resolver namespaces.
 		/// </summary>
-		protected void EnsureUsings(CodeNamespace nm, GenerationContentType contentType)
+		protected void EnsureUsings(CodeNamespace codeNamespace, GenerationContentType contentType)
 		{
 			var generateFilters = (contentType & GenerationContentType.Filters) != 0;
 
@@ -204,7 +203,7 @@ namespace Briraria.Platform.CodeGeneration.GraphQL.TypeGenerators
 
 			usingsToEnsure.ForEach(n =>
 			{
-				nm.Imports.Add(new CodeNamespaceImport(n));
+				codeNamespace.Imports.Add(new CodeNamespaceImport(n));
 			});
 		}
 
