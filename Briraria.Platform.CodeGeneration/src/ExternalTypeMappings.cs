@@ -42,14 +42,14 @@ namespace Briraria.Platform.CodeGeneration
 			Dictionary<string, Dictionary<string, string>> mapping = new(StringComparer.InvariantCultureIgnoreCase);
 
 			// Преобразуем конфигурацию в структурированный формат.
-			foreach (var column in externalMappings.Select(s => s.RemoveWhitespaces()))
+			foreach (var line in externalMappings.Select(s => s.RemoveWhitespaces()))
 			{
-				if (string.IsNullOrWhiteSpace(column))
+				if (string.IsNullOrWhiteSpace(line))
 					continue;
 
 				// The limit of 3 keeps extra semicolons in the type part: "a;b;c;d" gives type
 				// "c;d", which then fails the DataType check.
-				var columns = column.Split(new[] { ';' }, 3);
+				var columns = line.Split(new[] { ';' }, 3);
 				if (columns.Length != 3)
 				{
 					context?.LogErrorAndStopBuild(

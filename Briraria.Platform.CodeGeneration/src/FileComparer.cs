@@ -27,9 +27,9 @@ namespace Briraria.Platform.CodeGeneration
 			if (string.Equals(fileName1, fileName2))
 			{
 				// One MD5 instance serves both files, and each file is read whole.
-				using var hash = MD5.Create();
-				var hash1 = ComputeHash(hash, x);
-				var hash2 = ComputeHash(hash, y);
+				using var md5 = MD5.Create();
+				var hash1 = ComputeHash(md5, x);
+				var hash2 = ComputeHash(md5, y);
 
 				return hash1.SequenceEqual(hash2);
 			}
@@ -48,8 +48,7 @@ namespace Briraria.Platform.CodeGeneration
 
 		private static IEnumerable<byte> ComputeHash(HashAlgorithm algorithm, string path)
 		{
-			var fileArray = File.ReadAllBytes(path);
-			return algorithm.ComputeHash(fileArray);
+			return algorithm.ComputeHash(File.ReadAllBytes(path));
 		}
 	}
 }

@@ -15,8 +15,8 @@ using Microsoft.Extensions.Logging;
 namespace Briraria.Platform.CodeGeneration
 {
 	/// <summary>
-	/// Writes one type factory and one array factory for every multiset of one to five distinct key
-	/// types found in the mapping files.
+	/// Writes one type factory and one array factory for every ordered sequence of one to five key
+	/// types (repeats allowed) found in the mapping files.
 	/// </summary>
 	[Generator]
 	public class OracleCustomTypesGenerator : ISourceGenerator
@@ -102,8 +102,8 @@ namespace Briraria.Platform.CodeGeneration
 				.Distinct()
 				.ToList();
 
-			// With n distinct key types, size k gives C(n+k-1, k) combinations; for n = 4 that is
-			// 4+10+20+35+56 = 125, each producing two classes.
+			// With n distinct key types, size k gives n^k sequences; for n = 4 that is
+			// 4+16+64+256+1024 = 1364, each producing two classes.
 			for (int size = 1; size <= 5; size++)
 			{
 				var combinations = types.CombinationsWithRepetition(size);
@@ -116,30 +116,29 @@ namespace Briraria.Platform.CodeGeneration
 
 			builder.AppendFormat("}}\n");
 
-			string resourceInfo = builder.ToString();
-			var sourceText = SourceText.From(resourceInfo, Encoding.UTF8);
+			var sourceText = SourceText.From(builder.ToString(), Encoding.UTF8);
 
 			context.AddSource(@"OracleCustomTypeFactories", sourceText);
 		}
 
-		private static void WriteTypeFactory(string[] strings, StringBuilder builder)
+		private static void WriteTypeFactory(string[] keyTypes, StringBuilder builder)
 		{
 			// Guid keys are passed as byte[] in the generic arguments while the mapped name keeps
 			// "guid".
-			var typeArguments = "<KeyRecord<" + string.Join(", ", strings.Select(ToGenericArgument)) + ">>";
+			var typeArguments = "<KeyRecord<" + string.Join(", ", keyTypes.Select(ToGenericArgument)) + ">>";
 			// For (int, DateTime) this gives "int_dt_t", the lower-case name the database type is
 			// mapped by.
-			var typeName = (string.Join("_", strings.Select(ToNormalized)) ?? "") + "_t";
+			var typeName = (string.Join("_", keyTypes.Select(ToNormalized)) ?? "") + "_t";
 			typeName = typeName.ToLowerInvariant();
 			builder.Indent(1).AppendFormat("[OracleCustomTypeMapping(\"{0}\")]\n", typeName);
 			builder.Indent(1).AppendFormat("public class {0}_factory : OracleTypeFactory{1} {{ }}\n", typeName, typeArguments);
 		}
 
-		private static void WriteArrayFactory(string[] strings, StringBuilder builder)
+		private static void WriteArrayFactory(string[] keyTypes, StringBuilder builder)
 		{
-			var typeArguments = "<KeyRecord<" + string.Join(", ", strings.Select(ToGenericArgument)) + ">>";
+			var typeArguments = "<KeyRecord<" + string.Join(", ", keyTypes.Select(ToGenericArgument)) + ">>";
 			// Same naming as the type factory, with the "_at" suffix for the array type.
-			var typeName = (string.Join("_", strings.Select(ToNormalized)) ?? "") + "_at";
+			var typeName = (string.Join("_", keyTypes.Select(ToNormalized)) ?? "") + "_at";
 			typeName = typeName.ToLowerInvariant();
 			builder.Indent(1).AppendFormat("[OracleCustomTypeMapping(\"{0}\")]\n", typeName);
 			builder.Indent(1).AppendFormat("public class {0}_factory : OracleArrayFactory{1} {{ }}\n", typeName, typeArguments);

@@ -65,12 +65,12 @@ namespace Briraria.Platform.CodeGeneration
             }
 
             // Each name must resolve with Type.GetType; an unresolved name aborts the whole build.
-            foreach ( var nm in assemblyOptions.ReferenceTypeNames )
+            foreach ( var typeName in assemblyOptions.ReferenceTypeNames )
             {
-                Type? type = Type.GetType(nm);
+                Type? type = Type.GetType(typeName);
                 if ( type == null )
                 {
-                    throw new ArgumentOutOfRangeException(nameof(assemblyOptions.ReferenceTypeNames), nm);
+                    throw new ArgumentOutOfRangeException(nameof(assemblyOptions.ReferenceTypeNames), typeName);
                 }
                 metadataReferences.Add(MetadataReference.CreateFromFile(type.Assembly.Location));
             }
@@ -218,12 +218,12 @@ namespace Briraria.Platform.CodeGeneration
 
             var assemblyVersion = typeof(SourceGeneratorsRunner).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()!;
 
-            var generatorNameHash = md5.ComputeHashString(assemblyVersion.InformationalVersion);
+            var generatorVersionHash = md5.ComputeHashString(assemblyVersion.InformationalVersion);
             var assemblyNameHash = md5.ComputeHashString(assemblyOptions.AssemblyName);
 
             var hashList = checksums.ToList();
 
-            hashList.Add(generatorNameHash);
+            hashList.Add(generatorVersionHash);
             hashList.Add(assemblyNameHash);
             hashList.Add(md5.ComputeHashString(assemblyOptions.GenerationType));
             hashList.AddRange(sourceOptions.OrderBy(s => s.Path).Select(s => md5.ComputeHashString(s.Options)));
@@ -259,10 +259,10 @@ namespace Briraria.Platform.CodeGeneration
             // returns null, generation runs as if no cache existed.
             if ( File.Exists(assemblyOptions.Path) && new FileInfo(assemblyOptions.Path).Length > 0 )
             {
-                if ( assemblyProvider.LoadAssemblyFrom(assemblyOptions.Path) is { } satelliteAssembly )
+                if ( assemblyProvider.LoadAssemblyFrom(assemblyOptions.Path) is { } cachedAssembly )
                 {
                     _logger.LogInformation("Найдена актуальная сборка {AssemblyName}", assemblyOptions.Path);
-                    return satelliteAssembly;
+                    return cachedAssembly;
                 }
             }
 
